@@ -1,0 +1,7 @@
+namespace PocApplication
+{
+    public static class Beta
+    {
+        public static bool IsBeta { get { return false; } } 
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace PocApplication
+{
+    class DeviceEncryptionKeyChangedEventArgs : EventArgs
+    {
+	}
+}

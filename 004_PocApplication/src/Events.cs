@@ -1,0 +1,20 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using MelleRa.Preferences;
+using PocApplication.Database;
+using PocApplication.Messages;
+using PocApplication.Patient;
+using System;
+using System.Xml.Serialization;
+
+namespace PocApplication
+{
+    public delegate void UnreadMessageCountChangedEventHandler(Object sender, UnreadMessageCountChangedEventArgs e);
+    public delegate void WebContentChangedEventHandler(Object sender, WebContentChangedEventArgs e);
+
+    public enum SqlStatementType
+    {
+        INSERT = 0
+        , UPDATE = 1
+        , DELETE = 2
+    }
+}

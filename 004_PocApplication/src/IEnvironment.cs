@@ -1,0 +1,26 @@
+namespace PocApplication
+{
+    public enum Platforms
+    {
+        Windows,
+        WindowsCef,
+        Android,
+        Kindle,
+        iOS,
+        TEST
+    }
+
+    public interface IEnvironment
+    {
+        string DataDirectory { get; }
+        string TempDirectory { get; }
+        Platforms Platform { get; }
+        string OsVersion { get; }
+        string SystemInfo { get; }
+        string UniqueIdentifier { get; }   // MAC address, IMEI, etc.
+
+        string DefaultContentZipPath { get; }
+        string Name { get; }
+        string Model { get; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace PocApplication
+{
+    public delegate void Logout(bool navigateToLogin, string message);
+}

@@ -1,0 +1,8 @@
+namespace PocApplication
+{
+    public enum OperatingMode
+    {
+        Production,
+        Development
+    }
+}

@@ -1,0 +1,10 @@
+namespace PocApplication
+{
+    public enum ResourceType
+    {
+        GET,
+        POST,
+        PUT,
+        DELETE
+    }
+}

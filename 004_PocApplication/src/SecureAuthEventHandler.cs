@@ -1,0 +1,4 @@
+namespace PocApplication
+{
+    public delegate void SecureAuthEventHandler(object sender, SecureAuthEventArgs e);
+}

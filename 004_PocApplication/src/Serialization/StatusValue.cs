@@ -1,0 +1,11 @@
+using System.Xml.Serialization;
+
+namespace PocApplication.Serialization
+{
+    public enum StatusValue
+    {
+        success
+        , fail
+        , error
+    }
+}

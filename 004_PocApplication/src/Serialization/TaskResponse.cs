@@ -1,0 +1,8 @@
+using PocApplication.Database;
+using PocApplication.DataObjects;
+using System.Data.Common;
+using System.Xml.Serialization;
+
+namespace PocApplication.Serialization
+{
+}

@@ -1,0 +1,4 @@
+namespace PocApplication
+{
+    public delegate void ServerChangedEventHandler(object sender, ServerChangedEventArgs e);
+}

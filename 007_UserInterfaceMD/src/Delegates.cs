@@ -1,0 +1,4 @@
+namespace UserInterface.MD
+{
+    public delegate void LoadFinished(string url);
+}
