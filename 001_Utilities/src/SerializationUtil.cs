@@ -37,18 +37,18 @@ namespace Utilities
 			};
 		}
 
-		public static string Serialize(object value, bool includeNull = false)
+		public static string Serialize(this object value, bool includeNull = false)
 		{
 			return includeNull ? JsonConvert.SerializeObject(value, INCLUDE_NULL_JSON_SETTINGS) :
 				JsonConvert.SerializeObject(value, DEFAULT_JSON_SETTINGS);
 		}
 
-		public static T Deserialize<T>(string value)
+		public static T Deserialize<T>(this string value)
 		{
 			return JsonConvert.DeserializeObject<T>(Unescape(value));
 		}
 
-		public static T Deserialize<T>(string value, T obj)
+		public static T Deserialize<T>(this string value, T obj)
 		{
 			return JsonConvert.DeserializeObject<T>(Unescape(value));
 		}
@@ -56,25 +56,22 @@ namespace Utilities
 		public static string Escape(string value)
 		{
 			StringBuilder sb = new StringBuilder();
-			int repeats = value.Length / 5000;
-			for (int i = 0; i < repeats; i++)
+			int start = 0;
+			while (value.Length - start > 5000)
 			{
-				sb.Append(Uri.EscapeDataString(value.Substring(i * 5000, 5000)));
+				// a chunk must not end between the two halves of a surrogate pair
+				int length = char.IsHighSurrogate(value[start + 4999]) ? 4999 : 5000;
+				sb.Append(Uri.EscapeDataString(value.Substring(start, length)));
+				start += length;
 			}
-			sb.Append(Uri.EscapeDataString(value.Substring(repeats * 5000)));
+			sb.Append(Uri.EscapeDataString(value.Substring(start)));
 			return sb.ToString();
 		}
 
 		public static string Unescape(string value)
 		{
-			StringBuilder sb = new StringBuilder();
-			int repeats = value.Length / 5000;
-			for (int i = 0; i < repeats; i++)
-			{
-				sb.Append(Uri.UnescapeDataString(value.Substring(i * 5000, 5000)));
-			}
-			sb.Append(Uri.UnescapeDataString(value.Substring(repeats * 5000)));
-			return sb.ToString();
+			// unescaping has no length limit; chunks would split escape sequences
+			return Uri.UnescapeDataString(value);
 		}
 	}
 }

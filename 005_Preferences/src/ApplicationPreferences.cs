@@ -103,6 +103,11 @@ namespace Preferences
             return defaultVal;
         }
 
+        public string GetPreference(string key)
+        {
+            return preferences.TryGetValue(key, out string value) ? value : null;
+        }
+
         public string[] GetPreferenceKeys()
         {
             return preferences.Keys.ToArray();
