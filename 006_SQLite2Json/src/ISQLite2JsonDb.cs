@@ -8,7 +8,7 @@ using System.IO;
 using System.Threading.Tasks;
 
 namespace SQLite2Json {
-    public interface ISQLite2JsonDb {
+    public partial interface ISQLite2JsonDb {
 
         long LastId { get; }
 
@@ -19,6 +19,8 @@ namespace SQLite2Json {
         bool IsAttached(string name);
         string GetTypeForTableAndColumn(string tableName, string columnName);
 
+        // All of your transaction goes through your database due to vfs pointers remaining open
+        // Allows attached databases to operation within the same transaction
         Task ExecuteNonQuery(string sql, params object[] parameters);
         Task ExecuteNonQuery(ISQLite2JsonDbTransaction transaction, string sql, params object[] parameters);
 

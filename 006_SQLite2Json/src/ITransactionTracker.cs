@@ -4,7 +4,7 @@ namespace SQLite2Json {
 
 	public interface ITransactionTracker {
 		Task Reset();
-		Task AddChange(string url, string json, long lastId, bool isBeta, ISQLite2JsonDbTransaction transaction);
+		Task AddChange(string resource, string data, long localId, bool debug, ISQLite2JsonDbTransaction transaction);
 		Task<Change> NextChange();
 		Task LastChangeProcessed();
 		Task<string> GetJson();

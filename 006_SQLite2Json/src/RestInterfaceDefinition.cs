@@ -362,11 +362,8 @@ namespace SQLite2Json
                     if (keySet.Count != queryValues.Count)
                         continue;
 
-                    foreach (var pair in queryValues)
-                    {
-                        if (!keySet.Contains(pair.Key))
-                            break;
-                    }
+                    if (!queryValues.Keys.All(keySet.Contains))
+                        continue;
                 }
                 //we need to check whether this is in use
                 while (this.objectsInUse.ContainsKey(json) || !objectsInUse.TryAdd(json, json))
