@@ -20,8 +20,8 @@ namespace PocApplication
 
         public async Task Execute(SQLite2JsonDb db, string dbName = "main")
         {
-            Info(Log, "Executing change for revision " + Rev + " on db " + dbName);
-            Info(Log, Rev + " has " + ChangeTables.Count() + " changes");
+            Log.Info("Executing change for revision " + Rev + " on db " + dbName);
+            Log.Info(Rev + " has " + ChangeTables.Count() + " changes");
 
             var conn = db.GetConnection();
 
@@ -79,11 +79,11 @@ namespace PocApplication
 
                     await db.ExecuteNonQuery(trans, "PRAGMA " + QuoteIdentifier(dbName) + ".user_version = " + Rev, Array.Empty<object>());
                     trans.Commit();
-                    Info(Log, "Revision " + Rev + " has successfully been applied to the " + dbName + " db");
+                    Log.Info("Revision " + Rev + " has successfully been applied to the " + dbName + " db");
                 }
                 catch (Exception)
                 {
-                    Warn(Log, "change set transaction failed and was rolled back");
+                    Log.Warn("change set transaction failed and was rolled back");
                     trans.Rollback();
                     throw;
                 }

@@ -24,7 +24,7 @@ public static class ChangeSetUtilities
             {
                 if (!(token is JObject jsonObject))
                 {
-                    Error(Log, "Unexpected JSON format");
+                    Log.Error("Unexpected JSON format");
                     return null;
                 }
 
@@ -185,7 +185,7 @@ public static class ChangeSetUtilities
                         parameters.Add(columnName, jTokenValue.ToObject<TimeSpan>());
                         break;
                     default:
-                        Error(Log, "Property " + columnName + " has unexpected type.");
+                        Log.Error("Property " + columnName + " has unexpected type.");
                         break;
                 }
             }

@@ -1,8 +1,4 @@
 using Microsoft.Extensions.Logging.Abstractions;
-using MelleRa.Preferences;
-using PocApplication.Database;
-using PocApplication.Messages;
-using PocApplication.Patient;
 using System;
 using System.Xml.Serialization;
 

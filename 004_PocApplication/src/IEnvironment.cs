@@ -7,7 +7,8 @@ namespace PocApplication
         Android,
         Kindle,
         iOS,
-        TEST
+        TEST,
+        WindowsWV2
     }
 
     public interface IEnvironment

@@ -37,6 +37,7 @@ namespace PocApplication
         private string dataDirectory;
         private string defaultContentZipPath;
         private string hostName;
+        private string serverHost;
         private Platforms platform;
         private string userContentDirectory;
         private bool usingUserWebContent = false;
@@ -58,6 +59,7 @@ namespace PocApplication
             Task.WaitAll(RestoreDefaultContentFromZip());
 
             PointOfCareCredentials.Instance.ServerChanged += new ServerChangedEventHandler(ServerChanged);
+            PointOfCareCredentials.Instance.DeviceEncryptionKeyChanged += new DeviceEncryptionKeyChangedEventHandler(DeviceEncryptionKeyChanged);
         }
 
         public string DefaultWebContentDirectory
@@ -392,10 +394,15 @@ namespace PocApplication
 
         private void ServerChanged(object sender, ServerChangedEventArgs e)
         {
-            PointOfCareCredentials.Instance.DeviceEncryptionKeyChanged += new DeviceEncryptionKeyChangedEventHandler((se, ev) =>{
-                if (this.hostName != e.ServerHost)
+            serverHost = e.ServerHost;
+        }
+
+        // the web content directory follows the latest server once its key is known
+        private void DeviceEncryptionKeyChanged(object se, DeviceEncryptionKeyChangedEventArgs ev)
+        {
+                if (this.hostName != serverHost)
                 {
-                    this.hostName = e.ServerHost;
+                    this.hostName = serverHost;
 
                     var serverDir = Path.Combine(this.DefaultWebContentDirectory, dirSafeHostName(this.hostName));
                     if (!Directory.Exists(serverDir))
@@ -414,7 +421,12 @@ namespace PocApplication
                         this.FireWebContentChanged(this.WebContentDirectory);
                     }
                 }
-            });
+        }
+
+        internal void Detach()
+        {
+            PointOfCareCredentials.Instance.ServerChanged -= ServerChanged;
+            PointOfCareCredentials.Instance.DeviceEncryptionKeyChanged -= DeviceEncryptionKeyChanged;
         }
 
         // Directory doesn't end with .app even if the hostname does

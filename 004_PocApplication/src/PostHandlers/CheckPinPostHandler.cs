@@ -4,7 +4,7 @@ using PocApplication.Serialization;
 using Utilities;
 
 using Microsoft.Extensions.Logging;
-using JalbeRel.Logging;
+using JalbeRel;
 
 namespace PocApplication.PostHandlers
 {
@@ -12,7 +12,7 @@ namespace PocApplication.PostHandlers
     {
         public string Resource => "checkpin";
         private PointOfCareApplication application;
-        private ILogger Log = LoggingExtensions.CreateLogger<CheckPinPostHandler>();
+        private ILogger Log = Logging.CreateLogger<CheckPinPostHandler>();
 
         public CheckPinPostHandler(PointOfCareApplication application)
         {

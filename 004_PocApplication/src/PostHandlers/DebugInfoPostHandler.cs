@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Utilities;
 
 using System.IO;
-using JalbeRel.Logging;
+using JalbeRel;
 using Microsoft.Extensions.Logging;
 
 namespace PocApplication.PostHandlers
@@ -19,7 +19,7 @@ namespace PocApplication.PostHandlers
         internal PointOfCareApplication Application { get; set; }
         public string Resource => "debuginfo";
 
-        private ILogger Log = LoggingExtensions.CreateLogger<DebugInfoPostHandler>();
+        private ILogger Log = Logging.CreateLogger<DebugInfoPostHandler>();
 
         internal async Task<JavaScriptRequestResponse> HandleJsRequest(string resource, ResourceType type, string value = null)
         {

@@ -6,7 +6,7 @@ using PocApplication.DataObjects;
 using Utilities;
 
 using Microsoft.Extensions.Logging;
-using JalbeRel.Logging;
+using JalbeRel;
 
 namespace PocApplication.PutHandlers
 {
@@ -14,7 +14,7 @@ namespace PocApplication.PutHandlers
     {
         override public string Resource => "preference";
         public ApplicationPreferences Preferences { get; set; }
-        private ILogger Log = LoggingExtensions.CreateLogger<PreferencePutHandler>();
+        private ILogger Log = Logging.CreateLogger<PreferencePutHandler>();
 
 
         public PreferencePutHandler(SQLite2JsonDb db, long userId, long personId) : base(db, userId, personId)
@@ -25,8 +25,8 @@ namespace PocApplication.PutHandlers
         {
             var pref = SerializationUtil.Deserialize<Preference>(Value);
             Log.Trace("JavaScript Preferences (PUT): Current keys are: " + string.Join(", ", Preferences.GetPreferenceKeys()));
-            Log.Trace("JavaScript Preferences (PUT): Setting preference " + pref.Name + " TO " + pref.Value);
-            Preferences.SetPreference(pref.Name, pref.Value);
+            Log.Trace("JavaScript Preferences (PUT): Setting preference " + pref.Key + " TO " + pref.Value);
+            Preferences.SetPreference(pref.Key, pref.Value);
             return Task.FromResult(new JavaScriptRequestResponse()
             {
                 Result = SerializationUtil.Serialize(new PocApplication.Serialization.JSendSuccess<object>(null), false),

@@ -79,3 +79,20 @@ namespace PocApplication.Rest
         Task<bool> DoDownloadAsync();
     }
 }
+
+namespace PocApplication.Rest
+{
+    public class DownloadFileCompleteEventArgs : EventArgs
+    {
+        public bool Success { get; }
+        public bool Cancelled { get; }
+        public Exception Error { get; }
+
+        public DownloadFileCompleteEventArgs(bool success, bool cancelled, Exception error)
+        {
+            Success = success;
+            Cancelled = cancelled;
+            Error = error;
+        }
+    }
+}

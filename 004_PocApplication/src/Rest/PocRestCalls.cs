@@ -293,13 +293,11 @@ namespace PocApplication.Rest {
         }
 
         public static async Task PostDeviceDatabase(string path) {
-            // ReSharper disable once UnusedVariable
-            var result = await RestUtilities.PostFile(PocRestUrls.PostDeviceDatabaseUrl, path);
+            await RestUtilities.PostFile(PocRestUrls.PostDeviceDatabaseUrl, path);
         }
 
         public static async Task PostDeviceLog(string path) {
-            // ReSharper disable once UnusedVariable
-            var result = await RestUtilities.PostFile(PocRestUrls.PostDeviceLogUrl, path);
+            await RestUtilities.PostFile(PocRestUrls.PostDeviceLogUrl, path);
         }
 
         public static async Task ProcessChange(DataObjects.UpdateTransactionQueueItem change, bool isBeta) {
@@ -442,8 +440,7 @@ namespace PocApplication.Rest {
 
             var url = urlBuilder.ToString();
 
-            // ReSharper disable once UnusedVariable
-            var result = await RestUtilities.PostFile(url, path);
+            await RestUtilities.PostFile(url, path);
         }
 
         public static async Task<string> GetAppStartupConfigOverrides(int? agencyId, long? userId)

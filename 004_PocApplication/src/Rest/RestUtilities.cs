@@ -10,14 +10,14 @@ using System.Text;
 using System.Net;
 using System.IO;
 using System.Threading.Tasks;
-using JalbeRel.Logging;
+using JalbeRel;
 using Microsoft.Extensions.Logging;
 
 namespace PocApplication.Rest
 {
     internal static class RestUtilities
     {
-        private static ILogger Log = LoggerFactory.CreateLogger("RestUtilities");
+        private static ILogger Log = Logging.CreateLogger("RestUtilities");
         public const string BETA_HEADER = "X-BRAVOTRO-BETA-CLIENT";
 
         internal static async Task<string> DownloadStringAsync(string url)

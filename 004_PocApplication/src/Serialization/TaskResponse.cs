@@ -1,4 +1,3 @@
-using PocApplication.Database;
 using PocApplication.DataObjects;
 using System.Data.Common;
 using System.Xml.Serialization;

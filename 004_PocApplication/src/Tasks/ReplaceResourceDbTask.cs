@@ -1,5 +1,4 @@
 using PocApplication.DataObjects;
-using PocApplication.Db;
 using PocApplication.Rest;
 using JalbeRel;
 using Microsoft.Extensions.Logging;

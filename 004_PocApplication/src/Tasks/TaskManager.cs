@@ -18,8 +18,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PocApplication.DataObjects;
 using PocApplication.Rest;
-using PocApplication.Storage.SQLite;
-using PocApplication.Storage.SQLite.TableModels;
 using Preferences;
 using Utilities;
 
@@ -230,7 +228,7 @@ namespace PocApplication.Tasks {
 			DeviceTask wipe = tasks.Tasks.Where(x => x.taskEnum == "WIPE").FirstOrDefault();
 			// A wipe runs alone, and nothing is returned for finishing.
 			if(wipe != null) {
-				await taskExecutors[wipe.taskEnum].Execute(wipe, cancel);
+				await taskExecutors[wipe.taskEnum].Execute(wipe, cancel, dontAbort);
 				return finishTasks;
 			}
 

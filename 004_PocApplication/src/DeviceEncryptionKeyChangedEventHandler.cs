@@ -1,0 +1,4 @@
+namespace PocApplication
+{
+    internal delegate void DeviceEncryptionKeyChangedEventHandler(object sender, DeviceEncryptionKeyChangedEventArgs e);
+}

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using PocApplication;
+using Preferences;
+using SQLite2JsonAndroid;
+using Xunit;
+
+namespace PointOfCare.Tests
+{
+    /// <summary>
+    /// The application core built as MainActivity builds it, with recording stand-ins for the
+    /// activity and its environment, a temporary data directory and the REST server stand-in.
+    /// </summary>
+    public class PocApplicationTests : IDisposable
+    {
+        private class View : IHtmlView
+        {
+            public readonly List<string> Pages = new List<string>();
+            public string HtmlFileName { set { Pages.Add(value); } }
+            public void PublishToJavaScript(string name, params string[] args) { }
+        }
+
+        private class Host : IApplication
+        {
+            public event SecureAuthEventHandler SecureAuthEvent { add { } remove { } }
+            public string LogPath => null;
+            public Task<bool> RegisterForPushNotifications() => Task.FromResult(true);
+            public bool IsKindle => false;
+            public string AppTitle { set { } }
+            public void ClearCache() { }
+            public bool IsOnline() => true;
+            public void Quit() { }
+            public void Print(byte[] pdf) { }
+            public void Print() { }
+            public void Update() { }
+            public void SecureAuthLogin(bool isProduction) { }
+        }
+
+        private class Env : IEnvironment
+        {
+            public string DataDirectory { get; set; }
+            public string TempDirectory { get; set; }
+            public Platforms Platform => Platforms.Android;
+            public string OsVersion => "test";
+            public string SystemInfo => "test";
+            public string UniqueIdentifier { get; } = Guid.NewGuid().ToString();
+            public string DefaultContentZipPath { get; set; }
+            public string Name => "test";
+            public string Model => "test";
+        }
+
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "poc-app-" + Guid.NewGuid().ToString("N"));
+        private readonly View view = new View();
+        private readonly PointOfCareApplication app;
+        private Process server;
+
+        public PocApplicationTests()
+        {
+            var env = new Env
+            {
+                DataDirectory = Path.Combine(dir, "Mobile"),
+                TempDirectory = Path.Combine(dir, "Mobile", "temp"),
+                DefaultContentZipPath = Path.Combine(dir, "Html.zip")
+            };
+            Directory.CreateDirectory(env.TempDirectory);
+            using (var zip = ZipFile.Open(env.DefaultContentZipPath, ZipArchiveMode.Create))
+            {
+                foreach (var name in new[] { "login.html", "update.html", "js/framework/comm_impl_android.js" })
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    {
+                        writer.Write("<!-- " + name + " -->");
+                    }
+                }
+            }
+            var preferences = new ApplicationPreferences(Path.Combine(env.DataDirectory, "preferences.json"));
+            app = new PointOfCareApplication(view, new Host(), env, preferences, new AndroidSQLite2JsonDbConnectionFactory(), false);
+        }
+
+        public void Dispose()
+        {
+            app.Dispose();
+            PointOfCareCredentials.Instance.Clear();
+            if (server != null && !server.HasExited)
+            {
+                server.Kill();
+            }
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        private string LoginPage => Path.Combine(dir, "Mobile", "Html", "login.html");
+
+        private async Task<(bool Status, JObject Reply)> Request(string resource, ResourceType type, string value = null)
+        {
+            var response = await app.HandleJavaScriptRequest(resource, type, value);
+            return (response.Status, JObject.Parse(Uri.UnescapeDataString(response.Result)));
+        }
+
+        [Fact]
+        public async Task StartUpShowsTheLoginPageWithThePreLoginResources()
+        {
+            Assert.Equal(LoginPage, view.Pages.Last());
+            Assert.True(File.Exists(Path.Combine(dir, "Mobile", "Html", "js", "framework", "comm_impl.js")));
+
+            Assert.Equal(VersionInfo.Version, (string)(await Request("version", ResourceType.GET)).Reply["data"]);
+            Assert.True((await Request("operatingmode", ResourceType.POST, "development")).Status);
+            Assert.Equal("development", (string)(await Request("operatingmode", ResourceType.GET)).Reply["data"]);
+            Assert.Equal("INFO", (string)(await Request("log", ResourceType.GET)).Reply["data"]);
+            Assert.True((await Request("log", ResourceType.POST, "page log line")).Status);
+            Assert.Equal(0, (int)(await Request("changeCount", ResourceType.GET)).Reply["data"]);
+            Assert.False((bool)(await Request("usepin", ResourceType.GET)).Reply["data"]);
+
+            Assert.False((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
+            await Request("lock", ResourceType.POST);
+            Assert.True((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
+            PointOfCareCredentials.Instance.UserName = "nurse";
+            PointOfCareCredentials.Instance.Password = "secret";
+            Assert.False((await Request("unlock", ResourceType.POST, "{\"userName\":\"nurse\",\"password\":\"wrong\"}")).Status);
+            Assert.True((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
+            Assert.True((await Request("unlock", ResourceType.POST, "{\"userName\":\"Nurse\",\"password\":\"secret\"}")).Status);
+            Assert.False((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
+
+            var unknown = await Request("nosuchthing", ResourceType.GET);
+            Assert.False(unknown.Status);
+            Assert.Equal("error", (string)unknown.Reply["status"]);
+            Assert.Equal("Invalid resource: nosuchthing", (string)unknown.Reply["message"]);
+        }
+
+        [Fact]
+        public async Task RepliesAreEscapedJSendAlsoWhenAHandlerThrows()
+        {
+            var response = await app.HandleJavaScriptRequest("version", ResourceType.GET);
+            Assert.DoesNotContain("\"", response.Result);
+            Assert.DoesNotContain("\n", response.Result);
+            Assert.Equal("success", (string)JObject.Parse(Uri.UnescapeDataString(response.Result))["status"]);
+
+            // A debuginfo body without "login" makes the handler throw.
+            response = await app.HandleJavaScriptRequest("debuginfo", ResourceType.POST, "{\"message\":\"m\"}");
+            Assert.False(response.Status);
+            Assert.DoesNotContain("\"", response.Result);
+            Assert.Equal("error", (string)JObject.Parse(Uri.UnescapeDataString(response.Result))["status"]);
+        }
+
+        [Fact]
+        public async Task LogoutRegistersThePreLoginResourcesAgain()
+        {
+            Assert.True((await Request("restart", ResourceType.POST)).Status);
+            app.Logout(true, "Bye now");
+
+            Assert.Equal(LoginPage + "?message=Bye%20now", view.Pages.Last());
+            Assert.True((await Request("version", ResourceType.GET)).Status);
+            Assert.True((await Request("restart", ResourceType.POST)).Status);
+            Assert.False((await Request("deviceid", ResourceType.GET)).Status);
+        }
+
+        [Fact]
+        public async Task DefinitionsAskingForANewerClientLogTheUserOut()
+        {
+            var address = StartServer("99.0.0");
+            var login = "{\"status\":\"success\",\"data\":{\"userName\":\"nurse\",\"password\":\"nurse123\",\"server\":\"" + address + "\",\"viewsDirectory\":\"\"}}";
+
+            var (status, reply) = await Request("login", ResourceType.POST, login);
+
+            Assert.False(status);
+            Assert.True(((string)reply["message"]).Contains("out of date"), (string)reply["message"]);
+            Assert.StartsWith(LoginPage + "?message=", view.Pages.Last());
+            Assert.Null(PointOfCareCredentials.Instance.ServerAddress);
+            Assert.Equal("Invalid resource: deviceid", (string)(await Request("deviceid", ResourceType.GET)).Reply["message"]);
+            Assert.True((await Request("version", ResourceType.GET)).Status);
+        }
+
+        /// <summary>
+        /// Runs the server stand-in on a copy of its data whose definitions ask for the given
+        /// minimum client version.
+        /// </summary>
+        private string StartServer(string minimumClient)
+        {
+            var data = Path.Combine(dir, "server");
+            foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), "*", SearchOption.AllDirectories))
+            {
+                var target = data + file.Substring(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data").Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            var restApi = Path.Combine(data, "ui", "resources", "restapi.xml");
+            File.WriteAllText(restApi, File.ReadAllText(restApi).Replace("<minimumclient>1.0.0</minimumclient>", "<minimumclient>" + minimumClient + "</minimumclient>"));
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PocServer.exe") + "\" " + port + " \"" + data + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            server.BeginOutputReadLine();
+            for (var i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                    {
+                        return "http://127.0.0.1:" + port;
+                    }
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("The server stand-in did not start");
+        }
+    }
+}
