@@ -7,8 +7,6 @@ using JalbeRel;
 using Microsoft.Extensions.Logging;
 
 namespace UserInterface.MD {
-    public delegate void LoadFinished(string url);
-
     public class LocalWebViewClient : WebViewClient {
         Microsoft.Extensions.Logging.ILogger Log = JalbeRel.Logging.CreateLogger<LocalWebViewClient>();
 

@@ -219,6 +219,7 @@ namespace UserInterface.MD {
         public string HtmlFileName {
             set {
                 string wsLocation = "file:///" + value;
+                requestedUrl = value;
                 Log.Info("Navigating to: " + wsLocation);
                 if (wsLocation != currentAddress) {
                     currentAddress = wsLocation;
@@ -321,7 +322,7 @@ namespace UserInterface.MD {
             Log.Info("Updating...");
 
             string apkFile = Path.Combine(environment.DataDirectory, "update", "BravoTroMobile.apk");
-            string downloadFile = Path.Combine(Android.OS.Environment.DirectoryDownloads, "BravoTroMobile.apk");
+            string downloadFile = GetFileStreamPath("BravoTroMobile.apk").AbsolutePath;
 
             Log.Info("Update: " + apkFile);
             Log.Info("Update: " + downloadFile);
@@ -338,6 +339,9 @@ namespace UserInterface.MD {
             } catch (Exception e) {
                 Log.Error("Error copying file", e);
                 return;
+            } finally {
+                inputStream.Dispose();
+                outputStream.Dispose();
             }
             Log.Info("Copied file");
 

@@ -62,7 +62,7 @@ namespace PointOfCare.Tests
         private readonly string dir = Path.Combine(Path.GetTempPath(), "poc-app-" + Guid.NewGuid().ToString("N"));
         private readonly View view = new View();
         private readonly PointOfCareApplication app;
-        private Process server;
+        private ServerStandIn server;
 
         public PocApplicationTests()
         {
@@ -91,10 +91,7 @@ namespace PointOfCare.Tests
         {
             app.Dispose();
             PointOfCareCredentials.Instance.Clear();
-            if (server != null && !server.HasExited)
-            {
-                server.Kill();
-            }
+            server?.Dispose();
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
@@ -185,41 +182,12 @@ namespace PointOfCare.Tests
         /// </summary>
         private string StartServer(string minimumClient)
         {
-            var data = Path.Combine(dir, "server");
-            foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), "*", SearchOption.AllDirectories))
+            server = new ServerStandIn(data =>
             {
-                var target = data + file.Substring(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data").Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            var restApi = Path.Combine(data, "ui", "resources", "restapi.xml");
-            File.WriteAllText(restApi, File.ReadAllText(restApi).Replace("<minimumclient>1.0.0</minimumclient>", "<minimumclient>" + minimumClient + "</minimumclient>"));
-
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PocServer.exe") + "\" " + port + " \"" + data + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
+                var restApi = Path.Combine(data, "ui", "resources", "restapi.xml");
+                File.WriteAllText(restApi, File.ReadAllText(restApi).Replace("<minimumclient>1.0.0</minimumclient>", "<minimumclient>" + minimumClient + "</minimumclient>"));
             });
-            server.BeginOutputReadLine();
-            for (var i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                    {
-                        return "http://127.0.0.1:" + port;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            throw new TimeoutException("The server stand-in did not start");
+            return server.Address;
         }
     }
 }
