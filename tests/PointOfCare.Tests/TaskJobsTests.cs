@@ -1,0 +1,176 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace PointOfCare.Tests
+{
+    /// <summary>
+    /// The background tasks end to end: the server stand-in's task queue (tasks.json in its data,
+    /// polled about every second) drives the app's TaskManager through the Android host.
+    /// </summary>
+    public class TaskJobsTests
+    {
+        private static ServerStandIn Server()
+        {
+            return new ServerStandIn(dir =>
+            {
+                var config = Path.Combine(dir, "server.json");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("\"secondsUntilNextRequest\": 60", "\"secondsUntilNextRequest\": 1"));
+            });
+        }
+
+        private static void Queue(ServerStandIn server, params string[] tasks)
+        {
+            File.WriteAllText(Path.Combine(server.DataDirectory, "tasks.json"), new JArray(tasks).ToString());
+        }
+
+        /// <summary>The server's last task of this name once it has the status.</summary>
+        private static JToken WaitForTask(ServerStandIn server, string name, string status, int seconds = 60)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            JToken task = null;
+            while (DateTime.UtcNow < until)
+            {
+                try
+                {
+                    var state = JObject.Parse(File.ReadAllText(Path.Combine(server.DataDirectory, "state.json")));
+                    task = state["Devices"].SelectMany(d => d["Tasks"]).LastOrDefault(t => (string)t["taskEnum"] == name);
+                    if ((string)task?["status"] == status)
+                    {
+                        return task;
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is JsonException) { }
+                Thread.Sleep(300);
+            }
+            throw new TimeoutException(name + " is not " + status + ": " + task);
+        }
+
+        [Fact]
+        public void PollingRunsTheServersTasksReportsTheirStatusAndPublishesTheConnection()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok, app.Output);
+                app.WaitFor("publish\\('connectedToServer'\\)");
+                app.WaitFor("Starting task timer in task execution method with dt 1");
+                Queue(server, "DOWNLOAD_RESOURCE_DB");
+                WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED");
+                app.WaitFor("(?s)following tasks: DOWNLOAD_RESOURCE_DB\r?\n.*Starting task DOWNLOAD_RESOURCE_DB.*publish\\('resourceDbUpdated'\\)");
+            }
+        }
+
+        [Fact]
+        public void DownloadsReplaceTheirDataAndAreAbortedWhenUpdatesAreDisabled()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok, app.Output);
+                var html = Path.Combine(app.DataDirectory, "Html", "127.0.0.1");
+                var versions = Directory.GetDirectories(html).Length;
+                var deviceDb = Directory.GetFiles(app.DataDirectory, "device.sqlite", SearchOption.AllDirectories).Single();
+                var written = File.GetLastWriteTimeUtc(deviceDb);
+                Queue(server, "DOWNLOAD_DEVICE_DB", "DOWNLOAD_RESOURCE_DB", "DOWNLOAD_REFERENCE_DB", "DOWNLOAD_UI_FILES");
+                foreach (var task in new[] { "DOWNLOAD_DEVICE_DB", "DOWNLOAD_RESOURCE_DB", "DOWNLOAD_REFERENCE_DB", "DOWNLOAD_UI_FILES" })
+                {
+                    WaitForTask(server, task, "COMPLETED");
+                }
+                app.WaitFor("(?s)following tasks: DOWNLOAD_DEVICE_DB,.*publish\\('deviceDbUpdated'\\)");
+                app.WaitFor("(?s)following tasks: DOWNLOAD_DEVICE_DB,.*publish\\('referenceDbUpdated'\\)");
+                app.WaitFor("(?s)following tasks: DOWNLOAD_DEVICE_DB,.*publish\\('resourceDbUpdated'\\)");
+                Assert.True(File.GetLastWriteTimeUtc(deviceDb) > written);
+                // The login fetched the full package, the task a partial one over a copy of it.
+                var newest = Directory.GetDirectories(html).OrderBy(d => int.Parse(Path.GetFileName(d))).Last();
+                Assert.Equal(versions + 1, Directory.GetDirectories(html).Length);
+                Assert.NotEmpty(Directory.GetFiles(newest, "*", SearchOption.AllDirectories));
+
+                Assert.True(app.Call("LOGOUT").Ok);
+                Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok, app.Output);
+                Queue(server, "DOWNLOAD_DEVICE_DB");
+                Assert.Equal("Update disabled by user on device", (string)WaitForTask(server, "DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
+            }
+        }
+
+        [Fact]
+        public void ReplaceTasksWaitForPerformUpdateEditModeHoldsTasksBackAndUpdateFileForcesADownload()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok, app.Output);
+                Assert.True(app.Call("PUT editmode enter").Ok);
+                Queue(server, "DOWNLOAD_RESOURCE_DB");
+                Thread.Sleep(4000);
+                Assert.True(File.Exists(Path.Combine(server.DataDirectory, "tasks.json")));
+                Assert.True(app.Call("PUT editmode exit").Ok);
+                WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED");
+
+                Queue(server, "REPLACE_DEVICE_DB", "REPLACE_RESOURCE_DB");
+                app.WaitFor("publish\\('updatesAvailable'\\)");
+                WaitForTask(server, "REPLACE_DEVICE_DB", "STARTED");
+                WaitForTask(server, "REPLACE_RESOURCE_DB", "STARTED");
+                Assert.True(app.Call("PUT performUpdate").Ok);
+                WaitForTask(server, "REPLACE_DEVICE_DB", "COMPLETED", 5);
+                WaitForTask(server, "REPLACE_RESOURCE_DB", "COMPLETED", 5);
+                app.WaitFor("(?s)following tasks: REPLACE_DEVICE_DB.*publish\\('deviceDbUpdated'\\)");
+
+                Assert.True(app.Call("POST updatefile \"ReferenceDb\"").Ok);
+                WaitForTask(server, "DOWNLOAD_REFERENCE_DB", "COMPLETED", 5);
+                Assert.Equal(2, Regex.Matches(app.Output, "publish\\('referenceDbUpdated'\\)").Count);
+            }
+        }
+
+        [Fact]
+        public void WipeFromTheServerErasesTheAppData()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok, app.Output);
+                Assert.True(Directory.Exists(Path.Combine(app.DataDirectory, "db")));
+                Queue(server, "WIPE");
+                WaitForTask(server, "WIPE", "COMPLETED");
+                app.WaitFor("(?s)Completed task WIPE.*Load finished: file://[^\\n]*login\\.html");
+                Assert.False(Directory.Exists(Path.Combine(app.DataDirectory, "db")));
+                Assert.False(app.Call("GET deviceid").Ok);
+            }
+        }
+
+        [Fact]
+        public void AFailedDownloadIsReportedAndA401LogsInAgainOrLogsOut()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok, app.Output);
+                File.Delete(Path.Combine(server.DataDirectory, "drugs.sql"));
+                Queue(server, "DOWNLOAD_REFERENCE_DB");
+                WaitForTask(server, "DOWNLOAD_REFERENCE_DB", "FAILED");
+
+                // A new server process knows no session: the poll's 401 logs in again.
+                server.Stop();
+                server.Start();
+                app.Call("POST updatefile \"ResourceDb\"");
+                Assert.True(app.Call("POST updatefile \"ResourceDb\"").Ok, app.Output);
+                WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED", 5);
+                Assert.DoesNotContain("Logging user out", app.Output);
+
+                // Once the password is changed on the server, the login fails too and the user is logged out.
+                server.Stop();
+                var statePath = Path.Combine(server.DataDirectory, "state.json");
+                File.WriteAllText(statePath, File.ReadAllText(statePath).Replace("\"Password\": \"nurse123\"", "\"Password\": \"changed\""));
+                server.Start();
+                app.Call("POST updatefile \"ResourceDb\"");
+                app.WaitFor("(?s)Logging user out because they are unauthorized.*Load finished: file://[^\\n]*login\\.html\\?message=");
+                Assert.False(app.Call("GET deviceid").Ok);
+            }
+        }
+    }
+}
