@@ -106,8 +106,9 @@ namespace PointOfCare.Tests
             {
                 Assert.True(app.Login(server).Ok, app.Output);
                 Assert.True(app.Call("PUT editmode enter").Ok);
+                Thread.Sleep(1500); // a poll already under way ends first
                 Queue(server, "DOWNLOAD_RESOURCE_DB");
-                Thread.Sleep(4000);
+                Thread.Sleep(3000);
                 Assert.True(File.Exists(Path.Combine(server.DataDirectory, "tasks.json")));
                 Assert.True(app.Call("PUT editmode exit").Ok);
                 WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED");
