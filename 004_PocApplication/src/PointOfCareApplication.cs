@@ -43,6 +43,7 @@ namespace PocApplication
         private const byte GLOBAL_KEY = 3;
         private const string RESOURCE_DB = "resource";
         private const string DRUG_DB = "drugs";
+        private const int CHANGE_SET_LIMIT = 100;
 
         /// <summary>
         /// The host program, set before the request handlers are built (they take it from here).
@@ -513,16 +514,25 @@ namespace PocApplication
         }
 
         /// <summary>
-        /// Both callers pass false and get the whole file.
+        /// A database open in the session takes the server's change sets unless the whole file is
+        /// asked for; otherwise the whole file is downloaded.
         /// </summary>
-        internal Task<Task<bool>> StartUpdateReferenceDb(bool incremental, CancellationToken cancel)
+        internal Task<Task<bool>> StartUpdateReferenceDb(bool wholeFile, CancellationToken cancel)
         {
+            if (!wholeFile && db != null && db.IsAttached(DRUG_DB))
+            {
+                return StartApplyChangeSets(DRUG_DB, PocRestCalls.GetDrugChangeSet, () => PersistentDataValues.LastDrugDbSyncTime = DateTime.UtcNow);
+            }
             return StartUpdateDb(DrugDbPath, zip => PocRestCalls.GetDrugDatabaseFile(zip, cancel, null, null, OnDownloadProgress, null),
                 () => PersistentDataValues.LastDrugDbSyncTime = DateTime.UtcNow);
         }
 
-        internal Task<Task<bool>> StartUpdateResourceDb(bool incremental, CancellationToken cancel)
+        internal Task<Task<bool>> StartUpdateResourceDb(bool wholeFile, CancellationToken cancel)
         {
+            if (!wholeFile && db != null && db.IsAttached(RESOURCE_DB))
+            {
+                return StartApplyChangeSets(RESOURCE_DB, PocRestCalls.GetResourceChangeSet, () => PersistentDataValues.LastResourceDbSyncTime = DateTime.UtcNow);
+            }
             return StartUpdateDb(ResourceDbPath, zip => PocRestCalls.GetResourceDatabaseFile(zip, cancel, null, null, OnDownloadProgress, null),
                 () => PersistentDataValues.LastResourceDbSyncTime = DateTime.UtcNow);
         }
@@ -543,6 +553,31 @@ namespace PocApplication
             {
                 UpdateUtilities.UpdateDatabase(zip, path, db).Wait();
                 File.Delete(zip);
+                synced();
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Fetches the change sets after the database's user_version, a page at a time; the
+        /// returned task is cold and applies them in order when started, each in its own
+        /// transaction that also advances user_version.
+        /// </summary>
+        private async Task<Task<bool>> StartApplyChangeSets(string dbName, Func<int, int, Task<string>> getChangeSet, Action synced)
+        {
+            var current = db;
+            var changes = new List<Change>();
+            var revision = (int)await current.GetVersion(dbName);
+            for (List<Change> page; (page = ChangeSetUtilities.ParseChangeSetJson(await getChangeSet(revision, CHANGE_SET_LIMIT))).Count > 0; revision = page.Last().Rev)
+            {
+                changes.AddRange(page);
+            }
+            return new Task<bool>(() =>
+            {
+                foreach (var change in changes)
+                {
+                    change.Execute(current, dbName).Wait();
+                }
                 synced();
                 return true;
             });

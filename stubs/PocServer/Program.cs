@@ -149,7 +149,14 @@ namespace PocServer {
                     return;
                 case "PUT mobile/devices/#/tasks":
                     var taskInfo = JObject.Parse(ReadText(request));
-                    foreach (var forced in (taskInfo["forceTasks"] as JArray ?? new JArray()).Select(t => (string)t)) {
+                    var forcedTasks = (taskInfo["forceTasks"] as JArray ?? new JArray()).Select(t => (string)t).ToList();
+                    // tasks.json in the data folder (an array of task names) queues tasks for the next device that polls.
+                    var queued = Path.Combine(store.DataDir, "tasks.json");
+                    if (File.Exists(queued)) {
+                        forcedTasks.AddRange(JArray.Parse(File.ReadAllText(queued)).Select(t => (string)t));
+                        File.Delete(queued);
+                    }
+                    foreach (var forced in forcedTasks) {
                         if (!device.Tasks.Any(t => (string)t["taskEnum"] == forced && (string)t["status"] == Pending)) {
                             device.Tasks.Add(new JObject { ["taskId"] = store.State.NextTaskId++, ["taskEnum"] = forced, ["status"] = Pending });
                         }

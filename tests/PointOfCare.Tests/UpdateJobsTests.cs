@@ -1,0 +1,174 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Mono.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace PointOfCare.Tests
+{
+    /// <summary>
+    /// Change sets, uploads and the application update, run as tasks the server stand-in queues for the app on
+    /// the Android stand-in.
+    /// </summary>
+    public class UpdateJobsTests
+    {
+        private static ServerStandIn Server()
+        {
+            return new ServerStandIn(dir =>
+            {
+                var config = JObject.Parse(File.ReadAllText(Path.Combine(dir, "server.json")));
+                config["secondsUntilNextRequest"] = 1;
+                File.WriteAllText(Path.Combine(dir, "server.json"), config.ToString());
+            });
+        }
+
+        /// <summary>Queues the tasks for the device's next poll.</summary>
+        private static void Queue(ServerStandIn server, params string[] tasks)
+        {
+            File.WriteAllText(Path.Combine(server.DataDirectory, "tasks.json"), new JArray(tasks).ToString());
+        }
+
+        private static void AddChangeSet(ServerStandIn server, string kind, int rev, string changeTables)
+        {
+            File.WriteAllText(Path.Combine(server.DataDirectory, "changesets", kind, rev + ".json"), "{\"changeTables\":" + changeTables + "}");
+        }
+
+        /// <summary>Waits for the condition the server's files come to meet.</summary>
+        private static void Until(Func<bool> condition, string what)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(60); !condition(); Thread.Sleep(200))
+            {
+                Assert.True(DateTime.UtcNow < until, "No " + what);
+            }
+        }
+
+        private static string TaskStatus(ServerStandIn server, string taskEnum)
+        {
+            var state = Path.Combine(server.DataDirectory, "state.json");
+            try
+            {
+                return (string)JObject.Parse(File.ReadAllText(state))["Devices"][0]["Tasks"].LastOrDefault(t => (string)t["taskEnum"] == taskEnum)?["status"];
+            }
+            catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
+            {
+                // The server is writing it.
+                return null;
+            }
+        }
+
+        private static string[] Uploads(ServerStandIn server, string kind)
+        {
+            var dir = Path.Combine(server.DataDirectory, "uploads", "1", kind);
+            return Directory.Exists(dir) ? Directory.GetFiles(dir).OrderBy(f => f).ToArray() : new string[0];
+        }
+
+        private static object Query(string path, string sql)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + path + ";Read Only=True"))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    return command.ExecuteScalar();
+                }
+            }
+        }
+
+        private static string ServerDbDirectory(HostedApp app, ServerStandIn server)
+        {
+            return Path.Combine(app.DataDirectory, "db", "http___127_0_0_1_" + server.Port);
+        }
+
+        [Fact]
+        public void ChangeSetsAdvanceTheOpenDbsAndOneThatFailsLeavesItsDbAtItsVersion()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok);
+                var drugs = Path.Combine(ServerDbDirectory(app, server), "drug.sqlite");
+                var resource = Path.Combine(ServerDbDirectory(app, server), "resource.sqlite");
+                Assert.Equal(1L, Query(drugs, "PRAGMA user_version"));
+
+                AddChangeSet(server, "drugs", 2, "[{\"tableName\":\"multum_drug_name\",\"modifyRows\":[{\"pkRowData\":{\"drug_synonym_id\":1},\"nonPkRowData\":{\"drug_name\":\"lisinopril oral\"}}],"
+                    + "\"addRows\":[{\"pkRowData\":{\"drug_synonym_id\":3},\"nonPkRowData\":{\"drug_name\":\"metformin\"}}]}]");
+                AddChangeSet(server, "drugs", 3, "[{\"tableName\":\"multum_drug_name\",\"deleteRows\":[{\"pkRowData\":{\"drug_synonym_id\":2}}]}]");
+                Assert.True(app.Call("POST updatefile \"ReferenceDb\"").Ok);
+                app.WaitFor("Revision 3 has successfully been applied to the drugs db");
+                Assert.Equal(3L, Query(drugs, "PRAGMA user_version"));
+                Assert.Equal("lisinopril oral|metformin", Query(drugs, "SELECT group_concat(drug_name, '|') FROM (SELECT drug_name FROM multum_drug_name ORDER BY drug_synonym_id)"));
+
+                // The first table's row goes back with the second table's failure, and the version stays.
+                AddChangeSet(server, "resource", 2, "[{\"tableName\":\"DiagnosisReference\",\"addRows\":[{\"pkRowData\":{\"Code\":\"Z99.89\"},\"nonPkRowData\":{\"Description\":\"Dependence on enabling machines\",\"Validity\":1}}]},"
+                    + "{\"tableName\":\"NoSuchTable\",\"addRows\":[{\"pkRowData\":{\"Id\":1},\"nonPkRowData\":{}}]}]");
+                Assert.True(app.Call("POST updatefile \"ResourceDb\"").Ok);
+                Until(() => TaskStatus(server, "DOWNLOAD_RESOURCE_DB") == "FAILED", "failed change set");
+                Assert.Equal(1L, Query(resource, "PRAGMA user_version"));
+                Assert.Equal(0L, Query(resource, "SELECT count(*) FROM DiagnosisReference WHERE Code = 'Z99.89'"));
+            }
+        }
+
+        [Fact]
+        public void UploadTasksSendTheChangeQueueTheDbAndTheLogsAndLogLinesReachTheServer()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server, extra: ",\"uploadLogs\":true").Ok);
+                Assert.Single(Uploads(server, "logs"));
+                Assert.True(app.Call("POST visits/5/note {\"text\":\"Patient resting\"}").Ok);
+                Assert.True(app.Call("POST log \"page marker line\"").Ok);
+
+                Queue(server, "UPLOAD_LOGS", "UPLOAD_DEVICE_DB", "UPLOAD_DEVICE_DB_NEW");
+                Until(() => Uploads(server, "logs").Length == 2 && Uploads(server, "changequeue").Length == 1 && Uploads(server, "dbs").Length == 1, "uploads");
+                Assert.Matches("-BravoTroMobile\\w*\\.log$", Uploads(server, "logs")[1]);
+                var queue = JArray.Parse(File.ReadAllText(Uploads(server, "changequeue")[0]));
+                Assert.Contains(queue, change => ((string)change["address"]).Contains("visits/5/note"));
+                Assert.Equal("nurse", Query(Uploads(server, "dbs")[0], "SELECT Username FROM User"));
+                Assert.Matches("INFO .*page marker line", File.ReadAllText(Path.Combine(server.DataDirectory, "uploads", "1", "mobile.log")));
+
+                Queue(server, "UPLOAD_DEVICE_INFO");
+                Until(() => TaskStatus(server, "UPLOAD_DEVICE_INFO") == "COMPLETED", "device info");
+            }
+        }
+
+        [Fact]
+        public void AppUpdateDownloadsOpensTheUpdatePageAndInstallsThePackage()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server).Ok);
+                Queue(server, "DOWNLOAD_APPLICATION");
+                app.WaitFor("publish\\('updatesAvailable'\\)");
+                Assert.True(app.Call("PUT performUpdate").Ok);
+                app.WaitFor("Load finished: \\S*/update\\.html\\?version=1\\.23\\.012");
+
+                Assert.True(app.Call("POST update").Ok);
+                var apk = app.WaitFor("StartActivity: Intent \\{ act=android\\.intent\\.action\\.VIEW dat=file://(\\S+) typ=application/vnd\\.android\\.package-archive").Groups[1].Value;
+                using (var zip = ZipFile.OpenRead(apk))
+                using (var reader = new StreamReader(zip.GetEntry("version.txt").Open()))
+                {
+                    Assert.Equal("1.23.012", reader.ReadToEnd());
+                }
+            }
+        }
+
+        [Fact]
+        public void AppUpdateIsAbortedWhenTheUserDisabledUpdates()
+        {
+            using (var server = Server())
+            using (var app = new HostedApp())
+            {
+                Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok);
+                Queue(server, "DOWNLOAD_APPLICATION");
+                Until(() => TaskStatus(server, "DOWNLOAD_APPLICATION") == "ABORTED", "aborted update");
+                Assert.False(File.Exists(Path.Combine(app.DataDirectory, "update", "BravoTroMobile.apk")));
+            }
+        }
+    }
+}
