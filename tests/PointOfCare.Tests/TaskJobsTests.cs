@@ -151,9 +151,9 @@ namespace PointOfCare.Tests
             using (var app = new HostedApp())
             {
                 Assert.True(app.Login(server).Ok, app.Output);
-                File.Delete(Path.Combine(server.DataDirectory, "drugs.sql"));
-                Queue(server, "DOWNLOAD_REFERENCE_DB");
-                WaitForTask(server, "DOWNLOAD_REFERENCE_DB", "FAILED");
+                File.Delete(Path.Combine(server.DataDirectory, "device.sql"));
+                Queue(server, "DOWNLOAD_DEVICE_DB");
+                WaitForTask(server, "DOWNLOAD_DEVICE_DB", "FAILED");
 
                 // A new server process knows no session: the poll's 401 logs in again.
                 server.Stop();
