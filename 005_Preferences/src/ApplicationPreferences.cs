@@ -94,18 +94,24 @@ namespace Preferences
 
         public string GetPreference(string key, string defaultVal)
         {
-            if (preferences.TryGetValue(key, out string value) == true)
-                return value;
+            lock (prefsLock)
+            {
+                if (preferences.TryGetValue(key, out string value) == true)
+                    return value;
             
-            preferences.Add(key, defaultVal);
-            Serialize();
+                preferences.Add(key, defaultVal);
+                Serialize();
 
-            return defaultVal;
+                return defaultVal;
+            }
         }
 
         public string GetPreference(string key)
         {
-            return preferences.TryGetValue(key, out string value) ? value : null;
+            lock (prefsLock)
+            {
+                return preferences.TryGetValue(key, out string value) ? value : null;
+            }
         }
 
         public string[] GetPreferenceKeys()
@@ -115,11 +121,14 @@ namespace Preferences
 
         public void SetPreference(string key, string value)
         {
-            if (preferences.ContainsKey(key))
-                preferences.Remove(key);
+            lock (prefsLock)
+            {
+                if (preferences.ContainsKey(key))
+                    preferences.Remove(key);
             
-            preferences.Add(key, value);
-            Serialize();
+                preferences.Add(key, value);
+                Serialize();
+            }
         }
 
         public void RemovePreference(string key)

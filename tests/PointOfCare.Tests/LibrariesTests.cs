@@ -102,6 +102,22 @@ namespace PointOfCare.Tests
         }
 
         [Fact]
+        public void PreferencesTakeWritesFromSeveralThreadsAtOnce()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+            try
+            {
+                var prefs = new ApplicationPreferences(file);
+                Parallel.For(0, 200, i => prefs.SetPreference("key" + i, i.ToString()));
+                Assert.Equal(200, new ApplicationPreferences(file).GetPreferenceKeys().Length);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void LogLinesReachTheServerByLevel()
         {
             var sent = new List<string>();
