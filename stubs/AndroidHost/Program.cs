@@ -45,7 +45,7 @@ namespace AndroidHost {
                     else if (new[] { "GET", "POST", "PUT", "DELETE", "LOGOUT", "EXIT" }.Contains(verb)) {
                         string id = (++next).ToString();
                         string[] args = verb == "GET" || verb == "DELETE" ? new[] { w[1], id }
-                            : verb == "POST" || verb == "PUT" ? new[] { w[1], System.Uri.EscapeDataString(w.Length > 2 ? w[2] : ""), id }
+                            : verb == "POST" || verb == "PUT" ? new[] { w[1], w.Length > 2 ? w[2] : "", id }
                             : new[] { id };
                         string method = verb.Substring(0, 1) + verb.Substring(1).ToLowerInvariant();
                         Console.WriteLine("> external." + method + "(\"" + string.Join("\", \"", args) + "\")");

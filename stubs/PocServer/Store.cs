@@ -154,7 +154,10 @@ namespace PocServer {
 
         void FillDevice(SqliteConnection connection, JObject user, Device device) {
             var agency = Agency((long)user["agencyId"]);
-            Execute(connection, "INSERT INTO User (id, Username, PersonId) VALUES (@p0, @p1, @p2)", (long)user["userId"], (string)user["userName"], (long)user["personId"]);
+            // An administrator may log in as any user of the agency ("admin#AS#user"), so its database holds them all.
+            foreach (var member in (bool?)user["admin"] == true ? Config["users"].Where(u => (long)u["agencyId"] == (long)user["agencyId"]) : new[] { user }) {
+                Execute(connection, "INSERT INTO User (id, Username, PersonId) VALUES (@p0, @p1, @p2)", (long)member["userId"], (string)member["userName"], (long)member["personId"]);
+            }
             foreach (var code in Rows(user["permissions"])) {
                 Execute(connection, "INSERT INTO Permissions (code) VALUES (@p0)", (string)code);
             }
