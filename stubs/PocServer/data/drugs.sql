@@ -18,10 +18,11 @@ CREATE TABLE alr_interaction_type (interaction_type_id INTEGER PRIMARY KEY, inte
 
 INSERT INTO DrugDefinition (drugId, drugSynonymId, drugName, dose, unit, form, strength, quantity, quantityUnit, route, frequency) VALUES
   ('d00732', 1, 'lisinopril', 10, 'mg', 'tablet', '10 mg', 1, 'tablet', 'oral', 'daily'),
-  ('d00001', 2, 'warfarin', 5, 'mg', 'tablet', '5 mg', 1, 'tablet', 'oral', 'daily');
-INSERT INTO multum_drug_name (drug_synonym_id, drug_name) VALUES (1, 'lisinopril'), (2, 'warfarin'), (3, 'enalapril');
-INSERT INTO multum_drug_id (drug_id, drug_synonym_id, max_therapeutic_duplication) VALUES ('d00732', 1, 1), ('d00001', 2, 1), ('d00013', 3, 1);
-INSERT INTO multum_drug_name_map (drug_id, drug_synonym_id, function_id) VALUES ('d00732', 1, 16), ('d00001', 2, 16), ('d00013', 3, 16);
+  ('d00001', 2, 'warfarin', 5, 'mg', 'tablet', '5 mg', 1, 'tablet', 'oral', 'daily'),
+  ('d00013', 7, 'enalapril', 5, 'mg', 'tablet', '5 mg', 1, 'tablet', 'oral', 'daily');
+INSERT INTO multum_drug_name (drug_synonym_id, drug_name) VALUES (1, 'lisinopril'), (2, 'warfarin');
+INSERT INTO multum_drug_id (drug_id, drug_synonym_id, max_therapeutic_duplication) VALUES ('d00732', 1, 1), ('d00001', 2, 1);
+INSERT INTO multum_drug_name_map (drug_id, drug_synonym_id, function_id) VALUES ('d00732', 1, 16), ('d00001', 2, 16);
 INSERT INTO multum_severity (severity_id, severity_desc) VALUES (3, 'Major');
 -- One finding for each check: two ACE inhibitors together (interaction, duplication), warfarin with food,
 -- and lisinopril for a patient allergic to ACE inhibitors.
