@@ -93,7 +93,8 @@ namespace PointOfCare.Tests
 
                 Assert.True(app.Call("LOGOUT").Ok);
                 Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok, app.Output);
-                Queue(server, "DOWNLOAD_DEVICE_DB");
+                // Forced, as a poll under way at the logout puts the next one five minutes off.
+                Assert.True(app.Call("POST updatefile \"DeviceDb\"").Ok, app.Output);
                 Assert.Equal("Update disabled by user on device", (string)WaitForTask(server, "DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
             }
         }
