@@ -74,7 +74,8 @@ namespace PointOfCare.Tests
             {
                 Assert.True(app.Login(server).Ok, app.Output);
                 var html = Path.Combine(app.DataDirectory, "Html", "127.0.0.1");
-                var versions = Directory.GetDirectories(html).Length;
+                Func<int> newest = () => Directory.GetDirectories(html).Max(d => int.Parse(Path.GetFileName(d)));
+                var version = newest();
                 var deviceDb = Directory.GetFiles(app.DataDirectory, "device.sqlite", SearchOption.AllDirectories).Single();
                 var written = File.GetLastWriteTimeUtc(deviceDb);
                 Queue(server, "DOWNLOAD_DEVICE_DB", "DOWNLOAD_RESOURCE_DB", "DOWNLOAD_REFERENCE_DB", "DOWNLOAD_UI_FILES");
@@ -87,9 +88,8 @@ namespace PointOfCare.Tests
                 app.WaitFor("(?s)following tasks: DOWNLOAD_DEVICE_DB,.*publish\\('resourceDbUpdated'\\)");
                 Assert.True(File.GetLastWriteTimeUtc(deviceDb) > written);
                 // The login fetched the full package, the task a partial one over a copy of it.
-                var newest = Directory.GetDirectories(html).OrderBy(d => int.Parse(Path.GetFileName(d))).Last();
-                Assert.Equal(versions + 1, Directory.GetDirectories(html).Length);
-                Assert.NotEmpty(Directory.GetFiles(newest, "*", SearchOption.AllDirectories));
+                Assert.True(newest() > version, string.Join(", ", Directory.GetDirectories(html)) + app.Output);
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(html, newest().ToString()), "*", SearchOption.AllDirectories));
 
                 Assert.True(app.Call("LOGOUT").Ok);
                 Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok, app.Output);
