@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace PointOfCare.Tests
@@ -17,6 +19,7 @@ namespace PointOfCare.Tests
     {
         private static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
         private Process process;
+        private int queuedFrom;
         public readonly string DataDirectory = Path.Combine(Path.GetTempPath(), "poc-server-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
         public string Address => "http://127.0.0.1:" + Port;
@@ -62,6 +65,41 @@ namespace PointOfCare.Tests
                 }
             }
             throw new TimeoutException("The server stand-in did not start");
+        }
+
+        /// <summary>Queues the tasks for the device's next poll (tasks.json, which the server reads then).</summary>
+        public void Queue(params string[] tasks)
+        {
+            queuedFrom = (int?)State()?["NextTaskId"] ?? 0;
+            File.WriteAllText(Path.Combine(DataDirectory, "tasks.json"), new JArray(tasks).ToString());
+        }
+
+        /// <summary>The server's last task of this name since the last Queue, once it has the status.</summary>
+        public JToken WaitForTask(string name, string status, int seconds = 60)
+        {
+            JToken task = null;
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(300))
+            {
+                task = State()?["Devices"].SelectMany(d => d["Tasks"]).LastOrDefault(t => (string)t["taskEnum"] == name && (int)t["taskId"] >= queuedFrom);
+                if ((string)task?["status"] == status)
+                {
+                    return task;
+                }
+            }
+            throw new TimeoutException(name + " is not " + status + ": " + task);
+        }
+
+        private JObject State()
+        {
+            try
+            {
+                return JObject.Parse(File.ReadAllText(Path.Combine(DataDirectory, "state.json")));
+            }
+            catch (Exception e) when (e is IOException || e is JsonException)
+            {
+                // not written yet, or being written
+                return null;
+            }
         }
 
         public void Stop()

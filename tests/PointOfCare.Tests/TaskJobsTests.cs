@@ -24,33 +24,6 @@ namespace PointOfCare.Tests
             });
         }
 
-        private static void Queue(ServerStandIn server, params string[] tasks)
-        {
-            File.WriteAllText(Path.Combine(server.DataDirectory, "tasks.json"), new JArray(tasks).ToString());
-        }
-
-        /// <summary>The server's last task of this name once it has the status.</summary>
-        private static JToken WaitForTask(ServerStandIn server, string name, string status, int seconds = 60)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            JToken task = null;
-            while (DateTime.UtcNow < until)
-            {
-                try
-                {
-                    var state = JObject.Parse(File.ReadAllText(Path.Combine(server.DataDirectory, "state.json")));
-                    task = state["Devices"].SelectMany(d => d["Tasks"]).LastOrDefault(t => (string)t["taskEnum"] == name);
-                    if ((string)task?["status"] == status)
-                    {
-                        return task;
-                    }
-                }
-                catch (Exception e) when (e is IOException || e is JsonException) { }
-                Thread.Sleep(300);
-            }
-            throw new TimeoutException(name + " is not " + status + ": " + task);
-        }
-
         [Fact]
         public void PollingRunsTheServersTasksReportsTheirStatusAndPublishesTheConnection()
         {
@@ -60,8 +33,8 @@ namespace PointOfCare.Tests
                 Assert.True(app.Login(server).Ok, app.Output);
                 app.WaitFor("publish\\('connectedToServer'\\)");
                 app.WaitFor("Starting task timer in task execution method with dt 1");
-                Queue(server, "DOWNLOAD_RESOURCE_DB");
-                WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED");
+                server.Queue("DOWNLOAD_RESOURCE_DB");
+                server.WaitForTask("DOWNLOAD_RESOURCE_DB", "COMPLETED");
                 app.WaitFor("(?s)following tasks: DOWNLOAD_RESOURCE_DB\r?\n.*Starting task DOWNLOAD_RESOURCE_DB.*publish\\('resourceDbUpdated'\\)");
             }
         }
@@ -78,10 +51,10 @@ namespace PointOfCare.Tests
                 var version = newest();
                 var deviceDb = Directory.GetFiles(app.DataDirectory, "device.sqlite", SearchOption.AllDirectories).Single();
                 var written = File.GetLastWriteTimeUtc(deviceDb);
-                Queue(server, "DOWNLOAD_DEVICE_DB", "DOWNLOAD_RESOURCE_DB", "DOWNLOAD_REFERENCE_DB", "DOWNLOAD_UI_FILES");
+                server.Queue("DOWNLOAD_DEVICE_DB", "DOWNLOAD_RESOURCE_DB", "DOWNLOAD_REFERENCE_DB", "DOWNLOAD_UI_FILES");
                 foreach (var task in new[] { "DOWNLOAD_DEVICE_DB", "DOWNLOAD_RESOURCE_DB", "DOWNLOAD_REFERENCE_DB", "DOWNLOAD_UI_FILES" })
                 {
-                    WaitForTask(server, task, "COMPLETED");
+                    server.WaitForTask(task, "COMPLETED");
                 }
                 app.WaitFor("(?s)following tasks: DOWNLOAD_DEVICE_DB,.*publish\\('deviceDbUpdated'\\)");
                 app.WaitFor("(?s)following tasks: DOWNLOAD_DEVICE_DB,.*publish\\('referenceDbUpdated'\\)");
@@ -95,7 +68,7 @@ namespace PointOfCare.Tests
                 Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok, app.Output);
                 // Forced, as a poll under way at the logout puts the next one five minutes off.
                 Assert.True(app.Call("POST updatefile \"DeviceDb\"").Ok, app.Output);
-                Assert.Equal("Update disabled by user on device", (string)WaitForTask(server, "DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
+                Assert.Equal("Update disabled by user on device", (string)server.WaitForTask("DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
             }
         }
 
@@ -108,23 +81,23 @@ namespace PointOfCare.Tests
                 Assert.True(app.Login(server).Ok, app.Output);
                 Assert.True(app.Call("PUT editmode enter").Ok);
                 Thread.Sleep(1500); // a poll already under way ends first
-                Queue(server, "DOWNLOAD_RESOURCE_DB");
+                server.Queue("DOWNLOAD_RESOURCE_DB");
                 Thread.Sleep(3000);
                 Assert.True(File.Exists(Path.Combine(server.DataDirectory, "tasks.json")));
                 Assert.True(app.Call("PUT editmode exit").Ok);
-                WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED");
+                server.WaitForTask("DOWNLOAD_RESOURCE_DB", "COMPLETED");
 
-                Queue(server, "REPLACE_DEVICE_DB", "REPLACE_RESOURCE_DB");
+                server.Queue("REPLACE_DEVICE_DB", "REPLACE_RESOURCE_DB");
                 app.WaitFor("publish\\('updatesAvailable'\\)");
-                WaitForTask(server, "REPLACE_DEVICE_DB", "STARTED");
-                WaitForTask(server, "REPLACE_RESOURCE_DB", "STARTED");
+                server.WaitForTask("REPLACE_DEVICE_DB", "STARTED");
+                server.WaitForTask("REPLACE_RESOURCE_DB", "STARTED");
                 Assert.True(app.Call("PUT performUpdate").Ok);
-                WaitForTask(server, "REPLACE_DEVICE_DB", "COMPLETED", 5);
-                WaitForTask(server, "REPLACE_RESOURCE_DB", "COMPLETED", 5);
+                server.WaitForTask("REPLACE_DEVICE_DB", "COMPLETED", 5);
+                server.WaitForTask("REPLACE_RESOURCE_DB", "COMPLETED", 5);
                 app.WaitFor("(?s)following tasks: REPLACE_DEVICE_DB.*publish\\('deviceDbUpdated'\\)");
 
                 Assert.True(app.Call("POST updatefile \"ReferenceDb\"").Ok);
-                WaitForTask(server, "DOWNLOAD_REFERENCE_DB", "COMPLETED", 5);
+                server.WaitForTask("DOWNLOAD_REFERENCE_DB", "COMPLETED", 5);
                 Assert.Equal(2, Regex.Matches(app.Output, "publish\\('referenceDbUpdated'\\)").Count);
             }
         }
@@ -137,8 +110,8 @@ namespace PointOfCare.Tests
             {
                 Assert.True(app.Login(server).Ok, app.Output);
                 Assert.True(Directory.Exists(Path.Combine(app.DataDirectory, "db")));
-                Queue(server, "WIPE");
-                WaitForTask(server, "WIPE", "COMPLETED");
+                server.Queue("WIPE");
+                server.WaitForTask("WIPE", "COMPLETED");
                 app.WaitFor("(?s)Completed task WIPE.*Load finished: file://[^\\n]*login\\.html");
                 Assert.False(Directory.Exists(Path.Combine(app.DataDirectory, "db")));
                 Assert.False(app.Call("GET deviceid").Ok);
@@ -153,15 +126,15 @@ namespace PointOfCare.Tests
             {
                 Assert.True(app.Login(server).Ok, app.Output);
                 File.Delete(Path.Combine(server.DataDirectory, "device.sql"));
-                Queue(server, "DOWNLOAD_DEVICE_DB");
-                WaitForTask(server, "DOWNLOAD_DEVICE_DB", "FAILED");
+                server.Queue("DOWNLOAD_DEVICE_DB");
+                server.WaitForTask("DOWNLOAD_DEVICE_DB", "FAILED");
 
                 // A new server process knows no session: the poll's 401 logs in again.
                 server.Stop();
                 server.Start();
                 app.Call("POST updatefile \"ResourceDb\"");
                 Assert.True(app.Call("POST updatefile \"ResourceDb\"").Ok, app.Output);
-                WaitForTask(server, "DOWNLOAD_RESOURCE_DB", "COMPLETED", 5);
+                server.WaitForTask("DOWNLOAD_RESOURCE_DB", "COMPLETED", 5);
                 Assert.DoesNotContain("Logging user out", app.Output);
 
                 // Once the password is changed on the server, the login fails too and the user is logged out.

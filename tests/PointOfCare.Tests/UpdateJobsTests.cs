@@ -25,12 +25,6 @@ namespace PointOfCare.Tests
             });
         }
 
-        /// <summary>Queues the tasks for the device's next poll.</summary>
-        private static void Queue(ServerStandIn server, params string[] tasks)
-        {
-            File.WriteAllText(Path.Combine(server.DataDirectory, "tasks.json"), new JArray(tasks).ToString());
-        }
-
         private static void AddChangeSet(ServerStandIn server, string kind, int rev, string changeTables)
         {
             File.WriteAllText(Path.Combine(server.DataDirectory, "changesets", kind, rev + ".json"), "{\"changeTables\":" + changeTables + "}");
@@ -42,20 +36,6 @@ namespace PointOfCare.Tests
             for (var until = DateTime.UtcNow.AddSeconds(60); !condition(); Thread.Sleep(200))
             {
                 Assert.True(DateTime.UtcNow < until, "No " + what);
-            }
-        }
-
-        private static string TaskStatus(ServerStandIn server, string taskEnum)
-        {
-            var state = Path.Combine(server.DataDirectory, "state.json");
-            try
-            {
-                return (string)JObject.Parse(File.ReadAllText(state))["Devices"][0]["Tasks"].LastOrDefault(t => (string)t["taskEnum"] == taskEnum)?["status"];
-            }
-            catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
-            {
-                // The server is writing it.
-                return null;
             }
         }
 
@@ -106,7 +86,7 @@ namespace PointOfCare.Tests
                 AddChangeSet(server, "resource", 2, "[{\"tableName\":\"DiagnosisReference\",\"addRows\":[{\"pkRowData\":{\"Code\":\"Z99.89\"},\"nonPkRowData\":{\"Description\":\"Dependence on enabling machines\",\"Validity\":1}}]},"
                     + "{\"tableName\":\"NoSuchTable\",\"addRows\":[{\"pkRowData\":{\"Id\":1},\"nonPkRowData\":{}}]}]");
                 Assert.True(app.Call("POST updatefile \"ResourceDb\"").Ok);
-                Until(() => TaskStatus(server, "DOWNLOAD_RESOURCE_DB") == "FAILED", "failed change set");
+                server.WaitForTask("DOWNLOAD_RESOURCE_DB", "FAILED");
                 Assert.Equal(1L, Query(resource, "PRAGMA user_version"));
                 Assert.Equal(0L, Query(resource, "SELECT count(*) FROM DiagnosisReference WHERE Code = 'Z99.89'"));
             }
@@ -123,7 +103,7 @@ namespace PointOfCare.Tests
                 Assert.True(app.Call("POST visits/5/note {\"text\":\"Patient resting\"}").Ok);
                 Assert.True(app.Call("POST log \"page marker line\"").Ok);
 
-                Queue(server, "UPLOAD_LOGS", "UPLOAD_DEVICE_DB", "UPLOAD_DEVICE_DB_NEW");
+                server.Queue("UPLOAD_LOGS", "UPLOAD_DEVICE_DB", "UPLOAD_DEVICE_DB_NEW");
                 Until(() => Uploads(server, "logs").Length == 2 && Uploads(server, "changequeue").Length == 1 && Uploads(server, "dbs").Length == 1, "uploads");
                 Assert.Matches("-BravoTroMobile\\w*\\.log$", Uploads(server, "logs")[1]);
                 var queue = JArray.Parse(File.ReadAllText(Uploads(server, "changequeue")[0]));
@@ -131,8 +111,8 @@ namespace PointOfCare.Tests
                 Assert.Equal("nurse", Query(Uploads(server, "dbs")[0], "SELECT Username FROM User"));
                 Assert.Matches("INFO .*page marker line", File.ReadAllText(Path.Combine(server.DataDirectory, "uploads", "1", "mobile.log")));
 
-                Queue(server, "UPLOAD_DEVICE_INFO");
-                Until(() => TaskStatus(server, "UPLOAD_DEVICE_INFO") == "COMPLETED", "device info");
+                server.Queue("UPLOAD_DEVICE_INFO");
+                server.WaitForTask("UPLOAD_DEVICE_INFO", "COMPLETED");
             }
         }
 
@@ -143,7 +123,7 @@ namespace PointOfCare.Tests
             using (var app = new HostedApp())
             {
                 Assert.True(app.Login(server).Ok);
-                Queue(server, "DOWNLOAD_APPLICATION");
+                server.Queue("DOWNLOAD_APPLICATION");
                 app.WaitFor("publish\\('updatesAvailable'\\)");
                 Assert.True(app.Call("PUT performUpdate").Ok);
                 app.WaitFor("Load finished: \\S*/update\\.html\\?version=1\\.23\\.012");
@@ -165,8 +145,8 @@ namespace PointOfCare.Tests
             using (var app = new HostedApp())
             {
                 Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok);
-                Queue(server, "DOWNLOAD_APPLICATION");
-                Until(() => TaskStatus(server, "DOWNLOAD_APPLICATION") == "ABORTED", "aborted update");
+                server.Queue("DOWNLOAD_APPLICATION");
+                server.WaitForTask("DOWNLOAD_APPLICATION", "ABORTED");
                 Assert.False(File.Exists(Path.Combine(app.DataDirectory, "update", "BravoTroMobile.apk")));
             }
         }
