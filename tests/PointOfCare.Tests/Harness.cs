@@ -35,11 +35,17 @@ namespace PointOfCare.Tests
                 File.Copy(file, target);
             }
             prepare?.Invoke(DataDirectory);
+            Port = FreePort();
+            Start();
+        }
+
+        internal static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Start();
+            return port;
         }
 
         public void Start()

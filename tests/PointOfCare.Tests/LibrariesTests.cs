@@ -150,7 +150,7 @@ namespace PointOfCare.Tests
         [Fact]
         public void MobileWebClientSendsDeviceHeadersAndRefusesRedirects()
         {
-            var port = FreePort();
+            var port = ServerStandIn.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -189,15 +189,6 @@ namespace PointOfCare.Tests
             {
                 listener.Close();
             }
-        }
-
-        internal static int FreePort()
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }
