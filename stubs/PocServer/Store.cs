@@ -69,7 +69,15 @@ namespace PocServer {
         }
 
         public void Save() {
-            File.WriteAllText(statePath, JsonConvert.SerializeObject(State, Formatting.Indented));
+            // written aside and renamed, so that a server killed while saving leaves the last whole state
+            var temp = statePath + ".tmp";
+            File.WriteAllText(temp, JsonConvert.SerializeObject(State, Formatting.Indented));
+            if (File.Exists(statePath)) {
+                File.Replace(temp, statePath, null);
+            }
+            else {
+                File.Move(temp, statePath);
+            }
         }
 
         public JObject User(string name) {
