@@ -52,6 +52,12 @@ namespace PocApplication
         protected Dictionary<string, string> QueryValues { get; private set; }
         protected string Value { get; private set; }
 
+        /// <summary>The comma-separated values of a query key; empty when the key is missing or blank.</summary>
+        protected string[] QueryList(string key)
+        {
+            return QueryValues.TryGetValue(key, out string value) && value.Length > 0 ? value.Split(',') : new string[0];
+        }
+
         public async Task<JavaScriptRequestResponse> HandleJsRequest(string resource, ResourceType type, string value = null)
         {
             await synch.WaitAsync();

@@ -34,16 +34,16 @@ namespace PocApplication.GetHandlers
                     data = await Db.QueryDrugsByMultumName(name);
                     break;
                 case "interactions":
-                    data = await Db.QueryDrugDrugInteractions(List("ids"));
+                    data = await Db.QueryDrugDrugInteractions(QueryList("ids"));
                     break;
                 case "food":
-                    data = await Db.QueryDrugFoodInteractions(List("ids"));
+                    data = await Db.QueryDrugFoodInteractions(QueryList("ids"));
                     break;
                 case "duplication":
-                    data = await Db.QueryTherapeuticDuplication(List("ids"));
+                    data = await Db.QueryTherapeuticDuplication(QueryList("ids"));
                     break;
                 case "allergies":
-                    data = await Db.QueryDrugAllergyInteractions(List("categories").Select(long.Parse).ToArray(), List("allergydrugs"), List("ids"));
+                    data = await Db.QueryDrugAllergyInteractions(QueryList("categories").Select(long.Parse).ToArray(), QueryList("allergydrugs"), QueryList("ids"));
                     break;
                 default:
                     return new JavaScriptRequestResponse()
@@ -57,11 +57,6 @@ namespace PocApplication.GetHandlers
                 Result = new JSendSuccess<object>(data).Serialize(false),
                 Status = true
             };
-        }
-
-        private string[] List(string key)
-        {
-            return QueryValues.TryGetValue(key, out string value) && value.Length > 0 ? value.Split(',') : new string[0];
         }
     }
 }

@@ -24,23 +24,18 @@ namespace PocApplication.GetHandlers
             object rows;
             if (Second == "related")
             {
-                rows = await Db.QueryClinicalOrderConfigForRelated((List("ids") ?? new string[0]).Select(long.Parse).ToArray());
+                rows = await Db.QueryClinicalOrderConfigForRelated(QueryList("ids").Select(long.Parse).ToArray());
             }
             else
             {
                 QueryValues.TryGetValue("search", out string search);
-                rows = await Db.QueryClinicalOrderTopicsByTerm(search, List("types"), List("disciplines"));
+                rows = await Db.QueryClinicalOrderTopicsByTerm(search, QueryList("types"), QueryList("disciplines"));
             }
             return new JavaScriptRequestResponse()
             {
                 Result = new JSendSuccess<object>(rows).Serialize(false),
                 Status = true
             };
-        }
-
-        private string[] List(string key)
-        {
-            return QueryValues.TryGetValue(key, out string value) && value.Length > 0 ? value.Split(',') : null;
         }
     }
 }
