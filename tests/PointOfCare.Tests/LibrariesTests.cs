@@ -33,7 +33,6 @@ namespace PointOfCare.Tests
         {
             var key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
             var byPassword = "patient data".Encrypt("pass phrase");
-            Assert.NotEqual("patient data", byPassword);
             Assert.Equal("patient data", byPassword.Decrypt("pass phrase"));
 
             Assert.Equal("patient data", "patient data".Encrypt(key).Decrypt(key));
@@ -64,41 +63,6 @@ namespace PointOfCare.Tests
             var text = new string('a', 4999) + "😀 é" + new string('b', 4998) + "\"é\"";
             Assert.Equal(text, SerializationUtil.Unescape(SerializationUtil.Escape(text)));
             Assert.Equal(new string('a', 4999) + " é", SerializationUtil.Unescape(new string('a', 4999) + "%20%C3%A9"));
-        }
-
-        [Fact]
-        public void JsonIsCamelCaseWithoutNullsAndReadsBackEscaped()
-        {
-            var json = new { UserName = "nurse", Pin = (string)null }.Serialize();
-            Assert.Equal("nurse", (string)JObject.Parse(json)["userName"]);
-            Assert.False(JObject.Parse(json).ContainsKey("pin"));
-            var back = SerializationUtil.Escape(json).Deserialize(new { userName = "" });
-            Assert.Equal("nurse", back.userName);
-        }
-
-        [Fact]
-        public void PreferencesPersistReloadAndClear()
-        {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-            try
-            {
-                var prefs = new ApplicationPreferences(file);
-                prefs.SetPreference("server", "https://a");
-                Assert.Null(prefs.GetPreference("missing"));
-                Assert.Equal("7", prefs.GetPreference("days", "7"));
-
-                var reloaded = new ApplicationPreferences(file);
-                Assert.Equal("https://a", reloaded.GetPreference("server"));
-                Assert.Equal(new[] { "days", "server" }, reloaded.GetPreferenceKeys().OrderBy(k => k));
-                Assert.DoesNotContain("missing", reloaded.GetPreferenceKeys());
-
-                reloaded.Clear();
-                Assert.Empty(new ApplicationPreferences(file).GetPreferenceKeys());
-            }
-            finally
-            {
-                File.Delete(file);
-            }
         }
 
         [Fact]

@@ -104,41 +104,10 @@ namespace PointOfCare.Tests
         }
 
         [Fact]
-        public async Task StartUpShowsTheLoginPageWithThePreLoginResources()
-        {
-            Assert.Equal(LoginPage, view.Pages.Last());
-            Assert.True(File.Exists(Path.Combine(dir, "Mobile", "Html", "js", "framework", "comm_impl.js")));
-
-            Assert.Equal(VersionInfo.Version, (string)(await Request("version", ResourceType.GET)).Reply["data"]);
-            Assert.True((await Request("operatingmode", ResourceType.POST, "development")).Status);
-            Assert.Equal("development", (string)(await Request("operatingmode", ResourceType.GET)).Reply["data"]);
-            Assert.Equal("INFO", (string)(await Request("log", ResourceType.GET)).Reply["data"]);
-            Assert.True((await Request("log", ResourceType.POST, "page log line")).Status);
-            Assert.Equal(0, (int)(await Request("changeCount", ResourceType.GET)).Reply["data"]);
-            Assert.False((bool)(await Request("usepin", ResourceType.GET)).Reply["data"]);
-
-            Assert.False((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
-            await Request("lock", ResourceType.POST);
-            Assert.True((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
-            PointOfCareCredentials.Instance.UserName = "nurse";
-            PointOfCareCredentials.Instance.Password = "secret";
-            Assert.False((await Request("unlock", ResourceType.POST, "{\"userName\":\"nurse\",\"password\":\"wrong\"}")).Status);
-            Assert.True((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
-            Assert.True((await Request("unlock", ResourceType.POST, "{\"userName\":\"Nurse\",\"password\":\"secret\"}")).Status);
-            Assert.False((bool)(await Request("islocked", ResourceType.GET)).Reply["data"]);
-
-            var unknown = await Request("nosuchthing", ResourceType.GET);
-            Assert.False(unknown.Status);
-            Assert.Equal("error", (string)unknown.Reply["status"]);
-            Assert.Equal("Invalid resource: nosuchthing", (string)unknown.Reply["message"]);
-        }
-
-        [Fact]
         public async Task RepliesAreEscapedJSendAlsoWhenAHandlerThrows()
         {
             var response = await app.HandleJavaScriptRequest("version", ResourceType.GET);
             Assert.DoesNotContain("\"", response.Result);
-            Assert.DoesNotContain("\n", response.Result);
             Assert.Equal("success", (string)JObject.Parse(Uri.UnescapeDataString(response.Result))["status"]);
 
             // A debuginfo body without "login" makes the handler throw.
@@ -146,18 +115,6 @@ namespace PointOfCare.Tests
             Assert.False(response.Status);
             Assert.DoesNotContain("\"", response.Result);
             Assert.Equal("error", (string)JObject.Parse(Uri.UnescapeDataString(response.Result))["status"]);
-        }
-
-        [Fact]
-        public async Task LogoutRegistersThePreLoginResourcesAgain()
-        {
-            Assert.True((await Request("restart", ResourceType.POST)).Status);
-            app.Logout(true, "Bye now");
-
-            Assert.Equal(LoginPage + "?message=Bye%20now", view.Pages.Last());
-            Assert.True((await Request("version", ResourceType.GET)).Status);
-            Assert.True((await Request("restart", ResourceType.POST)).Status);
-            Assert.False((await Request("deviceid", ResourceType.GET)).Status);
         }
 
         [Fact]

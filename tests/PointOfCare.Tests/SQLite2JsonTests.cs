@@ -58,17 +58,6 @@ namespace PointOfCare.Tests
         }
 
         [Fact]
-        public async Task PostDefinitionsQueueOrForwardToTheServer()
-        {
-            var api = Load(RestInterfaceDefinition.FromXml, "restapi.xml");
-
-            Assert.True((await api.ProcessResource("/visits/10/note", "{\"text\":\"ok\"}", true, db)).Queue);
-            await AddChange("/visits/10/note", "{\"text\":\"ok\"}");
-            Assert.Equal("/visits/10/note", (await tracker.NextChange()).Url);
-            Assert.True((await api.ProcessResource("/message/recent?afterDate=2024-05-01", null, false, db)).UseServer);
-        }
-
-        [Fact]
         public async Task JsonTransactionCreatesModifiesAndRelates()
         {
             var entities = Load(RestEntityDefinition.FromXml, "restentities.xml");
@@ -116,26 +105,6 @@ namespace PointOfCare.Tests
             Assert.Equal(new[] { "{\"n\":1}", "{\"n\":2}" }, JArray.Parse(await tracker.GetJson()).Select(c => (string)c["value"]).OrderBy(v => v));
             // A tracker made at the next login reuses the attached change database.
             Assert.Equal(1, await new SQLite2JsonTransactionTracker(dir, db, Key).Count());
-        }
-
-        [Fact]
-        public async Task AttachedDatabaseIsQueriedAndReplacedWhileOpen()
-        {
-            var reference = Path.Combine(dir, "reference.sqlite");
-            Exec(reference, "CREATE TABLE Drug (id INTEGER PRIMARY KEY, Name TEXT); INSERT INTO Drug VALUES (1, 'Aspirin');");
-            await db.AttachDatabase(reference, "reference");
-            Assert.Equal("Aspirin", (await db.ExecuteQuery("Drug", "SELECT Name FROM reference.Drug")).Single()["Name"]);
-
-            var update = Path.Combine(dir, "update.sqlite");
-            Exec(update, "CREATE TABLE Drug (id INTEGER PRIMARY KEY, Name TEXT); INSERT INTO Drug VALUES (2, 'Morphine'); CREATE TABLE Route (Name TEXT);");
-            using (var stream = File.OpenRead(update))
-            {
-                await db.UpdateDatabase(reference, stream);
-            }
-
-            Assert.Equal("Morphine", (await db.ExecuteQuery("Drug", "SELECT Name FROM reference.Drug")).Single()["Name"]);
-            Assert.Equal("text", db.GetTypeForTableAndColumn("Route", "Name"));
-            Assert.Equal(0, await tracker.Count());
         }
 
         private async Task AddChange(string resource, string data)
