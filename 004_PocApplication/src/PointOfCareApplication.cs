@@ -341,10 +341,15 @@ namespace PocApplication
             }
         }
 
+        /// <summary>
+        /// Without an open session, the last user's change queue beside the device database answers.
+        /// </summary>
         public async Task<int> ChangeCount()
         {
             var current = tracker;
-            return current == null ? 0 : await current.Count();
+            if (current != null) return await current.Count();
+            return !File.Exists(Path.Combine(UserDirectory, SQLite2JsonTransactionTracker.CHANGE_DB_FILENAME)) ? 0
+                : await QueryDeviceDbFile(fileDb => new SQLite2JsonTransactionTracker(UserDirectory, fileDb, null).Count(), 0);
         }
 
         public async Task<string> ChangeJson()
@@ -368,7 +373,20 @@ namespace PocApplication
         public async Task<bool> DbExistsAndHasUser()
         {
             var current = db;
-            return current != null && File.Exists(DeviceDbPath) && await current.QueryUserIdByUserName(PointOfCareCredentials.Instance.UserName) > 0;
+            if (current == null) return await QueryDeviceDbFile(async fileDb => await fileDb.QueryUserIdByUserName(PointOfCareCredentials.Instance.UserName) > 0, false);
+            return File.Exists(DeviceDbPath) && await current.QueryUserIdByUserName(PointOfCareCredentials.Instance.UserName) > 0;
+        }
+
+        /// <summary>
+        /// Answers from the device database file while no session has it open.
+        /// </summary>
+        private async Task<T> QueryDeviceDbFile<T>(Func<SQLite2JsonDb, Task<T>> query, T missing)
+        {
+            if (!File.Exists(DeviceDbPath)) return missing;
+            using (var fileDb = new SQLite2JsonDb(dbFactory, DeviceDbPath))
+            {
+                return await query(fileDb);
+            }
         }
 
         /// <summary>
@@ -388,16 +406,29 @@ namespace PocApplication
             }
         }
 
+        /// <summary>
+        /// Uploads are done once started and finish at once; the rest wait for the user.
+        /// </summary>
         private void OnUnfinishedTasksAvailable(object sender, UnfinishedTasksAvailableEventArgs e)
         {
+            var waiting = false;
             lock (postponedTasks)
             {
                 foreach (var task in e.Tasks)
                 {
+                    if (task.Key.EnumName.StartsWith("UPLOAD_"))
+                    {
+                        _ = task.Key.Finish(task.Value, CancellationToken.None);
+                        continue;
+                    }
                     postponedTasks[task.Key] = task.Value;
+                    waiting = true;
                 }
             }
-            PublishToJavaScript("updatesAvailable");
+            if (waiting)
+            {
+                PublishToJavaScript("updatesAvailable");
+            }
         }
 
         public void NavigateToMainPage()
@@ -429,14 +460,16 @@ namespace PocApplication
         }
 
         /// <summary>
-        /// Logs out and deletes the databases, the downloaded UI and installer files and all
-        /// settings, then restores the bundled pages.
+        /// Logs out and deletes the databases, the downloaded UI, installer and temporary files and
+        /// all settings, then restores the bundled pages.
         /// </summary>
         public void WipeApplicationData()
         {
             Logout(false, null);
             DeleteDirectory(Path.Combine(Environment.DataDirectory, "db"));
             DeleteDirectory(Path.Combine(Environment.DataDirectory, "update"));
+            DeleteDirectory(Environment.TempDirectory);
+            Directory.CreateDirectory(Environment.TempDirectory);
             webContent.WebContentChanged -= OnWebContentChanged;
             webContent.Detach();
             DeleteDirectory(webContent.DefaultWebContentDirectory);
@@ -451,6 +484,7 @@ namespace PocApplication
         /// </summary>
         public void RefreshData(string server)
         {
+            if (string.IsNullOrEmpty(server)) return;
             DeleteServerFiles(server, "device.sqlite", "resource.sqlite", "drug.sqlite");
             var host = new Uri(server).Host;
             DeleteDirectory(Path.Combine(webContent.DefaultWebContentDirectory, host.EndsWith(".app") ? host.Substring(0, host.Length - 4) : host));
@@ -466,8 +500,12 @@ namespace PocApplication
             DeleteServerFiles(server, "resource.sqlite");
         }
 
+        /// <summary>
+        /// An empty server names no server's folder, so nothing is removed.
+        /// </summary>
         private void DeleteServerFiles(string server, params string[] names)
         {
+            if (string.IsNullOrEmpty(server)) return;
             if (db != null && server == PersistentDataValues.ServerUrl)
             {
                 Logout(true, null);
@@ -616,16 +654,18 @@ namespace PocApplication
             await PocRestCalls.PutDevice(device);
         }
 
-        public async Task UploadLogs()
+        public async Task<bool> UploadLogs()
         {
             try
             {
                 await PocRestCalls.PostDeviceLog(app.LogPath);
                 PersistentDataValues.LastLogUploadTime = DateTime.UtcNow;
+                return true;
             }
             catch (Exception e)
             {
                 Log.Warn("Unable to upload the log", e);
+                return false;
             }
         }
 

@@ -76,7 +76,7 @@ namespace PocApplication
                 return Enumerable.Empty<SQLite2JsonObject>();
             }
 
-            string searchTerm1 = $"{name}%";
+            string searchTerm1 = $"{name.Split(' ')[0]}%";
 
             var routes = await QueryRouteStrings(db);
             IEnumerable<string> routeAbbrs = routes.Select(x => (x["Abbrev"] as string).ToLower());

@@ -1,6 +1,5 @@
 using Android.App;
 using Android.Net;
-using Android.Net.Http;
 using Android.Webkit;
 using Microsoft.Extensions.Logging;
 

@@ -39,9 +39,13 @@ namespace Android.Content {
             return name == PrintService ? new PrintManager() : null;
         }
 
+        /// <summary>The connectivity broadcast is sticky: a receiver registered for it gets the current state at once.</summary>
         public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) {
             lock (receivers) receivers.Add((receiver, filter, this));
-            return null;
+            if (filter.Action != ConnectivityManager.ConnectivityAction) return null;
+            var sticky = new Intent(filter.Action);
+            UiThread.Post(() => receiver.OnReceive(this, sticky));
+            return sticky;
         }
 
         public void UnregisterReceiver(BroadcastReceiver receiver) {

@@ -171,8 +171,3 @@ namespace Android.Net {
         public override string ToString() => uri;
     }
 }
-
-namespace Android.Net.Http {
-    /// <summary>Only so that the namespace exists: the app imports it and uses nothing from it.</summary>
-    internal class Unused { }
-}

@@ -74,8 +74,8 @@ namespace PocServer {
                 case "POST password/resettoken":
                     var name = ReadText(request).Trim();
                     var tokenUser = store.User(name.StartsWith("\"") ? JToken.Parse(name).ToString() : name);
-                    var token = tokenUser == null ? "" : store.Account(tokenUser).ResetToken = Store.NewId();
-                    Reply(response, 200, "text/plain", Encoding.UTF8.GetBytes(token));
+                    Json(response, tokenUser == null ? new JObject { ["status"] = "fail", ["data"] = new JObject { ["userName"] = "Unknown user" } }
+                        : Success(store.Account(tokenUser).ResetToken = Store.NewId()));
                     return;
                 case "POST mobile/debuginfo":
                     var debugDevice = DeviceIdOf(request);
@@ -196,9 +196,10 @@ namespace PocServer {
                     return;
                 case "POST mobile/transactions/queue":
                     var body = ReadText(request);
-                    var item = request.Headers[LastIdHeader] == null || request.Headers[HashHeader] == null ? JObject.Parse(body) : null;
+                    var item = JObject.Parse(body);
                     var lastId = long.Parse(request.Headers[LastIdHeader] ?? (string)item["lastId"]);
-                    var received = lastId + "/" + (request.Headers[HashHeader] ?? (string)item["hash"]);
+                    // a repeat has the same address, last id and hash
+                    var received = item["address"] + " " + lastId + "/" + (request.Headers[HashHeader] ?? (string)item["hash"]);
                     if (device.Received.Contains(received)) {
                         Reply(response, 409, "text/plain", Encoding.UTF8.GetBytes("Transaction already received"));
                         return;
@@ -229,16 +230,6 @@ namespace PocServer {
                     return;
                 case "GET mobile/header":
                     Json(response, Success(agency["header"]));
-                    return;
-                case "GET mobile/startup":
-                    var startupAgency = request.QueryString["agencyId"] == null ? agency : store.Agency(long.Parse(request.QueryString["agencyId"]));
-                    var startupUser = request.QueryString["userId"] == null ? user
-                        : store.Config["users"].FirstOrDefault(u => (string)u["userId"] == request.QueryString["userId"]);
-                    var overrides = (JObject)(startupAgency?["startup"]?.DeepClone() ?? new JObject());
-                    if (startupUser?["startup"] is JObject userOverrides) {
-                        overrides.Merge(userOverrides);
-                    }
-                    Json(response, Success(overrides));
                     return;
                 case "GET message/recent":
                     DateTime.TryParse(request.QueryString["afterDate"], CultureInfo.InvariantCulture,

@@ -146,7 +146,7 @@ namespace PointOfCare.Tests
             Assert.Equal(2, (int)Assert.Single(duplication["category1Level"])["category_count"]);
             var allergy = Assert.Single(Data("GET drugs/allergies?ids=d00732,d00001&categories=5"));
             Assert.Equal(new[] { "lisinopril", "ACE inhibitors" }, new[] { (string)allergy["interest_parent"], (string)allergy["allergy_category"] });
-            Assert.Equal("po", (string)Assert.Single(Data("GET mrdrugs?name=Lisinopril"))["route_abbr"]);
+            Assert.Equal("po", (string)Assert.Single(Data("GET mrdrugs?name=Lisinopril%2020%20mg%20po"))["route_abbr"]);
             Assert.Equal("I10", (string)Assert.Single(Data("GET icd9?term=essential"))["code"]);
             Assert.Equal(new[] { "E11.9", "I10" }, Data("GET diagnosiscodes?codes=I10,E11.9").Select(c => (string)c["code"]).OrderBy(c => c));
             Assert.Equal("Wound care", (string)Assert.Single(Data("GET orders?search=dressing&types=ACTION&disciplines=SN"))["name"]);
@@ -200,6 +200,13 @@ namespace PointOfCare.Tests
                 var emulation = admin.Call("GET emulation").Json["data"];
                 Assert.Equal(new[] { "admin", "nurse" }, new[] { (string)emulation["adminUserName"], (string)emulation["userName"] });
                 Assert.True((bool)emulation["canWrite"]);
+
+                // Emulation without write access keeps the device DB it has.
+                admin.Call("LOGOUT");
+                Assert.True(admin.Login(other, "admin#AS#nurse", "admin123").Ok);
+                admin.Call("LOGOUT");
+                Assert.True(admin.Login(other, "admin#AS#nurse", "admin123", ",\"getNewDeviceDb\":true").Ok);
+                Assert.Equal("Update disabled by training mode or user emulation on device", (string)other.WaitForTask("DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
             }
         }
     }

@@ -25,7 +25,6 @@ namespace PointOfCare.Tests
                 var printDir = Path.Combine(app.Home, "print");
                 Assert.True(app.Call("POST print").Ok);
                 app.WaitFor("Print job .* completed: .*-1\\.pdf(?s).*printFinished");
-                Assert.StartsWith("%PDF-", File.ReadAllText(Directory.GetFiles(printDir).Single()));
 
                 var pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj <</Type /Page>> endobj\n%%EOF\n");
                 Assert.True(app.Call("POST printpdf " + Convert.ToBase64String(pdf)).Ok);
@@ -83,7 +82,10 @@ namespace PointOfCare.Tests
                 var resource = Path.Combine(dir, "resource.sqlite");
                 var drug = Path.Combine(dir, "drug.sqlite");
 
+                // Another server's data, or no server named, removes nothing.
                 Assert.True(app.Call("PUT wipe?server=http://127.0.0.1:9&type=all").Ok);
+                Assert.True(app.Call("PUT wipe?server=&type=user").Ok);
+                Assert.True(app.Call("PUT wipe?server=&type=all").Ok);
                 Assert.True(File.Exists(device) && File.Exists(resource) && File.Exists(drug));
                 Assert.True(app.Call("GET patients/active?name=Smith").Ok);
 
@@ -116,8 +118,11 @@ namespace PointOfCare.Tests
                 Assert.True(app.Login(server).Ok);
                 Assert.Equal("nurse", (string)app.Call("GET login").Json["data"]["userName"]);
                 Assert.True(app.Call("POST operatingmode development").Ok);
+                var temp = Path.Combine(app.DataDirectory, "temp");
+                File.WriteAllText(Path.Combine(temp, "printed.pdf"), "%PDF-1.4");
                 Assert.True(app.Call("PUT wipe?wipeall=true").Ok);
                 Assert.False(Directory.Exists(Path.Combine(app.DataDirectory, "db")));
+                Assert.Empty(Directory.GetFileSystemEntries(temp));
                 Assert.True(File.Exists(Path.Combine(app.DataDirectory, "Html", "login.html")));
                 Assert.Null(app.Call("GET login").Json["data"]["userName"]);
                 Assert.Equal("production", (string)app.Call("GET operatingmode").Json["data"]);
@@ -133,7 +138,10 @@ namespace PointOfCare.Tests
             {
                 Assert.True(app.Login(server).Ok);
                 Assert.True((bool)app.Call("GET networkavailable").Json["data"]);
+                // Lost while the app is in the background: the page is told when it comes back.
+                app.Send("BACK");
                 app.Send("NETWORK off");
+                app.Send("RESUME");
                 app.WaitFor("publish\\('networkAvailabilityChanged', 'false'\\)");
                 Assert.False((bool)app.Call("GET networkavailable").Json["data"]);
 

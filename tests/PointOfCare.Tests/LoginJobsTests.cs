@@ -138,19 +138,27 @@ namespace PointOfCare.Tests
         public void PasswordChangeAndResetToken()
         {
             using (var server = new ServerStandIn())
-            using (var app = new HostedApp())
+            using (var first = new HostedApp())
             {
-                Assert.True(app.Login(server).Ok);
-                var bad = app.Call("POST password {\"currentPassword\":\"nope\",\"newPassword\":\"new456\"}");
-                Assert.Equal("error", (string)bad.Json["status"]);
-                var changed = app.Call("POST password {\"currentPassword\":\"nurse123\",\"newPassword\":\"new456\"}");
-                Assert.Equal("success", (string)changed.Json["status"]);
-                app.Call("LOGOUT");
-                Assert.False(app.Login(server).Ok);
-                Assert.True(app.Login(server, password: "new456").Ok);
-                var token = app.Call("POST password/resettoken nurse");
-                Assert.True(token.Ok, token.Text);
-                Assert.Matches("^[0-9A-F]{32}$", token.Text);
+                Assert.True(first.Login(server).Ok);
+                first.Call("EXIT");
+                first.WaitFor("Application destroyed");
+                // A second start logs in on the device, with no server session: the server calls send the name and password.
+                using (var app = new HostedApp(first.Home))
+                {
+                    Assert.True(app.Login(server).Ok);
+                    var bad = app.Call("POST password {\"currentPassword\":\"nope\",\"newPassword\":\"new456\"}");
+                    Assert.Equal("error", (string)bad.Json["status"]);
+                    var changed = app.Call("POST password {\"currentPassword\":\"nurse123\",\"newPassword\":\"new456\"}");
+                    Assert.Equal("success", (string)changed.Json["status"]);
+                    app.Call("LOGOUT");
+                    Assert.False(app.Login(server).Ok);
+                    Assert.True(app.Login(server, password: "new456").Ok);
+                    var token = app.Call("POST password/resettoken nurse");
+                    Assert.True(token.Ok, token.Text);
+                    Assert.Matches("^[0-9A-F]{32}$", (string)token.Json["data"]);
+                    Assert.Equal("fail", (string)app.Call("POST password/resettoken nobody").Json["status"]);
+                }
             }
         }
 

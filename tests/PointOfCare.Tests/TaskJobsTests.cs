@@ -87,6 +87,8 @@ namespace PointOfCare.Tests
                 Assert.True(app.Call("PUT editmode exit").Ok);
                 server.WaitForTask("DOWNLOAD_RESOURCE_DB", "COMPLETED");
 
+                // A row only in the server's file, not in a change set: the replace brings the whole file.
+                File.AppendAllText(Path.Combine(server.DataDirectory, "resource.sql"), "\nINSERT INTO DiagnosisReference (Code, Description, Validity) VALUES ('R51.9', 'Headache, unspecified', 1);\n");
                 server.Queue("REPLACE_DEVICE_DB", "REPLACE_RESOURCE_DB");
                 app.WaitFor("publish\\('updatesAvailable'\\)");
                 server.WaitForTask("REPLACE_DEVICE_DB", "STARTED");
@@ -95,10 +97,45 @@ namespace PointOfCare.Tests
                 server.WaitForTask("REPLACE_DEVICE_DB", "COMPLETED", 5);
                 server.WaitForTask("REPLACE_RESOURCE_DB", "COMPLETED", 5);
                 app.WaitFor("(?s)following tasks: REPLACE_DEVICE_DB.*publish\\('deviceDbUpdated'\\)");
+                Assert.Equal(new[] { "I10", "R51.9" }, app.Call("GET diagnosiscodes?codes=R51.9,I10").Json["data"].Select(c => (string)c["code"]).OrderBy(c => c));
 
                 Assert.True(app.Call("POST updatefile \"ReferenceDb\"").Ok);
                 server.WaitForTask("DOWNLOAD_REFERENCE_DB", "COMPLETED", 5);
                 Assert.Equal(2, Regex.Matches(app.Output, "publish\\('referenceDbUpdated'\\)").Count);
+            }
+        }
+
+        [Fact]
+        public void UnsentChangesOutlastLogoutAndRestartKeepTheDeviceDbAndAreAllSentAfterLogin()
+        {
+            using (var server = Server())
+            using (var first = new HostedApp())
+            {
+                Assert.True(first.Login(server).Ok, first.Output);
+                server.Stop();
+                // The same body and last id for two visits.
+                Assert.True(first.Call("POST visits/10/note {\"text\":\"Patient not at home\"}").Ok);
+                Assert.True(first.Call("POST visits/11/note {\"text\":\"Patient not at home\"}").Ok);
+                first.Call("LOGOUT");
+                Assert.Equal(2, (int)first.Call("GET changeCount").Json["data"]);
+                first.Call("EXIT");
+                first.WaitFor("Application destroyed");
+                using (var app = new HostedApp(first.Home))
+                {
+                    Assert.Equal(2, (int)app.Call("GET changeCount").Json["data"]);
+                    server.Start();
+                    Assert.True(app.Login(server, extra: ",\"getNewDeviceDb\":true").Ok, app.Output);
+                    Assert.Equal("Unsubmitted changes on device", (string)server.WaitForTask("DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
+                    var uploads = Path.Combine(server.DataDirectory, "uploads");
+                    Func<string[]> sent = () => Directory.Exists(uploads) ? Directory.GetFiles(uploads, "*transaction.json", SearchOption.AllDirectories)
+                        .Select(f => (string)JObject.Parse(File.ReadAllText(f))["address"]).OrderBy(a => a).ToArray() : new string[0];
+                    for (var i = 0; i < 100 && sent().Length < 2; i++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    Assert.Equal(new[] { "visits/10/note", "visits/11/note" }, sent());
+                    Assert.Equal(0, (int)app.Call("GET changeCount").Json["data"]);
+                }
             }
         }
 

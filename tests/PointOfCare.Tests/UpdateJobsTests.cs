@@ -30,15 +30,6 @@ namespace PointOfCare.Tests
             File.WriteAllText(Path.Combine(server.DataDirectory, "changesets", kind, rev + ".json"), "{\"changeTables\":" + changeTables + "}");
         }
 
-        /// <summary>Waits for the condition the server's files come to meet.</summary>
-        private static void Until(Func<bool> condition, string what)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(60); !condition(); Thread.Sleep(200))
-            {
-                Assert.True(DateTime.UtcNow < until, "No " + what);
-            }
-        }
-
         private static string[] Uploads(ServerStandIn server, string kind)
         {
             var dir = Path.Combine(server.DataDirectory, "uploads", "1", kind);
@@ -104,12 +95,25 @@ namespace PointOfCare.Tests
                 Assert.True(app.Call("POST log \"page marker line\"").Ok);
 
                 server.Queue("UPLOAD_LOGS", "UPLOAD_DEVICE_DB", "UPLOAD_DEVICE_DB_NEW");
-                Until(() => Uploads(server, "logs").Length == 2 && Uploads(server, "changequeue").Length == 1 && Uploads(server, "dbs").Length == 1, "uploads");
+                // Uploads finish at once: nothing waits for the user.
+                foreach (var task in new[] { "UPLOAD_LOGS", "UPLOAD_DEVICE_DB", "UPLOAD_DEVICE_DB_NEW" })
+                {
+                    server.WaitForTask(task, "COMPLETED");
+                }
+                Assert.DoesNotContain("updatesAvailable", app.Output);
+                Assert.True(Uploads(server, "logs").Length == 2 && Uploads(server, "changequeue").Length == 1 && Uploads(server, "dbs").Length == 1);
                 Assert.Matches("-BravoTroMobile\\w*\\.log$", Uploads(server, "logs")[1]);
                 var queue = JArray.Parse(File.ReadAllText(Uploads(server, "changequeue")[0]));
                 Assert.Contains(queue, change => ((string)change["address"]).Contains("visits/5/note"));
                 Assert.Equal("nurse", Query(Uploads(server, "dbs")[0], "SELECT Username FROM User"));
                 Assert.Matches("INFO .*page marker line", File.ReadAllText(Path.Combine(server.DataDirectory, "uploads", "1", "mobile.log")));
+
+                // A log upload the server cannot store is reported as failed.
+                var logs = Path.Combine(server.DataDirectory, "uploads", "1", "logs");
+                Directory.Delete(logs, true);
+                File.WriteAllText(logs, "");
+                server.Queue("UPLOAD_LOGS");
+                server.WaitForTask("UPLOAD_LOGS", "FAILED");
 
                 server.Queue("UPLOAD_DEVICE_INFO");
                 server.WaitForTask("UPLOAD_DEVICE_INFO", "COMPLETED");
@@ -146,8 +150,7 @@ namespace PointOfCare.Tests
             {
                 Assert.True(app.Login(server, extra: ",\"disableUpdates\":true").Ok);
                 server.Queue("DOWNLOAD_APPLICATION");
-                server.WaitForTask("DOWNLOAD_APPLICATION", "ABORTED");
-                Assert.False(File.Exists(Path.Combine(app.DataDirectory, "update", "BravoTroMobile.apk")));
+                Assert.Equal("Update disabled by user on device", (string)server.WaitForTask("DOWNLOAD_APPLICATION", "ABORTED")["statusReason"]);
             }
         }
     }

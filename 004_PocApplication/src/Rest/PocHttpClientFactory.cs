@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -10,7 +11,9 @@ namespace PocApplication.Rest
 {
     /// <summary>
     /// The shared HTTP clients for the REST server. Both keep the session cookie set at login in one
-    /// container, follow no redirects (302/303/307 mean "unauthorized") and send the device headers.
+    /// container, follow no redirects (302/303/307 mean "unauthorized") and send the device headers;
+    /// without a session cookie they send the server login's name and password (Basic), as
+    /// MobileWebClient does.
     /// </summary>
     public static class PocHttpClientFactory
     {
@@ -59,11 +62,14 @@ namespace PocApplication.Rest
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                var deviceId = PointOfCareCredentials.Instance.DeviceId;
-                if (deviceId > 0)
-                    request.Headers.Add(DEVICE_ID_HEADER, deviceId.ToString());
+                var creds = PointOfCareCredentials.Instance;
+                if (creds.DeviceId > 0)
+                    request.Headers.Add(DEVICE_ID_HEADER, creds.DeviceId.ToString());
                 if (uniqueIdHash != null)
                     request.Headers.Add(UNIQUE_ID_HEADER, uniqueIdHash);
+                if (cookies.GetCookies(request.RequestUri)["JSESSIONID"] == null && creds.Password != null)
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
+                        Convert.ToBase64String(Encoding.UTF8.GetBytes((creds.AdminUserName ?? creds.UserName) + ":" + creds.Password)));
                 return base.SendAsync(request, cancellationToken);
             }
         }

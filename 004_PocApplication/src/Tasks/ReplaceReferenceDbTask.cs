@@ -3,6 +3,8 @@ using JalbeRel;
 using Microsoft.Extensions.Logging;
 using PocApplication.DataObjects;
 using PocApplication.Rest;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace PocApplication.Tasks
 {
@@ -18,6 +20,13 @@ namespace PocApplication.Tasks
         
 		public ReplaceReferenceDbTask(PointOfCareApplication application) : base(application)
 		{
+		}
+
+		/// <summary>
+		///   The whole file, also for a database open in the session.</summary>
+		public override async Task<Task<bool>> DoStart(CancellationToken cancel)
+		{
+			return await application.StartUpdateReferenceDb(true, cancel);
 		}
 	}
 }

@@ -18,8 +18,7 @@ namespace PocApplication.Tasks {
 		}
 
 		public override async Task<Task<bool>> DoStart (CancellationToken cancel) {
-			await application.UploadLogs();
-			return Task.FromResult(true);
+			return Task.FromResult(await application.UploadLogs());
 		}
 
 		public override void DoFinish () {
