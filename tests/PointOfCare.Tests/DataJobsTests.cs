@@ -67,13 +67,6 @@ namespace PointOfCare.Tests
 
         private int ChangeCount() => (int)Data("GET changeCount");
 
-        /// <summary>The changes the server received (one file each) that contain the text.</summary>
-        private string[] Received(string text)
-        {
-            var dir = Path.Combine(server.DataDirectory, "uploads");
-            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*transaction.json", SearchOption.AllDirectories).Select(File.ReadAllText).Where(t => t.Contains(text)).ToArray() : new string[0];
-        }
-
         private static void Until(Func<bool> done)
         {
             for (var i = 0; i < 60 && !done(); i++)
@@ -107,7 +100,7 @@ namespace PointOfCare.Tests
             Assert.Equal(0, ChangeCount());
             // The same change twice: the server answers the second with 409, and it counts as sent.
             Assert.Contains("The server already has the change", app.Output);
-            Assert.Contains("Dressing changed", Assert.Single(Received("/visits/10/note")));
+            Assert.Contains("Dressing changed", Assert.Single(server.Received("/visits/10/note")));
 
             Assert.Equal("Welcome", (string)Data("GET /message/recent")[0]["subject"]);
         }
@@ -128,8 +121,8 @@ namespace PointOfCare.Tests
             Assert.Equal(id, (long)visit["id"]);
             Assert.Equal("Admission", (string)visit["note"]);
 
-            Until(() => Received(id.ToString()).Length > 0);
-            var sent = JObject.Parse(Assert.Single(Received(id.ToString())));
+            Until(() => server.Received(id.ToString()).Length > 0);
+            var sent = JObject.Parse(Assert.Single(server.Received(id.ToString())));
             Assert.Equal("/transactions", (string)sent["address"]);
             // The upload carries the version stamp the modified patient had before.
             Assert.Contains("2024-05-01T08:00:00.000Z", (string)sent["value"]);

@@ -147,9 +147,7 @@ namespace PointOfCare.Tests
 
                 Assert.True(app.Call("POST visits/10/note {\"note\":\"written offline\"}").Ok);
                 Assert.Equal(1, (int)app.Call("GET changeCount").Json["data"]);
-                var uploads = Path.Combine(server.DataDirectory, "uploads");
-                Func<bool> sent = () => Directory.Exists(uploads) && Directory.GetFiles(uploads, "*transaction.json", SearchOption.AllDirectories)
-                    .Any(f => File.ReadAllText(f).Contains("written offline"));
+                Func<bool> sent = () => server.Received("written offline").Length > 0;
                 Assert.False(sent());
 
                 app.Send("NETWORK on");

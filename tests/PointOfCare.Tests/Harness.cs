@@ -95,6 +95,13 @@ namespace PointOfCare.Tests
             throw new TimeoutException(name + " is not " + status + ": " + task);
         }
 
+        /// <summary>The changes the server received (one file each) that contain the text.</summary>
+        public string[] Received(string text)
+        {
+            var dir = Path.Combine(DataDirectory, "uploads");
+            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*transaction.json", SearchOption.AllDirectories).Select(File.ReadAllText).Where(t => t.Contains(text)).ToArray() : new string[0];
+        }
+
         private JObject State()
         {
             try

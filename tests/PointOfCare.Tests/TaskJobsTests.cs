@@ -126,9 +126,7 @@ namespace PointOfCare.Tests
                     server.Start();
                     Assert.True(app.Login(server, extra: ",\"getNewDeviceDb\":true").Ok, app.Output);
                     Assert.Equal("Unsubmitted changes on device", (string)server.WaitForTask("DOWNLOAD_DEVICE_DB", "ABORTED")["statusReason"]);
-                    var uploads = Path.Combine(server.DataDirectory, "uploads");
-                    Func<string[]> sent = () => Directory.Exists(uploads) ? Directory.GetFiles(uploads, "*transaction.json", SearchOption.AllDirectories)
-                        .Select(f => (string)JObject.Parse(File.ReadAllText(f))["address"]).OrderBy(a => a).ToArray() : new string[0];
+                    Func<string[]> sent = () => server.Received("Patient not at home").Select(t => (string)JObject.Parse(t)["address"]).OrderBy(a => a).ToArray();
                     for (var i = 0; i < 100 && sent().Length < 2; i++)
                     {
                         Thread.Sleep(100);
