@@ -150,11 +150,11 @@ namespace Utilities
         {
             byte[] salt = new byte[SALT_LEN];
             byte[] iv = new byte[BLOCK_LEN];
-            byte[] encryptedBytes = new byte[encrypted.Length - SALT_LEN - BLOCK_LEN];
+            byte[] encryptedBytes = new byte[encrypted.Length - encrypted.Position - SALT_LEN - BLOCK_LEN];
 
-            await encrypted.ReadAsync(salt, 0, SALT_LEN);
-            await encrypted.ReadAsync(iv, 0, BLOCK_LEN);
-            await encrypted.ReadAsync(encryptedBytes, 0, (int)encrypted.Length - SALT_LEN - BLOCK_LEN);
+            await ReadFully(encrypted, salt);
+            await ReadFully(encrypted, iv);
+            await ReadFully(encrypted, encryptedBytes);
 
             // AES decryption
             using (Aes aes = Aes.Create())
@@ -279,6 +279,19 @@ namespace Utilities
             encypted.CopyTo(encryptedWithIv, iv.Length);
 
             return encryptedWithIv;
+        }
+
+        // a read may return fewer bytes than asked for
+        private static async Task ReadFully(Stream stream, byte[] buffer)
+        {
+            for (int read = 0, n; read < buffer.Length; read += n)
+            {
+                n = await stream.ReadAsync(buffer, read, buffer.Length - read);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+            }
         }
 
         private static void ConfigureAes(Aes aes, byte[] key, byte[] iv)

@@ -164,7 +164,7 @@ namespace JalbeRel
                 {
                     case "trace":
                     case "debug":
-                        Logging.SendToServer?.Invoke("trace", logmsg);
+                        Logging.SendToServer?.Invoke("debug", logmsg);
                         break;
                 }
             }

@@ -81,7 +81,7 @@ namespace HwWebClient
 		protected override WebResponse GetWebResponse (WebRequest request, IAsyncResult result)
 		{
 			WebResponse response = base.GetWebResponse (request, result);
-			SessionId = GetSession (response);
+			SessionId = GetSession (response) ?? SessionId;
 			string location;
 			if (IsRedirect (response, out location)) {
 				throw new WebException ("Server attempting to redirect to " + location, null,
@@ -93,7 +93,7 @@ namespace HwWebClient
 		protected override WebResponse GetWebResponse (WebRequest request)
 		{
 			WebResponse response = base.GetWebResponse (request);
-			SessionId = GetSession (response);
+			SessionId = GetSession (response) ?? SessionId;
 			string location;
 			if (IsRedirect (response, out location)) {
 				throw new WebException ("Server attempting to redirect to " + location, null,
@@ -111,6 +111,7 @@ namespace HwWebClient
 			}
 
 			switch (httpResponse.StatusCode) {
+			case HttpStatusCode.MovedPermanently:
 			case HttpStatusCode.Found:
 			case HttpStatusCode.SeeOther:
 			case HttpStatusCode.TemporaryRedirect:

@@ -43,6 +43,20 @@ namespace PointOfCare.Tests
             var decrypted = new MemoryStream();
             await encrypted.Decrypt(decrypted, key);
             Assert.Equal("file contents", Encoding.UTF8.GetString(decrypted.ToArray()));
+
+            // a stream read from its middle that hands out a few bytes per read
+            var trickle = new TrickleStream(new byte[] { 1, 2 }.Concat(encrypted.ToArray()).ToArray()) { Position = 2 };
+            decrypted = new MemoryStream();
+            await trickle.Decrypt(decrypted, key);
+            Assert.Equal("file contents", Encoding.UTF8.GetString(decrypted.ToArray()));
+        }
+
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] bytes) : base(bytes) { }
+
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken)
+                => base.ReadAsync(buffer, offset, Math.Min(count, 7), cancellationToken);
         }
 
         [Fact]
@@ -148,6 +162,8 @@ namespace PointOfCare.Tests
                 Assert.Equal("Basic " + Convert.ToBase64String(Encoding.Default.GetBytes("nurse:pw")), seen[0]["Authorization"]);
                 Assert.Equal("JSESSIONID=abc", seen[1]["Cookie"]);
                 Assert.Null(seen[1]["Authorization"]);
+                // a reply without a cookie keeps the session
+                Assert.Equal("JSESSIONID=abc", seen[2]["Cookie"]);
             }
             finally
             {
