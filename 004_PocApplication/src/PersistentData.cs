@@ -605,7 +605,7 @@ namespace PocApplication
                         Log.Error("Parse exception for preference nHoursBetweenLogUploads");
                     }
                 }
-                return 7;
+                return 24;
             }
             set
             {
@@ -881,7 +881,7 @@ namespace PocApplication
                         Log.Error("Parse exception for preference logRetentionDays");
                     }
                 }
-                return 60;
+                return DEFAULT_LOG_RETENTION_DAYS;
             }
             set
             {

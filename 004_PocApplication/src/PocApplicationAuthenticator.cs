@@ -256,7 +256,7 @@ namespace PocApplication
 		// User's current working passphrase - only valid after successful authentication
 		// Stored encrypted with the device encryption key
 		private byte[] EncryptedPassphrase {
-			get { return Convert.FromBase64String(persistentData.Base64EncryptedPassphrase); }
+			get { return persistentData.Base64EncryptedPassphrase == null ? null : Convert.FromBase64String(persistentData.Base64EncryptedPassphrase); }
 		}
 
 		/// <summary>

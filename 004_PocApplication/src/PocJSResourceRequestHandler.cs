@@ -351,15 +351,16 @@ namespace PocApplication
             // The versions are compared part by part, splitting on '.' and '-' into at most 10
             // parts. Example: minimum "2.5.0" against current "2.4.9" compares 2 with 2, then 4
             // with 5, and logs out. Current "2.6.0-1" against minimum "2.5.3" stops at 6 > 5 and
-            // keeps the session. Equal parts move on to the next part. A part that is not an
-            // integer makes int.Parse throw FormatException out of this method.
+            // keeps the session. Equal parts move on to the next part, and a part the current
+            // version lacks counts as 0. A part that is not an integer makes int.Parse throw
+            // FormatException out of this method.
             var minOctets = minVersion.Split(new[] {'.', '-'}, 10);
             var curOctets = currentVersion.Split(new[] {'.', '-'}, 10);
 
             for (int i = 0; i < minOctets.Length; i++)
             {
                 var min = int.Parse(minOctets[i]);
-                var cur = int.Parse(curOctets[i]);
+                var cur = i < curOctets.Length ? int.Parse(curOctets[i]) : 0;
                 if (cur < min)
                 {
                     // Forces a logout carrying a message that tells the user to upgrade; the loop

@@ -19,77 +19,83 @@ namespace PocApplication
 
             System.Environment.CurrentDirectory = viewsDir;
 
-            string baseDir = Path.GetFullPath(System.Environment.CurrentDirectory);
-            if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            try
             {
-                baseDir += Path.DirectorySeparatorChar;
-            }
-
-            logger.Info("Update: Updating UI files...");
-
-            using (ZipArchive zip = ZipFile.OpenRead(zipFile))
-            {
-                foreach (ZipArchiveEntry zipEntry in zip.Entries)
+                string baseDir = Path.GetFullPath(System.Environment.CurrentDirectory);
+                if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    string entryPath = zipEntry.FullName;
-                    if (!IsInsideDirectory(baseDir, entryPath))
-                    {
-                        logger.LogWarning($"Update: Skipping zip entry outside of the views directory: {entryPath}");
-                        continue;
-                    }
-                    string entryDir = Path.GetDirectoryName(entryPath);
-                    if (entryDir.Length > 0 && !Directory.Exists(entryDir))
-                    {
-                        Directory.CreateDirectory(entryDir);
-                    }
+                    baseDir += Path.DirectorySeparatorChar;
+                }
 
-                    //skip directories
-                    if (Path.GetFileName(entryPath) != null && Path.GetFileName(entryPath).Length != 0)
-                    {
+                logger.Info("Update: Updating UI files...");
 
-                        //Only encrypt the files on the Windows platform
-                        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                using (ZipArchive zip = ZipFile.OpenRead(zipFile))
+                {
+                    foreach (ZipArchiveEntry zipEntry in zip.Entries)
+                    {
+                        string entryPath = zipEntry.FullName;
+                        if (!IsInsideDirectory(baseDir, entryPath))
                         {
-                            using (var ms = new MemoryStream())
+                            logger.LogWarning($"Update: Skipping zip entry outside of the views directory: {entryPath}");
+                            continue;
+                        }
+                        string entryDir = Path.GetDirectoryName(entryPath);
+                        if (entryDir.Length > 0 && !Directory.Exists(entryDir))
+                        {
+                            Directory.CreateDirectory(entryDir);
+                        }
+
+                        //skip directories
+                        if (Path.GetFileName(entryPath) != null && Path.GetFileName(entryPath).Length != 0)
+                        {
+
+                            //Only encrypt the files on the Windows platform
+                            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                             {
-                                // If we are attempting to update the comm_impl.js or the comm_impl_windows_cef.js
-                                // with a new version from the (desktop emulator) zip file, use
-                                // the platform-specific version instead since the
-                                // comm_impl_windows_cef.js is not sent down on registration
-                                if((platformCommImplPath != null) &&
-                                   ((entryPath == "comm_impl.js") || (entryPath == "comm_impl_windows_cef.js")))
+                                using (var ms = new MemoryStream())
                                 {
-                                    using(var fs = File.OpenRead(platformCommImplPath))
+                                    // If we are attempting to update the comm_impl.js or the comm_impl_windows_cef.js
+                                    // with a new version from the (desktop emulator) zip file, use
+                                    // the platform-specific version instead since the
+                                    // comm_impl_windows_cef.js is not sent down on registration
+                                    if((platformCommImplPath != null) &&
+                                       ((entryPath == "comm_impl.js") || (entryPath == "comm_impl_windows_cef.js")))
                                     {
-                                        await EncryptionUtil.Encrypt(fs, ms, PointOfCareCredentials.Instance.DeviceEncryptionKey);
+                                        using(var fs = File.OpenRead(platformCommImplPath))
+                                        {
+                                            await EncryptionUtil.Encrypt(fs, ms, PointOfCareCredentials.Instance.DeviceEncryptionKey);
+                                        }
                                     }
-                                }
-                                else
-                                {
-                                    using (Stream zipStream = zipEntry.Open())
+                                    else
                                     {
-                                        await EncryptionUtil.Encrypt(zipStream, ms, PointOfCareCredentials.Instance.DeviceEncryptionKey);
+                                        using (Stream zipStream = zipEntry.Open())
+                                        {
+                                            await EncryptionUtil.Encrypt(zipStream, ms, PointOfCareCredentials.Instance.DeviceEncryptionKey);
+                                        }
                                     }
-                                }
-                                ms.Position = 0;
-                                using (var fileStream = File.Create(entryPath + ".encrypted"))
-                                {
-                                    await ms.CopyToAsync(fileStream);
+                                    ms.Position = 0;
+                                    using (var fileStream = File.Create(entryPath + ".encrypted"))
+                                    {
+                                        await ms.CopyToAsync(fileStream);
+                                    }
                                 }
                             }
-                        }
-                        else
-                        {
-                            using (var fileStream = File.Create(entryPath))
-                            using (Stream zipStream = zipEntry.Open())
+                            else
                             {
-                                await zipStream.CopyToAsync(fileStream);
+                                using (var fileStream = File.Create(entryPath))
+                                using (Stream zipStream = zipEntry.Open())
+                                {
+                                    await zipStream.CopyToAsync(fileStream);
+                                }
                             }
                         }
                     }
                 }
             }
-            System.Environment.CurrentDirectory = curDir;
+            finally
+            {
+                System.Environment.CurrentDirectory = curDir;
+            }
         }
 
         private static bool IsInsideDirectory(string baseDir, string relativePath)

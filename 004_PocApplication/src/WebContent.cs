@@ -409,7 +409,8 @@ namespace PocApplication
                     {
                         Directory.CreateDirectory(serverDir);
                         this.currentUiVersion = 0;
-                        Directory.CreateDirectory(Path.Combine(serverDir, currentUiVersion.ToString()));
+                        this.currentContentDirectory = Path.Combine(serverDir, currentUiVersion.ToString());
+                        Directory.CreateDirectory(this.currentContentDirectory);
                     }
                     else
                     {
@@ -450,7 +451,8 @@ namespace PocApplication
             
             var contentDir = Path.Combine(DefaultWebContentDirectory, dirSafeHostName(hostName));
             currentUiVersion = 0;
-            Directory.CreateDirectory(Path.Combine(contentDir, currentUiVersion.ToString()));
+            currentContentDirectory = Path.Combine(contentDir, currentUiVersion.ToString());
+            Directory.CreateDirectory(currentContentDirectory);
 
             if (!usingUserWebContent) {
                 FireWebContentChanged(WebContentDirectory);

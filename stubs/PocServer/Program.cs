@@ -1,7 +1,7 @@
 // Stand-in for the app's REST server, not the real one. A small HttpListener program bound to
-// 127.0.0.1 that answers the calls the client (004 PocRestCalls) makes, working from the files in
-// its data folder and keeping what it learns (devices, keys, tasks, passwords) in state.json and
-// uploads/ there. Start: dotnet run --project stubs/PocServer -- <port> [dataDir]
+// 127.0.0.1 (also reached as localhost) that answers the calls the client (004 PocRestCalls) makes,
+// working from the files in its data folder and keeping what it learns (devices, keys, tasks,
+// passwords) in state.json and uploads/ there. Start: dotnet run --project stubs/PocServer -- <port> [dataDir]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,6 +34,7 @@ namespace PocServer {
             store = new Store(Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")));
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
             Console.WriteLine("PocServer stand-in on http://127.0.0.1:" + port + ", data in " + store.DataDir);
             while (true) {

@@ -139,6 +139,9 @@ namespace PointOfCare.Tests
             Assert.Equal(2, (int)Assert.Single(duplication["category1Level"])["category_count"]);
             var allergy = Assert.Single(Data("GET drugs/allergies?ids=d00732,d00001&categories=5"));
             Assert.Equal(new[] { "lisinopril", "ACE inhibitors" }, new[] { (string)allergy["interest_parent"], (string)allergy["allergy_category"] });
+            var byClass = Assert.Single(Data("GET drugs/allergies?ids=d00732&allergydrugs=d00001"));
+            Assert.Equal(new[] { "lisinopril", "Coumarin anticoagulants", "Drug to allergy class" },
+                new[] { (string)byClass["interest_parent"], (string)byClass["allergy_category"], (string)byClass["interaction_description"] });
             Assert.Equal("po", (string)Assert.Single(Data("GET mrdrugs?name=Lisinopril%2020%20mg%20po"))["route_abbr"]);
             Assert.Equal("I10", (string)Assert.Single(Data("GET icd9?term=essential"))["code"]);
             Assert.Equal(new[] { "E11.9", "I10" }, Data("GET diagnosiscodes?codes=I10,E11.9").Select(c => (string)c["code"]).OrderBy(c => c));

@@ -62,6 +62,16 @@ namespace PointOfCare.Tests
                     }
                 }
 
+                // no temp folder to write the zip to
+                var temp = Path.Combine(app.DataDirectory, "temp");
+                Directory.Delete(temp, true);
+                File.WriteAllText(temp, "");
+                var unwritable = app.Call("POST debuginfo " + body);
+                Assert.False(unwritable.Ok);
+                Assert.Equal("Unable to create device information file", (string)unwritable.Json["message"]);
+                File.Delete(temp);
+                Directory.CreateDirectory(temp);
+
                 server.Stop();
                 var down = app.Call("POST debuginfo " + body);
                 Assert.False(down.Ok);

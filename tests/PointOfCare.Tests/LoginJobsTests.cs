@@ -185,6 +185,12 @@ namespace PointOfCare.Tests
                     Assert.True(app.Call("GET deviceid").Ok);
                 }
                 Assert.Equal(3, Count(app, MainPage));
+
+                // another server (here the same one by another name) has its own UI folder
+                Assert.True(app.Call("LOGOUT").Ok);
+                var other = app.Call("POST login {\"status\":\"success\",\"data\":{\"userName\":\"nurse\",\"password\":\"nurse123\",\"server\":\"http://localhost:" + server.Port + "\",\"viewsDirectory\":\"\"}}");
+                Assert.True(other.Ok, other.Text);
+                app.WaitFor("Navigating to: file:///\\S*/Html/localhost/[1-9]\\d*/\\S*main_page\\.html");
                 Assert.True(app.Call("EXIT").Ok);
                 app.WaitFor("Application destroyed");
             }

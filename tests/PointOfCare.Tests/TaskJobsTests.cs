@@ -79,6 +79,7 @@ namespace PointOfCare.Tests
             using (var app = new HostedApp())
             {
                 Assert.True(app.Login(server).Ok, app.Output);
+                Assert.False(app.Call("PUT editmode stay").Ok);
                 Assert.True(app.Call("PUT editmode enter").Ok);
                 Thread.Sleep(1500); // a poll already under way ends first
                 server.Queue("DOWNLOAD_RESOURCE_DB");

@@ -59,7 +59,7 @@ namespace PocApplication.PostHandlers
                 return new JavaScriptRequestResponse()
                 {
                     Result = SerializationUtil.Serialize(new JSendError("Unable to create device information file"), false),
-                    Status = true
+                    Status = false
                 };
             }
 

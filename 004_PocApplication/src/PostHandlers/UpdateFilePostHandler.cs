@@ -46,7 +46,7 @@ namespace PocApplication.PostHandlers
                 return response;
             }
 
-            var fileTypeString = Value.Substring(1, Value.Length - 2);
+            var fileTypeString = Value.Length < 2 ? "" : Value.Substring(1, Value.Length - 2);
             Log.Info("Handling update request for " + fileTypeString);
             FileTypes fileType;
             if (!Enum.TryParse(fileTypeString, true, out fileType))

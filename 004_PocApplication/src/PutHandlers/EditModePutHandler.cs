@@ -23,7 +23,7 @@ namespace PocApplication.PutHandlers
             }
             else
             {
-                return new JavaScriptRequestResponse() { Result = SerializationUtil.Serialize(new PocApplication.Serialization.JSendError("Invalid value PUT"), false), Status = true };
+                return new JavaScriptRequestResponse() { Result = SerializationUtil.Serialize(new PocApplication.Serialization.JSendError("Invalid value PUT"), false), Status = false };
             }
             return new JavaScriptRequestResponse() { Result = SerializationUtil.Serialize(new PocApplication.Serialization.JSendSuccess<string>(value), false), Status = true };
         }

@@ -423,11 +423,11 @@ namespace PocApplication.Rest {
             }
 
             if ((requestedBy != null) && (requestedBy.Length > 0)) {
-                urlBuilder.Append("&requestedBy=" + requestedBy);
+                urlBuilder.Append("&requestedBy=" + Utilities.SerializationUtil.Escape(requestedBy));
             }
 
             if ((userName != null) && (userName.Length > 0)) {
-                urlBuilder.Append("&user=" + userName);
+                urlBuilder.Append("&user=" + Utilities.SerializationUtil.Escape(userName));
             }
 
             if ((agencyId != null) && (agencyId.Length > 0)) {

@@ -61,7 +61,7 @@ namespace PocApplication.Rest
                 using (StreamContent content = new StreamContent(memoryStream))
                 {
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    content.Headers.ContentEncoding.Add("utf-8");
+                    content.Headers.ContentType.CharSet = "utf-8";
 
                     request.Content = content;
                     using (HttpResponseMessage response = await PocHttpClientFactory.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
@@ -100,7 +100,7 @@ namespace PocApplication.Rest
                 using (StreamContent content = new StreamContent(memoryStream))
                 {
                     content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
-                    content.Headers.ContentEncoding.Add("utf-8");
+                    content.Headers.ContentType.CharSet = "utf-8";
 
                     request.Content = content;
                     using (HttpResponseMessage response = await PocHttpClientFactory.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
@@ -139,7 +139,7 @@ namespace PocApplication.Rest
                 using (StreamContent content = new StreamContent(memoryStream))
                 {
                     content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
-                    content.Headers.ContentEncoding.Add("utf-8");
+                    content.Headers.ContentType.CharSet = "utf-8";
 
                     request.Content = content;
                     using (HttpResponseMessage response = await PocHttpClientFactory.PutLogClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
@@ -183,7 +183,7 @@ namespace PocApplication.Rest
                     PocHttpClientFactory.AddLastId(content, lastId);
                     PocHttpClientFactory.AddTransactionHash(content, hash);
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    content.Headers.ContentEncoding.Add("utf-8");
+                    content.Headers.ContentType.CharSet = "utf-8";
 
                     request.Content = content;
                     using (HttpResponseMessage response = await PocHttpClientFactory.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
@@ -226,7 +226,7 @@ namespace PocApplication.Rest
                 using (StreamContent content = new StreamContent(memoryStream))
                 {
                     content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
-                    content.Headers.ContentEncoding.Add("utf-8");
+                    content.Headers.ContentType.CharSet = "utf-8";
 
                     request.Content = content;
                     using (HttpResponseMessage response = await PocHttpClientFactory.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
@@ -260,10 +260,10 @@ namespace PocApplication.Rest
             using (FileStream f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (HttpContent fileContent = new StreamContent(f))
             {
-                if (Beta.IsBeta)
-                    fileContent.Headers.Add(BETA_HEADER, "true");
                 using (var formData = new MultipartFormDataContent())
                 {
+                    if (Beta.IsBeta)
+                        formData.Headers.Add(BETA_HEADER, "true");
                     fileContent.Headers.Remove("filename");
                     fileContent.Headers.Remove("name");
                     formData.Add(fileContent, "file", Path.GetFileName(path).Replace('_', 'x'));

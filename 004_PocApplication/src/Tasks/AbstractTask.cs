@@ -54,7 +54,7 @@ namespace PocApplication.Tasks
 			{
 				Log.Warn("Unhandled exception while executing task " + task.taskEnum, e);
 				Log.Warn("FAILED task " + task.taskEnum);
-				UpdateTaskStatusIgnoreError(task, "FAILED", "Unhandled exception");
+				await UpdateTaskStatusIgnoreError(task, "FAILED", "Unhandled exception");
 				return false;
 			}
 		}
@@ -90,7 +90,7 @@ namespace PocApplication.Tasks
 			{
 				Log.Warn("Unhandled exception while executing task " + task.taskEnum, e);
 				Log.Warn("FAILED task " + task.taskEnum);
-				UpdateTaskStatusIgnoreError(task, "FAILED", "Unhandled exception");
+				await UpdateTaskStatusIgnoreError(task, "FAILED", "Unhandled exception");
 				return Task.FromResult(false);
 			}
 		}
@@ -116,7 +116,7 @@ namespace PocApplication.Tasks
 			{
 				Log.Warn("Unhandled exception while executing task " + task.taskEnum, e);
 				Log.Warn("FAILED task " + task.taskEnum);
-				UpdateTaskStatusIgnoreError(task, "FAILED", "Unhandled exception");
+				await UpdateTaskStatusIgnoreError(task, "FAILED", "Unhandled exception");
 			}
 
 			if (success)

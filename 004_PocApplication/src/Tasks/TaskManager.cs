@@ -213,7 +213,7 @@ namespace PocApplication.Tasks {
 				// nextTimerDt at 300, so the next check comes five minutes later.
 				Log.Info("Starting task timer in task execution method with dt " + nextTimerDt);
 				taskChecker.SetNextCheck(DateTime.Now + TimeSpan.FromSeconds(nextTimerDt));
-				synch.Release();
+				synch?.Release();
 			}
 		}
 

@@ -29,6 +29,7 @@ namespace PocApplication.Tasks {
 				json = await application.ChangeJson();
 			} catch (Exception ex) {
 				Log.Error("Unable to retrieve change queue json", ex);
+				return Task.FromResult(false);
 			}
 			
 			if (json != null && json.Length > 0) {

@@ -25,15 +25,17 @@ INSERT INTO multum_drug_id (drug_id, drug_synonym_id, max_therapeutic_duplicatio
 INSERT INTO multum_drug_name_map (drug_id, drug_synonym_id, function_id) VALUES ('d00732', 1, 16), ('d00001', 2, 16);
 INSERT INTO multum_severity (severity_id, severity_desc) VALUES (3, 'Major');
 -- One finding for each check: two ACE inhibitors together (interaction, duplication), warfarin with food,
--- and lisinopril for a patient allergic to ACE inhibitors.
+-- lisinopril for a patient allergic to ACE inhibitors, and lisinopril for a patient allergic to warfarin, whose
+-- allergy category shares a class with ACE inhibitors.
 INSERT INTO int_interaction_description (int_id, int_description) VALUES
   (1, 'Dual blockade of the renin-angiotensin system raises the risk of hypotension, hyperkalemia and renal impairment.'),
   (2, 'Foods rich in vitamin K may reduce the anticoagulant effect of warfarin.');
 INSERT INTO int_drug_interactions (drug_id_1, drug_id_2, int_id, severity_id) VALUES ('d00732', 'd00013', 1, 3), ('d00001', 'food', 2, 3);
 INSERT INTO multum_duplication_categories (multum_category_id, category_name, max_therapeutic_duplication) VALUES (42, 'angiotensin converting enzyme inhibitors', 1);
 INSERT INTO multum_duplication_drug_xref (drug_id, multum_category_id) VALUES ('d00732', 42), ('d00013', 42);
-INSERT INTO alr_category (alr_category_id, category_description) VALUES (5, 'ACE inhibitors');
-INSERT INTO alr_category_drug_map (drug_id, alr_category_id) VALUES ('d00732', 5), ('d00013', 5);
-INSERT INTO alr_interaction_type (interaction_type_id, interaction_description) VALUES (4, 'Drug to allergy category');
-INSERT INTO alr_interaction_text (interaction_text_id, interaction_text) VALUES (1, 'The drug belongs to a category the patient is allergic to.');
-INSERT INTO alr_text_map (alr_category_id, interaction_type_id, interaction_text_id) VALUES (NULL, 4, 1);
+INSERT INTO alr_category (alr_category_id, category_description) VALUES (5, 'ACE inhibitors'), (6, 'Coumarin anticoagulants');
+INSERT INTO alr_category_drug_map (drug_id, alr_category_id) VALUES ('d00732', 5), ('d00013', 5), ('d00001', 6);
+INSERT INTO alr_category_class_map (alr_category_id, class_id) VALUES (5, 1), (6, 1);
+INSERT INTO alr_interaction_type (interaction_type_id, interaction_description) VALUES (3, 'Drug to allergy class'), (4, 'Drug to allergy category');
+INSERT INTO alr_interaction_text (interaction_text_id, interaction_text) VALUES (1, 'The drug belongs to a category the patient is allergic to.'), (2, 'The drug shares a class with a drug the patient is allergic to.');
+INSERT INTO alr_text_map (alr_category_id, interaction_type_id, interaction_text_id) VALUES (NULL, 4, 1), (NULL, 3, 2);
