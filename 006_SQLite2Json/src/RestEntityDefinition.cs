@@ -74,7 +74,7 @@ namespace SQLite2Json {
 
                     var mapToChildColumn = child.Attribute("mapToChildColumn") != null ?
                    child.Attribute("mapToChildColumn").Value == "true" :
-                   child.Attribute("mapsToChildColumn").Value == "true";
+                   child.Attribute("mapsToChildColumn")?.Value == "true";
 
                     definitionChild.MapToChildColumn = mapToChildColumn;
 

@@ -136,7 +136,7 @@ namespace SQLite2Json
                             i++;
                         }
                         string paramString = String.Join(", ", paramList.ToArray());
-                        definition.Sql = definition.Sql.Replace(paramName, paramString);
+                        definition.Sql = Regex.Replace(definition.Sql, Regex.Escape(paramName) + @"\b", m => paramString);
                     }
                     else if(json is JValue)
                     {
@@ -558,7 +558,7 @@ namespace SQLite2Json
             {
                 queryValues =
                     (from Match x in Regex.Matches(resource.Substring(queryStringIndex + 1), "([^?=&]+)(=([^&]*))?")
-                     select x).ToDictionary<Match, string, string>(x => SerializationUtil.Unescape(x.Groups[1].Value), x => SerializationUtil.Unescape(x.Groups[3].Value));
+                     select x).GroupBy(x => SerializationUtil.Unescape(x.Groups[1].Value)).ToDictionary(x => x.Key, x => SerializationUtil.Unescape(x.First().Groups[3].Value));
                 baseResource = resource.Substring(0, queryStringIndex);
             }
             first = SerializationUtil.Unescape(baseResource).FirstPart();

@@ -135,11 +135,13 @@ namespace SQLite2Json
             // database and the ID counter are refreshed.
             await connection.UpdateDatabase(path, file, 0);
 
+            // The layout is read again from scratch, in the order the databases were opened, so
+            // new columns are seen and a table name keeps resolving to the first database holding it.
+            tableToColumnsMap.Clear();
+            tableToPksMap.Clear();
             foreach (var dbName in dbNames) {
                 try {
-                    // A database that fails to reread is skipped silently. ReadAndCacheSchema uses
-                    // TryAdd, so tables already cached keep their old columns and only new table
-                    // names are added.
+                    // A database that fails to reread is skipped silently.
                     ReadAndCacheSchema(dbName);
                 } catch { }
             }
@@ -1041,10 +1043,9 @@ namespace SQLite2Json
 
                             var name = (string)reader["name"];
                             var type = (string)reader["type"];
-                            // Only a column with pk equal to 1 is flagged; table_info numbers the
-                            // columns of a composite key from 1, so only its first column
-                            // qualifies.
-                            var isPk = ((long)reader["pk"]) == 1;
+                            // table_info numbers the columns of a composite key from 1, so every
+                            // column with a pk above 0 is flagged.
+                            var isPk = ((long)reader["pk"]) > 0;
                             // Declared types are lower-cased so that CreateColumnValuePairs can
                             // compare them against blob and timestamp.
                             columns.Add(new Tuple<string, string>(name, type.ToLower()));
@@ -1056,8 +1057,8 @@ namespace SQLite2Json
 
                 }
 
-                // TryAdd leaves an existing entry untouched, so rereading a schema does not update
-                // tables that are already cached.
+                // TryAdd leaves an existing entry untouched, so a table name already cached from
+                // another database keeps that database's layout.
                 tableToColumnsMap.TryAdd(table, columns);
                 tableToPksMap.TryAdd(table, pks);
 

@@ -83,6 +83,29 @@ namespace PointOfCare.Tests
             Assert.Equal(new object[] { "Robert", "Smart", "Dog in house" }, new[] { patient["FirstName"], patient["LastName"], patient["Notes"] });
             // The recorded change carries the version stamp that the modified row had before.
             Assert.Contains("2024-05-01T08:00:00.000Z", (await tracker.NextChange()).Json);
+
+            // a child with neither mapping attribute maps through a table
+            var child = Assert.Single(RestEntityDefinition.FromXml(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
+                "<entitiesdef><entity><name>Patient</name><table>Patient</table><child name=\"visits\"><table>PatientVisit</table></child></entity></entitiesdef>"))).GetEntity("Patient").Children);
+            Assert.False(child.MapToChildColumn);
+        }
+
+        [Fact]
+        public async Task UpdatesMatchTheWholeKeyAndWriteColumnsThatADatabaseUpdateAdded()
+        {
+            var update = Path.Combine(dir, "update.sqlite");
+            Exec(update, "CREATE TABLE IdInfo (lastId INTEGER NOT NULL); INSERT INTO IdInfo VALUES (100);" + File.ReadAllText(DataPath("device-entities.sql"))
+                + "ALTER TABLE Patient ADD COLUMN Nickname TEXT; CREATE TABLE VisitCode (VisitId INTEGER, Code TEXT, Note TEXT, PRIMARY KEY (VisitId, Code)); INSERT INTO VisitCode VALUES (10, 'A', 'a'), (10, 'B', 'b');");
+            using (var file = File.OpenRead(update))
+            {
+                await db.UpdateDatabase(Path.Combine(dir, "device.sqlite"), file);
+            }
+
+            await db.Update(new SQLite2JsonObject("Patient", "{\"id\": 2, \"nickname\": \"Bobby\"}"));
+            await db.Update(new SQLite2JsonObject("VisitCode", "{\"visitId\": 10, \"code\": \"B\", \"note\": \"changed\"}"));
+
+            Assert.Equal("Bobby", (await db.ExecuteQuery("Patient", "SELECT Nickname FROM Patient WHERE id = 2")).Single()["nickname"]);
+            Assert.Equal(new[] { "a", "changed" }, (await db.ExecuteQuery("VisitCode", "SELECT Note FROM VisitCode ORDER BY Code")).Select(r => (string)r["note"]));
         }
 
         [Fact]

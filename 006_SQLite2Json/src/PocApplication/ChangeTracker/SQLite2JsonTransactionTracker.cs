@@ -52,7 +52,7 @@ namespace PocApplication.ChangeTracker{
 			Task.WaitAll(deleteTask);
 
 			try{
-				var addCol = db.ExecuteNonQuery(ALTER_TABLE_SQL);
+				Task.WaitAll(db.ExecuteNonQuery(ALTER_TABLE_SQL));
 			}catch(Exception){
 			}
 
@@ -68,7 +68,7 @@ namespace PocApplication.ChangeTracker{
 		}
 		public async Task AddChange(string url, string json, long lastId, bool isBeta, ISQLite2JsonDbTransaction transaction){
 			try{
-				var hash = Math.Abs(json.GetHashCode()).ToString();
+				var hash = Math.Abs((long)json.GetHashCode()).ToString();
 				await db.ExecuteNonQuery(transaction, INSERT_SQL, "@address", url, "@value", json, "@lastId", lastId, "@hash", hash, "@beta", isBeta);
 			}catch(Exception){
 				Log.Error("Error executing: " + INSERT_SQL, true);
