@@ -124,7 +124,7 @@ namespace UserInterface.MD {
             Serilog.Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.ControlledBy(levelSwitch)
                 .Enrich.FromLogContext()
-                .WriteTo.AndroidLog(outputTemplate: "[{Level}] {Message:l{NewLine:l}{Exception:l}")
+                .WriteTo.AndroidLog(outputTemplate: "[{Level}] {Message:l}{NewLine:l}{Exception:l}")
                 .WriteTo.File(environment.DataDirectory + "/log/BravoTroMobile_.log",
                     outputTemplate: "{Timestamp:MM/dd HH:mm:ss.fff} {Level:u1} {Message:l}{NewLine}{Exception}",
                     buffered: true,
@@ -332,13 +332,13 @@ namespace UserInterface.MD {
             }
 
             Stream inputStream = File.Open(apkFile, FileMode.Open, FileAccess.Read);
-            Stream outputStream = OpenFileOutput("BravoTroMobile.apk", FileCreationMode.WorldReadable);
+            Stream outputStream = OpenFileOutput("BravoTroMobile.apk", FileCreationMode.Private);
 
             try {
                 inputStream.CopyTo(outputStream);
             } catch (Exception e) {
                 Log.Error("Error copying file", e);
-                return;
+                throw;
             } finally {
                 inputStream.Dispose();
                 outputStream.Dispose();
@@ -346,7 +346,9 @@ namespace UserInterface.MD {
             Log.Info("Copied file");
 
             Intent intent = new Intent(Intent.ActionView);
-            intent.SetDataAndType(Android.Net.Uri.Parse("file://" + downloadFile), "application/vnd.android.package-archive");
+            // the installer reads the private file through the app's FileProvider
+            intent.SetDataAndType(AndroidX.Core.Content.FileProvider.GetUriForFile(this, PackageName + ".fileprovider", new Java.IO.File(downloadFile)), "application/vnd.android.package-archive");
+            intent.AddFlags(ActivityFlags.GrantReadUriPermission);
             Log.Info("Starting intent");
             StartActivity(intent);
         }

@@ -43,9 +43,28 @@ namespace UserInterface.MD
         {
             var inputStream = new FileStream(pdfFilePath, FileMode.Open);
             var outputStream = new OutputStreamInvoker(new Java.IO.FileOutputStream(destination.FileDescriptor));
-            inputStream.CopyTo(outputStream);
-            inputStream.Dispose();
+            try
+            {
+                inputStream.CopyTo(outputStream);
+            }
+            catch (Exception e)
+            {
+                callback.OnWriteFailed(e.Message);
+                return;
+            }
+            finally
+            {
+                inputStream.Dispose();
+                outputStream.Dispose();
+            }
             callback.OnWriteFinished(pages);
+        }
+
+        // the print job is over: the renderer closes its file descriptor
+        public override void OnFinish()
+        {
+            pdfRenderer.Close();
+            base.OnFinish();
         }
 
         protected override void Dispose(bool disposing)

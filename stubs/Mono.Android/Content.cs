@@ -1,6 +1,8 @@
 // Stand-in for the Android platform (Mono.Android), not the real one: the context and what it hands
 // out (assets from the app's Assets folder, system services, receivers, intents, the private files
 // folder, which is the Personal folder as on Android, i.e. HOME here) and the device's fixed facts.
+// What the platform refuses to an app of the manifest's target SDK (targetSdkVersion, else
+// minSdkVersion) it refuses here too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +29,11 @@ namespace Android.Content {
         internal static string AppDirectory => Path.GetDirectoryName(AppAssembly.Location);
         internal static XDocument Manifest => File.Exists(Path.Combine(AppDirectory, "AndroidManifest.xml")) ? XDocument.Load(Path.Combine(AppDirectory, "AndroidManifest.xml")) : null;
         internal static string FilesDir => System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+        internal static XElement UsesSdk => Manifest?.Root.Element("uses-sdk");
+        internal static int TargetSdk => int.Parse(UsesSdk?.Attribute(AndroidNamespace + "targetSdkVersion")?.Value ?? UsesSdk?.Attribute(AndroidNamespace + "minSdkVersion")?.Value ?? "1");
+        internal static readonly XNamespace AndroidNamespace = "http://schemas.android.com/apk/res/android";
+
+        public string PackageName => Manifest?.Root.Attribute("package")?.Value;
 
         public Context ApplicationContext => Application.Instance;
         public Resources Resources { get; } = new Resources();
@@ -63,6 +70,7 @@ namespace Android.Content {
 
         /// <summary>Prints the intent; the activity started in front of this one sends it to the background.</summary>
         public void StartActivity(Intent intent) {
+            if (intent.Data?.Scheme == "file" && TargetSdk >= 24) throw new Android.OS.FileUriExposedException(intent.Data + " exposed beyond app through Intent.getData()");
             Console.WriteLine("StartActivity: " + intent);
             (this as Activity)?.MoveToBackground();
         }
@@ -70,6 +78,7 @@ namespace Android.Content {
         public Java.IO.File GetFileStreamPath(string name) => new Java.IO.File(FilesDir, name);
 
         public Stream OpenFileOutput(string name, FileCreationMode mode) {
+            if (mode == FileCreationMode.WorldReadable && TargetSdk >= 24) throw new Java.Lang.SecurityException("MODE_WORLD_READABLE no longer supported");
             Directory.CreateDirectory(FilesDir);
             return new FileStream(Path.Combine(FilesDir, name), FileMode.Create);
         }
@@ -101,6 +110,7 @@ namespace Android.Content {
         public Intent(string action) { Action = action; }
 
         public string Action { get; }
+        internal Android.Net.Uri Data => data;
 
         public Intent SetDataAndType(Android.Net.Uri data, string type) {
             this.data = data;
@@ -127,10 +137,10 @@ namespace Android.Content {
 
     public class ContentResolver : Java.Lang.Object { }
 
-    public enum FileCreationMode { WorldReadable = 1 }
+    public enum FileCreationMode { Private = 0, WorldReadable = 1 }
 
     [Flags]
-    public enum ActivityFlags { NewTask = 0x10000000 }
+    public enum ActivityFlags { GrantReadUriPermission = 0x1, NewTask = 0x10000000 }
 }
 
 namespace Android.Content.PM {

@@ -16,6 +16,10 @@ namespace Java.Lang {
 
         protected virtual void Dispose(bool disposing) { }
     }
+
+    public class SecurityException : Exception {
+        public SecurityException(string message) : base(message) { }
+    }
 }
 
 namespace Java.IO {
@@ -131,6 +135,10 @@ namespace Android.OS {
         protected override void Dispose(bool disposing) {
             FileDescriptor.Stream.Dispose();
         }
+    }
+
+    public class FileUriExposedException : Exception {
+        public FileUriExposedException(string message) : base(message) { }
     }
 
     public class CancellationSignal : Java.Lang.Object {

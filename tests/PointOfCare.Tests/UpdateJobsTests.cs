@@ -133,8 +133,9 @@ namespace PointOfCare.Tests
                 app.WaitFor("Load finished: \\S*/update\\.html\\?version=1\\.23\\.012");
 
                 Assert.True(app.Call("POST update").Ok);
-                var apk = app.WaitFor("StartActivity: Intent \\{ act=android\\.intent\\.action\\.VIEW dat=file://(\\S+) typ=application/vnd\\.android\\.package-archive").Groups[1].Value;
-                using (var zip = ZipFile.OpenRead(apk))
+                // the installer gets the private copy through the FileProvider, with leave to read it
+                app.WaitFor("StartActivity: Intent \\{ act=android\\.intent\\.action\\.VIEW flg=0x1 dat=content://com\\.bravotro\\.mobile\\.fileprovider/files/BravoTroMobile\\.apk typ=application/vnd\\.android\\.package-archive");
+                using (var zip = ZipFile.OpenRead(Path.Combine(app.Home, "BravoTroMobile.apk")))
                 using (var reader = new StreamReader(zip.GetEntry("version.txt").Open()))
                 {
                     Assert.Equal("1.23.012", reader.ReadToEnd());
