@@ -6,14 +6,14 @@ namespace Utilities
 	{
 		public static DateTime ConvertJavaDateTime(long javaVal)
 		{
-			DateTime gregorianCalendarStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-			return gregorianCalendarStart.Add(new TimeSpan(javaVal * TimeSpan.TicksPerMillisecond)).ToUniversalTime();
+			DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			return unixEpoch.Add(new TimeSpan(javaVal * TimeSpan.TicksPerMillisecond)).ToUniversalTime();
 		}
 
 		public static long ConvertCSharpDateTime(DateTime csVal)
 		{
-			DateTime gregorianCalendarStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-			return (csVal.ToUniversalTime() - gregorianCalendarStart).Ticks / TimeSpan.TicksPerMillisecond;
+			DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			return (csVal.ToUniversalTime() - unixEpoch).Ticks / TimeSpan.TicksPerMillisecond;
 		}
 	}
 }
