@@ -24,7 +24,7 @@ namespace HwWebClient
 		/// Gets or sets the timeout for the request.
 		/// </summary>
 		/// <value>The timeout</value>
-		public new int Timeout { get; set; }
+		public int Timeout { get; set; }
 
 		/// <summary>
 		/// Gets or sets the read/write timeout for the request.
