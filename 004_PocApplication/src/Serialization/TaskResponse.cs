@@ -1,7 +1,0 @@
-using PocApplication.DataObjects;
-using System.Data.Common;
-using System.Xml.Serialization;
-
-namespace PocApplication.Serialization
-{
-}
