@@ -398,7 +398,7 @@ namespace PocApplication
         }
 
         // the web content directory follows the latest server once its key is known
-        private void DeviceEncryptionKeyChanged(object se, DeviceEncryptionKeyChangedEventArgs ev)
+        private void DeviceEncryptionKeyChanged(object sender, DeviceEncryptionKeyChangedEventArgs e)
         {
                 if (this.hostName != serverHost)
                 {
