@@ -382,9 +382,9 @@ namespace PocApplication.Rest {
         }
 
         public static async Task<System.Collections.Generic.IEnumerable<SQLite2JsonObject>> GetRecentMessages(DateTime afterTime) {
-            var tmp = await RestUtilities.DownloadStringAsync(PocRestUrls.GetRecentMessages + "?afterDate=" +
+            var jresult = await RestUtilities.DownloadStringAsync(PocRestUrls.GetRecentMessages + "?afterDate=" +
                                   afterTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
-            var json = JObject.Parse(tmp);
+            var json = JObject.Parse(jresult);
             var messages = json["data"] as JArray;
             var results = messages.Select(x => new SQLite2JsonObject("Message", x as JObject));
             return results;
