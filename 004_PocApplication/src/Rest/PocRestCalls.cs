@@ -149,8 +149,8 @@ namespace PocApplication.Rest {
                 return true;
             }
             if (response.Status == StatusValue.error) {
-                var sce = Utilities.SerializationUtil.Deserialize<JSendError>(login);
-                failureMessage = sce.Message;
+                var error = Utilities.SerializationUtil.Deserialize<JSendError>(login);
+                failureMessage = error.Message;
                 return false;
             }
             failureMessage = "Unexpected error occurred while logging in";
