@@ -31,7 +31,7 @@ namespace PocApplication.PostHandlers
             var response = new JavaScriptRequestResponse();
             if(action == "resettoken")
             {
-                var s = await PocRestCalls.PostRestPasswordToken(value);
+                var s = await PocRestCalls.PostResetPasswordToken(value);
                 response.Result = s; 
                 response.Status = s != null;
                 return response;

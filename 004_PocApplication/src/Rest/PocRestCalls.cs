@@ -395,7 +395,7 @@ namespace PocApplication.Rest {
         /// </summary>
         /// <param name="userName"></param>
         /// <returns></returns>
-        public static async Task<string> PostRestPasswordToken(string userName) {
+        public static async Task<string> PostResetPasswordToken(string userName) {
             var Log = JalbeRel.Logging.LoggerFactory.CreateLogger("PocRestCalls");
 
             var token = await RestUtilities.PostTextAsync(PocRestUrls.PostResetPasswordToken, userName);
