@@ -149,8 +149,8 @@ namespace PocApplication.Rest {
                 return true;
             }
             if (response.Status == StatusValue.error) {
-                var sce = Utilities.SerializationUtil.Deserialize<JSendError>(login);
-                failureMessage = sce.Message;
+                var error = Utilities.SerializationUtil.Deserialize<JSendError>(login);
+                failureMessage = error.Message;
                 return false;
             }
             failureMessage = "Unexpected error occurred while logging in";
@@ -382,9 +382,9 @@ namespace PocApplication.Rest {
         }
 
         public static async Task<System.Collections.Generic.IEnumerable<SQLite2JsonObject>> GetRecentMessages(DateTime afterTime) {
-            var tmp = await RestUtilities.DownloadStringAsync(PocRestUrls.GetRecentMessages + "?afterDate=" +
+            var jresult = await RestUtilities.DownloadStringAsync(PocRestUrls.GetRecentMessages + "?afterDate=" +
                                   afterTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
-            var json = JObject.Parse(tmp);
+            var json = JObject.Parse(jresult);
             var messages = json["data"] as JArray;
             var results = messages.Select(x => new SQLite2JsonObject("Message", x as JObject));
             return results;
@@ -395,7 +395,7 @@ namespace PocApplication.Rest {
         /// </summary>
         /// <param name="userName"></param>
         /// <returns></returns>
-        public static async Task<string> PostRestPasswordToken(string userName) {
+        public static async Task<string> PostResetPasswordToken(string userName) {
             var Log = JalbeRel.Logging.LoggerFactory.CreateLogger("PocRestCalls");
 
             var token = await RestUtilities.PostTextAsync(PocRestUrls.PostResetPasswordToken, userName);
