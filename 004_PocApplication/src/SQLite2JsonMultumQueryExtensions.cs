@@ -50,7 +50,6 @@ namespace PocApplication
             parameters.Add("%" + drug + "%");
 
             var priority = sbpriority.ToString();
-            var textNameStmt = "";
             var dose = 0.0;
             var doseStmt = "";
 
