@@ -32,7 +32,7 @@ namespace PocApplication
 
             var pieces = name.Split(' ');
             var drug = pieces.First();
-            var params1 = pieces.Skip(1);
+            var otherPieces = pieces.Skip(1);
             var parameters = new List<object>();
             var paramIndex = 1111;
 
@@ -54,7 +54,7 @@ namespace PocApplication
             var doseStmt = "";
 
 
-            var textDosages = params1.TakeWhile(x => !double.TryParse(x, out dose)).ToList();
+            var textDosages = otherPieces.TakeWhile(x => !double.TryParse(x, out dose)).ToList();
 
             if (dose > 0)
             {
