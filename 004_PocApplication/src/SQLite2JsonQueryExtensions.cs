@@ -578,7 +578,6 @@ namespace PocApplication
                 return n;
             }
 
-            // Step 4
             for (var i = 1; i <= n; i++)
             {
                 d[i] = i;
@@ -586,13 +585,11 @@ namespace PocApplication
 
             fixed(char* pS = s, pT = t)
             {
-                // Step 5
                 for (var j = 1; j <= m; j++)
                 {
                     dPrime[0] = j;
                     for (var i = 1; i <= n; i++)
                     {
-                        // Step 6
                         int cost = (pS[i - 1] == pT[j - 1]) ? 0 : 1;
 
                         var mostLeft = d[i] + 1;
@@ -613,7 +610,6 @@ namespace PocApplication
                 dPrime = tmp;
                 }
 
-                // Step 7
                 return d[n];
             }
         }
