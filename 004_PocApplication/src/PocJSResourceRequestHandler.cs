@@ -455,7 +455,7 @@ namespace PocApplication
                 // exception propagates to the caller.
                 if (value != null && value.Length > 0)
                 {
-                    var firstAndLastChar = value.Cast<char>().Where(x => !char.IsWhiteSpace(x));
+                    var firstAndLastChar = value.Where(x => !char.IsWhiteSpace(x));
 
                     if (firstAndLastChar.FirstOrDefault() == '{' && firstAndLastChar.LastOrDefault() == '}')
                     {

@@ -550,7 +550,7 @@ namespace PocApplication
                     string sql = "SELECT d.Name FROM ClinicalOrderConfigDiscipline cd " +
                                  "JOIN Disciplines d " +
                                  "ON d.Id = cd.DisciplineId WHERE cd.ConfigId = @ConfigId";
-                    var result = await db.ExecuteQuery("ClinicalOrderConfigDiscipline", sql, "@ConfigId", (object)obj["id"]);
+                    var result = await db.ExecuteQuery("ClinicalOrderConfigDiscipline", sql, "@ConfigId", obj["id"]);
                     List<string> joinedNames = new List<string>();
                     foreach(var res in result)
                     {
