@@ -455,9 +455,9 @@ namespace PocApplication
                 // exception propagates to the caller.
                 if (value != null && value.Length > 0)
                 {
-                    var firstAndLastChar = value.Where(x => !char.IsWhiteSpace(x));
+                    var nonWhitespace = value.Where(x => !char.IsWhiteSpace(x));
 
-                    if (firstAndLastChar.FirstOrDefault() == '{' && firstAndLastChar.LastOrDefault() == '}')
+                    if (nonWhitespace.FirstOrDefault() == '{' && nonWhitespace.LastOrDefault() == '}')
                     {
                         bodyJson = JToken.Parse(value) as JObject;
                     }
@@ -539,10 +539,10 @@ namespace PocApplication
 
             if (procResult.Json != null)
             {
-                var retbln = new JObject();
+                var wrapper = new JObject();
                 
-                retbln["status"] = procResult.Success ? "success" : "error";
-                retbln["data"] = procResult.Json;
+                wrapper["status"] = procResult.Success ? "success" : "error";
+                wrapper["data"] = procResult.Json;
 
                 using (StringWriter stringWriter = new StringWriter())
                 {
@@ -553,7 +553,7 @@ namespace PocApplication
 
                         // Dates are written in ISO format with milliseconds and a trailing Z, and
                         // the output is indented.
-                        retbln.WriteTo(jsonWriter,
+                        wrapper.WriteTo(jsonWriter,
                             new IsoDateTimeConverter {DateTimeFormat = "yyyy-MM-ddTHH:mm:ss.fffZ"});
                     }
 
