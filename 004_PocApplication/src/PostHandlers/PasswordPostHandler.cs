@@ -54,10 +54,10 @@ namespace PocApplication.PostHandlers
             body = value.Deserialize(body);
 
 
-            var s2 = await PocRestCalls.PostChangePassword(body.currentPassword, body.newPassword);
-            bool isSuccess = s2.Deserialize<JSendResponse>().Status == StatusValue.success;
+            var changeResponse = await PocRestCalls.PostChangePassword(body.currentPassword, body.newPassword);
+            bool isSuccess = changeResponse.Deserialize<JSendResponse>().Status == StatusValue.success;
 
-            response.Result = s2;
+            response.Result = changeResponse;
             response.Status = true;
             if (!isSuccess)
             {
