@@ -21,11 +21,11 @@ namespace PocApplication.PostHandlers
         internal async Task<JavaScriptRequestResponse> HandleJsRequest(string resource, ResourceType type, string value = null)
         {
             string res;
-            string resourceType;
+            string first;
             string action;
-            string dbName;
+            string third;
             Dictionary<string, string> parameters;
-            AbstractResourceHandler.ParseResourceString(resource, out res, out resourceType, out action, out dbName, out parameters);
+            AbstractResourceHandler.ParseResourceString(resource, out res, out first, out action, out third, out parameters);
 
 
             var response = new JavaScriptRequestResponse();

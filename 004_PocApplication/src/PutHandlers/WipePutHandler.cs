@@ -18,7 +18,7 @@ namespace PocApplication.PutHandlers
         internal Task<JavaScriptRequestResponse> HandleJsRequest(string resource, ResourceType type, string value = null)
         {
             resource = SerializationUtil.Unescape(resource);
-            AbstractResourceHandler.ParseResourceString(resource, out string o, out string res, out string u, out string p, out Dictionary<string, string> qs);
+            AbstractResourceHandler.ParseResourceString(resource, out string baseResource, out string first, out string second, out string third, out Dictionary<string, string> qs);
 
             JavaScriptRequestResponse jsResponse = new JavaScriptRequestResponse()
             {
