@@ -32,7 +32,7 @@ namespace PocApplication
 
             var pieces = name.Split(' ');
             var drug = pieces.First();
-            var params1 = pieces.Skip(1);
+            var otherPieces = pieces.Skip(1);
             var parameters = new List<object>();
             var paramIndex = 1111;
 
@@ -50,12 +50,11 @@ namespace PocApplication
             parameters.Add("%" + drug + "%");
 
             var priority = sbpriority.ToString();
-            var textNameStmt = "";
             var dose = 0.0;
             var doseStmt = "";
 
 
-            var textDosages = params1.TakeWhile(x => !double.TryParse(x, out dose)).ToList();
+            var textDosages = otherPieces.TakeWhile(x => !double.TryParse(x, out dose)).ToList();
 
             if (dose > 0)
             {
@@ -211,10 +210,10 @@ namespace PocApplication
                     transaction.Commit();
                 }
 
-                var result1 = await db.ExecuteQuery(connection, "result", "SELECT * FROM ex_dup_response_drug");
-                var result2 = await db.ExecuteQuery(connection, "result", "SELECT * FROM ex_dup_response_cat");
-                result["drugLevel"] = result1;
-                result["category1Level"] = result2;
+                var drugLevel = await db.ExecuteQuery(connection, "result", "SELECT * FROM ex_dup_response_drug");
+                var category1Level = await db.ExecuteQuery(connection, "result", "SELECT * FROM ex_dup_response_cat");
+                result["drugLevel"] = drugLevel;
+                result["category1Level"] = category1Level;
 
             }
             finally
@@ -425,20 +424,20 @@ namespace PocApplication
                     transaction.Commit();
                 }
 
-                var tmp1 = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child,    g.drug_name AS allergy_parent, i.drug_name AS allergy_child, k.interaction_description, COALESCE(b.drug_id, f.drug_id) AS drug_id FROM ex_alr_drug_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,\t  multum_drug_name AS e, multum_drug_name_map AS f, multum_drug_name AS g, multum_drug_name_map AS h, multum_drug_name AS i, alr_interaction_type AS k WHERE a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id   and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id   and a.allergy_parent_id = f.drug_id and f.function_id = 16 and f.drug_synonym_id = g.drug_synonym_id   and a.allergy_element_id = h.drug_id and h.function_id = 16 and h.drug_synonym_id = i.drug_synonym_id   and k.interaction_type_id = a.interaction_type_id")).ToList();
+                var drugResponses = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child,    g.drug_name AS allergy_parent, i.drug_name AS allergy_child, k.interaction_description, COALESCE(b.drug_id, f.drug_id) AS drug_id FROM ex_alr_drug_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,\t  multum_drug_name AS e, multum_drug_name_map AS f, multum_drug_name AS g, multum_drug_name_map AS h, multum_drug_name AS i, alr_interaction_type AS k WHERE a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id   and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id   and a.allergy_parent_id = f.drug_id and f.function_id = 16 and f.drug_synonym_id = g.drug_synonym_id   and a.allergy_element_id = h.drug_id and h.function_id = 16 and h.drug_synonym_id = i.drug_synonym_id   and k.interaction_type_id = a.interaction_type_id")).ToList();
 
-                var tmp2 = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child, l.category_description AS interest_category, g.drug_name AS allergy_parent, i.drug_name AS allergy_child,  m.category_description AS allergy_category, k.interaction_description, COALESCE(b.drug_id, f.drug_id) AS drug_id FROM ex_alr_drug_category_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,    multum_drug_name AS e, multum_drug_name_map AS f, multum_drug_name AS g, multum_drug_name_map AS h,    multum_drug_name AS i, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id and a.allergy_parent_id = f.drug_id and f.function_id = 16 and f.drug_synonym_id = g.drug_synonym_id and a.allergy_element_id = h.drug_id and h.function_id = 16 and h.drug_synonym_id = i.drug_synonym_id and k.interaction_type_id = a.interaction_type_id")).ToList();
+                var drugCategoryResponses = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child, l.category_description AS interest_category, g.drug_name AS allergy_parent, i.drug_name AS allergy_child,  m.category_description AS allergy_category, k.interaction_description, COALESCE(b.drug_id, f.drug_id) AS drug_id FROM ex_alr_drug_category_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,    multum_drug_name AS e, multum_drug_name_map AS f, multum_drug_name AS g, multum_drug_name_map AS h,    multum_drug_name AS i, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id and a.allergy_parent_id = f.drug_id and f.function_id = 16 and f.drug_synonym_id = g.drug_synonym_id and a.allergy_element_id = h.drug_id and h.function_id = 16 and h.drug_synonym_id = i.drug_synonym_id and k.interaction_type_id = a.interaction_type_id")).ToList();
 
-                var tmp3 = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child,   l.category_description AS interest_category, g.drug_name AS allergy_parent, i.drug_name AS allergy_child,   m.category_description AS allergy_category, k.interaction_description, COALESCE(b.drug_id, f.drug_id) AS drug_id FROM ex_alr_drug_class_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,   multum_drug_name AS e, multum_drug_name_map AS f, multum_drug_name AS g, multum_drug_name_map AS h,   multum_drug_name AS i, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id   and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id   and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id   and a.allergy_parent_id = f.drug_id and f.function_id = 16 and f.drug_synonym_id = g.drug_synonym_id   and a.allergy_element_id = h.drug_id and h.function_id = 16 and h.drug_synonym_id = i.drug_synonym_id   and k.interaction_type_id = a.interaction_type_id")).ToList();
+                var drugClassResponses = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child,   l.category_description AS interest_category, g.drug_name AS allergy_parent, i.drug_name AS allergy_child,   m.category_description AS allergy_category, k.interaction_description, COALESCE(b.drug_id, f.drug_id) AS drug_id FROM ex_alr_drug_class_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,   multum_drug_name AS e, multum_drug_name_map AS f, multum_drug_name AS g, multum_drug_name_map AS h,   multum_drug_name AS i, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id   and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id   and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id   and a.allergy_parent_id = f.drug_id and f.function_id = 16 and f.drug_synonym_id = g.drug_synonym_id   and a.allergy_element_id = h.drug_id and h.function_id = 16 and h.drug_synonym_id = i.drug_synonym_id   and k.interaction_type_id = a.interaction_type_id")).ToList();
 
-                var tmp4 = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text, c.drug_name AS interest_parent, e.drug_name AS interest_child, l.category_description AS interest_category, m.category_description AS allergy_category, k.interaction_description, b.drug_id FROM ex_alr_category_class_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,   multum_drug_name AS e, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id and k.interaction_type_id = a.interaction_type_id")).ToList();
+                var categoryClassResponses = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text, c.drug_name AS interest_parent, e.drug_name AS interest_child, l.category_description AS interest_category, m.category_description AS allergy_category, k.interaction_description, b.drug_id FROM ex_alr_category_class_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,   multum_drug_name AS e, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id and k.interaction_type_id = a.interaction_type_id")).ToList();
 
-                var tmp5 = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child,  l.category_description AS interest_category,m.category_description AS allergy_category,  k.interaction_description, b.drug_id FROM ex_alr_category_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,    multum_drug_name AS e, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id and k.interaction_type_id = a.interaction_type_id")).ToList();
+                var categoryResponses = (await db.ExecuteQuery(connection, "response", "SELECT distinct a.interaction_text,c.drug_name AS interest_parent, e.drug_name AS interest_child,  l.category_description AS interest_category,m.category_description AS allergy_category,  k.interaction_description, b.drug_id FROM ex_alr_category_response AS A, multum_drug_name_map AS b, multum_drug_name AS c, multum_drug_name_map AS d,    multum_drug_name AS e, alr_interaction_type AS k, alr_category AS l, alr_category AS m WHERE a.interest_category_id = l.alr_category_id and a.allergy_category_id = m.alr_category_id and a.interest_parent_id = b.drug_id and b.function_id = 16 and b.drug_synonym_id = c.drug_synonym_id and a.interest_element_id = d.drug_id and d.function_id = 16 and d.drug_synonym_id = e.drug_synonym_id and k.interaction_type_id = a.interaction_type_id")).ToList();
 
-                var response = tmp1.Concat(tmp2);
-                response = response.Concat(tmp3);
-                response = response.Concat(tmp4);
-                response = response.Concat(tmp5);
+                var response = drugResponses.Concat(drugCategoryResponses);
+                response = response.Concat(drugClassResponses);
+                response = response.Concat(categoryClassResponses);
+                response = response.Concat(categoryResponses);
                 response = response
                     .GroupBy(x=>new
                     {
