@@ -453,76 +453,76 @@ namespace SQLite2Json
         private void SetParameters(SQLite2JsonObjectDefinition d, string id1, object value1, string id2, object value2, string id3, object value3, string id4, object value4, string id5, object value5, Dictionary<string, string> queryValues)
         {
             d.SqlParameters.Clear();
-            string val1;
-            if (id1 != null && d.PathVariableParameters.TryGetValue(id1, out val1))
+            string parameterName;
+            if (id1 != null && d.PathVariableParameters.TryGetValue(id1, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value1;
+                    d.SqlParameters[parameterName] = value1;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value1;
+                    d.LiteralValues[parameterName] = value1;
                 }
             }
-            if (id2 != null && d.PathVariableParameters.TryGetValue(id2, out val1))
+            if (id2 != null && d.PathVariableParameters.TryGetValue(id2, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value2;
+                    d.SqlParameters[parameterName] = value2;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value2;
+                    d.LiteralValues[parameterName] = value2;
                 }
             }
-            if (id3 != null && d.PathVariableParameters.TryGetValue(id3, out val1))
+            if (id3 != null && d.PathVariableParameters.TryGetValue(id3, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value3;
+                    d.SqlParameters[parameterName] = value3;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value3;
+                    d.LiteralValues[parameterName] = value3;
                 }
             }
-            if (id4 != null && d.PathVariableParameters.TryGetValue(id4, out val1))
+            if (id4 != null && d.PathVariableParameters.TryGetValue(id4, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value4;
+                    d.SqlParameters[parameterName] = value4;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value4;
-                }
-            }
-            if (id5 != null && d.PathVariableParameters.TryGetValue(id5, out val1))
-            {
-                //Update sql parameters
-                if (val1.StartsWith("@"))
-                {
-                    d.SqlParameters[val1] = value5;
-                }
-                else if (!d.LiteralValues.ContainsKey(val1))
-                {
-                    d.LiteralValues[val1] = value5;
+                    d.LiteralValues[parameterName] = value4;
                 }
             }
-            if (d.PathVariableParameters.TryGetValue("USER_PERSON_ID", out val1))
+            if (id5 != null && d.PathVariableParameters.TryGetValue(id5, out parameterName))
             {
                 //Update sql parameters
-                d.SqlParameters[val1] = this.UsersPersonId;
+                if (parameterName.StartsWith("@"))
+                {
+                    d.SqlParameters[parameterName] = value5;
+                }
+                else if (!d.LiteralValues.ContainsKey(parameterName))
+                {
+                    d.LiteralValues[parameterName] = value5;
+                }
             }
-            if (d.PathVariableParameters.TryGetValue("USER_ID", out val1))
+            if (d.PathVariableParameters.TryGetValue("USER_PERSON_ID", out parameterName))
             {
                 //Update sql parameters
-                d.SqlParameters[val1] = this.UsersUserId;
+                d.SqlParameters[parameterName] = this.UsersPersonId;
+            }
+            if (d.PathVariableParameters.TryGetValue("USER_ID", out parameterName))
+            {
+                //Update sql parameters
+                d.SqlParameters[parameterName] = this.UsersUserId;
             }
 
             foreach (var pair in queryValues)
