@@ -354,8 +354,8 @@ namespace SQLite2Json
                 if (!isvariable_six && sixthResource != sixth)
                     continue;
 
-                var json = d.Value;
-                if (!attributes[json].UseServer) //server resources don't need to match with URL
+                var definition = d.Value;
+                if (!attributes[definition].UseServer) //server resources don't need to match with URL
                 {
                     var keySet = d.Key.QueryValues;
 
@@ -366,7 +366,7 @@ namespace SQLite2Json
                         continue;
                 }
                 //we need to check whether this is in use
-                while (this.objectsInUse.ContainsKey(json) || !objectsInUse.TryAdd(json, json))
+                while (this.objectsInUse.ContainsKey(definition) || !objectsInUse.TryAdd(definition, definition))
                 {
                     Task.WaitAll(Task.Delay(50));
                 }
@@ -440,9 +440,9 @@ namespace SQLite2Json
                         val_5 = sixth;
                     }
                 }
-                SetParameters(json, first_, val_1, second_, val_2, third_, val_3, fourth_, val_4, fifth_, val_5, queryValues);
+                SetParameters(definition, first_, val_1, second_, val_2, third_, val_3, fourth_, val_4, fifth_, val_5, queryValues);
 
-                return json;
+                return definition;
             }
             return null;
         }
