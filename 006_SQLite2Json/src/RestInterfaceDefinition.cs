@@ -371,76 +371,76 @@ namespace SQLite2Json
                     Task.WaitAll(Task.Delay(50));
                 }
 
-                string first_, second_, third_, fourth_, fifth_;
-                object val_1, val_2, val_3, val_4, val_5;
-                first_ = second_ = third_ = fourth_ = fifth_ = null;
-                val_1 = val_2 = val_3 = val_4 = val_5 = null;
+                string id1, id2, id3, id4, id5;
+                object value1, value2, value3, value4, value5;
+                id1 = id2 = id3 = id4 = id5 = null;
+                value1 = value2 = value3 = value4 = value5 = null;
                 if (isvariable)
                 {
-                    first_ = secondResource.Substring(1, secondResource.Length - 2);
+                    id1 = secondResource.Substring(1, secondResource.Length - 2);
                     long num;
                     if (Int64.TryParse(second, out num))
                     {
-                        val_1 = num;
+                        value1 = num;
                     }
                     else
                     {
-                        val_1 = second;
+                        value1 = second;
                     }
                 }
                 if (isvariable_third)
                 {
-                    second_ = thirdResource.Substring(1, thirdResource.Length - 2);
+                    id2 = thirdResource.Substring(1, thirdResource.Length - 2);
                     long num;
                     if (Int64.TryParse(third, out num))
                     {
-                        val_2 = num;
+                        value2 = num;
                     }
                     else
                     {
-                        val_2 = third;
+                        value2 = third;
                     }
                 }
                 if (isvariable_fourth)
                 {
-                    third_ = fourthResource.Substring(1, fourthResource.Length - 2);
+                    id3 = fourthResource.Substring(1, fourthResource.Length - 2);
                     long num;
                     if (Int64.TryParse(fourth, out num))
                     {
-                        val_3 = num;
+                        value3 = num;
                     }
                     else
                     {
-                        val_3 = fourth;
+                        value3 = fourth;
                     }
                 }
                 if (isvariable_fifth)
                 {
-                    fourth_ = fifthResource.Substring(1, fifthResource.Length - 2);
+                    id4 = fifthResource.Substring(1, fifthResource.Length - 2);
                     long num;
                     if (Int64.TryParse(fifth, out num))
                     {
-                        val_4 = num;
+                        value4 = num;
                     }
                     else
                     {
-                        val_4 = fifth;
+                        value4 = fifth;
                     }
                 }
                 if (isvariable_six)
                 {
-                    fifth_ = sixthResource.Substring(1, sixthResource.Length - 2);
+                    id5 = sixthResource.Substring(1, sixthResource.Length - 2);
                     long num;
                     if (Int64.TryParse(sixth, out num))
                     {
-                        val_5 = num;
+                        value5 = num;
                     }
                     else
                     {
-                        val_5 = sixth;
+                        value5 = sixth;
                     }
                 }
-                SetParameters(definition, first_, val_1, second_, val_2, third_, val_3, fourth_, val_4, fifth_, val_5, queryValues);
+                SetParameters(definition, id1, value1, id2, value2, id3, value3, id4, value4, id5, value5, queryValues);
 
                 return definition;
             }
