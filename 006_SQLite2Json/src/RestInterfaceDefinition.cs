@@ -219,8 +219,8 @@ namespace SQLite2Json
                             }
                             i++;
                         }
-                        var joned = String.Join(", ", newList.ToArray());
-                        definition.Sql = definition.Sql.Replace(sqlParameterName, joned);
+                        var joined = String.Join(", ", newList.ToArray());
+                        definition.Sql = definition.Sql.Replace(sqlParameterName, joined);
                     }
                 }
             }
