@@ -1088,20 +1088,20 @@ namespace SQLite2Json
 
             // IdInfo must hold a row, because FirstOrDefault returns null on an empty table and
             // the indexer would then fail.
-            var idInfoTable = (long)
+            var dbLastId = (long)
                 (await ExecuteQuery("IdInfo", "SELECT lastId FROM IdInfo"))
                 .FirstOrDefault()["lastId"];
 
             // Shifting right by 44 keeps only the top bits: (5 << 44) + 7 gives 5, so values that
             // differ only in their low 44 bits compare equal.
-            var dbIdSeed = idInfoTable >> 44;
+            var dbIdSeed = dbLastId >> 44;
             var memIdSeed = lastId >> 44;
 
-            Log.Info($"DB last id: {idInfoTable.ToString()}, Memory last id: {lastId.ToString()}", true);
+            Log.Info($"DB last id: {dbLastId.ToString()}, Memory last id: {lastId.ToString()}", true);
             Log.Info($"Db seed: {dbIdSeed.ToString()}, Memory seed: {memIdSeed.ToString()}", true);
 
             //If the ID in memory is bigger than one in the DB, and they are not seeded differently, we want the higher one
-            if (ensureGTEMemory && lastId > idInfoTable && dbIdSeed == memIdSeed) {
+            if (ensureGTEMemory && lastId > dbLastId && dbIdSeed == memIdSeed) {
 
                 Log.Info("Updating DB last id to memory last id.", true);
                 try {
@@ -1122,7 +1122,7 @@ namespace SQLite2Json
 
             Log.Info("Using DB last id", true);
             // A stored value of 100 makes the in-memory counter 101.
-            lastId = idInfoTable + 1;
+            lastId = dbLastId + 1;
 
         }
 
