@@ -1174,17 +1174,17 @@ namespace SQLite2Json
 
                     var val = (byte[])propValue;
                     var prefix = new byte[1];
-                    var unencrypted = new byte[val.Length - sizeof(byte)];
+                    var payload = new byte[val.Length - sizeof(byte)];
 
                     Array.Copy(val, prefix, 1);
-                    Array.Copy(val, 1, unencrypted, 0, unencrypted.Length);
+                    Array.Copy(val, 1, payload, 0, payload.Length);
 
                     //If this is a plain old string, don't use the prefix as an indicator, and just pass it along
                     if (prefix[0] == 221) {
 
                         // This check comes before the key lookup, so a key registered under 221 is
                         // never used.
-                        obj[propName] = Encoding.UTF8.GetString(unencrypted);
+                        obj[propName] = Encoding.UTF8.GetString(payload);
                         return;
 
                     }
@@ -1201,7 +1201,7 @@ namespace SQLite2Json
 
                     // Reverses EncryptValue: the byte stripped here is the one that EncryptValue
                     // prepends.
-                    obj[propName] = EncryptionUtil.Decrypt(unencrypted, key);
+                    obj[propName] = EncryptionUtil.Decrypt(payload, key);
 
                 }
                 else if (propValue is DateTime)
