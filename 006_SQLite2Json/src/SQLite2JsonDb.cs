@@ -1180,7 +1180,7 @@ namespace SQLite2Json
                     Array.Copy(val, 1, payload, 0, payload.Length);
 
                     //If this is a plain old string, don't use the prefix as an indicator, and just pass it along
-                    if (prefix[0] == 221) {
+                    if (prefix[0] == AbstractSQLite2JsonDbConnectionFactory.CLEAR_TEXT_FIRST_BYTE) {
 
                         // This check comes before the key lookup, so a key registered under 221 is
                         // never used.
