@@ -1015,7 +1015,7 @@ namespace SQLite2Json
                     while (reader.Read())
                     {
 
-                        var tableName = (string)reader.GetString(0);
+                        var tableName = reader.GetString(0);
                         tables.Add(tableName);
 
                     }
