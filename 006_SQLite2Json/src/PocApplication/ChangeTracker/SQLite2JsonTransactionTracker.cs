@@ -111,18 +111,18 @@ namespace PocApplication.ChangeTracker{
 				Log.Error("Error executing: " + SELECT_UNSENT_SQL, true);
 				throw;
 			}
-			var baA = new JArray();
+			var changes = new JArray();
 			foreach(var row in ans){
-				var baO = new JObject();
-				baO["address"] = row["address"] as string;
-				baO["value"] = row["value"] as string;
-				baO["lastId"] = row["lastId"].ToString();
-				baO["hash"] = row["hash"] as string;
-				baO["beta"] = row["beta"].ToString();
-				baO["addtime"] = (DateTime)row["addtime"];
-				baA.Add(baO);
+				var change = new JObject();
+				change["address"] = row["address"] as string;
+				change["value"] = row["value"] as string;
+				change["lastId"] = row["lastId"].ToString();
+				change["hash"] = row["hash"] as string;
+				change["beta"] = row["beta"].ToString();
+				change["addtime"] = (DateTime)row["addtime"];
+				changes.Add(change);
 			}
-			return baA.ToString();
+			return changes.ToString();
 		}
 		public async Task<int> Count(){
 			try{
