@@ -427,11 +427,11 @@ namespace SQLite2Json
                 }
 
                 //get new ids from the autoinc table.
-                var ri = await db.GetId(trans);
+                var nextId = await db.GetId(trans);
 
-                prop.Value = ri.ToString();
-                ids[id] = ri;
-                reverseIds[ri] = id;
+                prop.Value = nextId.ToString();
+                ids[id] = nextId;
+                reverseIds[nextId] = id;
             }
         }
     }
