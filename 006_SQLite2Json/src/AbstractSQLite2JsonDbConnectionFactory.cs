@@ -58,10 +58,9 @@ namespace SQLite2Json{
 		/// </remarks>
 		protected void SetupOpenConnection(DbConnection connection){
 			foreach(var attachedName in attachedNameToFileMap.Keys){
-				var name=attachedName;
 				var path=attachedNameToFileMap[attachedName];
 				using(var command=connection.CreateCommand()){
-					command.CommandText="attach database '"+EscapeLiteral(path)+"' as '"+EscapeLiteral(name)+"'";
+					command.CommandText="attach database '"+EscapeLiteral(path)+"' as '"+EscapeLiteral(attachedName)+"'";
 					command.ExecuteNonQuery();
 				}
 			}

@@ -250,9 +250,8 @@ namespace SQLite2Json
             {
                 ProcessXmlNodeForRestDef(post, result.posts, result.attributes);
             }
-            string minimumVersion = (from n in minEl
+            result.MinimumVersion = (from n in minEl
                                      select n.Value).FirstOrDefault();
-            result.MinimumVersion = minimumVersion;
 
             return result;
         }

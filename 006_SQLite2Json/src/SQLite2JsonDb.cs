@@ -641,16 +641,14 @@ namespace SQLite2Json
             // The result is stored under the name that the parent definition gives the child. The
             // parent object is passed along so the child's ParentObjectParameters can read its
             // properties.
-            var childArray = await ExecuteQueryForArray(connection, array, reader, parent);
-            parent[name] = childArray;
+            parent[name] = await ExecuteQueryForArray(connection, array, reader, parent);
 
         }
 
         private async Task ProcessObjectDefinition(DbConnection connection, SQLite2JsonObjectDefinition obj, string name, DbDataReader reader, SQLite2JsonObject parent)
         {
 
-            var childObj = await ExecuteQueryForObject(connection, obj, reader, parent);
-            parent[name] = childObj;
+            parent[name] = await ExecuteQueryForObject(connection, obj, reader, parent);
 
         }
 
