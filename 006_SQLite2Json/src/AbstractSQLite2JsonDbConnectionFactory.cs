@@ -10,7 +10,7 @@ namespace SQLite2Json{
 	/// </summary>
 	/// <remarks>
 	/// This class implements a factory design pattern to produce connection instances an relies on the template-method design pattern
-	/// for some implementation logic so you should call the SetConnection method after
+	/// for some implementation logic so you should call the SetupOpenConnection method after
 	/// the connection instance is fully constructed -  i.e. when your constructor calls this parent class constructor there is
 	/// no constructed object for the Connection getter method to produce.
 	///
