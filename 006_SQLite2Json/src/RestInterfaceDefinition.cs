@@ -219,8 +219,8 @@ namespace SQLite2Json
                             }
                             i++;
                         }
-                        var joned = String.Join(", ", newList.ToArray());
-                        definition.Sql = definition.Sql.Replace(sqlParameterName, joned);
+                        var joined = String.Join(", ", newList.ToArray());
+                        definition.Sql = definition.Sql.Replace(sqlParameterName, joined);
                     }
                 }
             }
@@ -250,9 +250,8 @@ namespace SQLite2Json
             {
                 ProcessXmlNodeForRestDef(post, result.posts, result.attributes);
             }
-            string minimumVersion = (from n in minEl
+            result.MinimumVersion = (from n in minEl
                                      select n.Value).FirstOrDefault();
-            result.MinimumVersion = minimumVersion;
 
             return result;
         }
@@ -354,8 +353,8 @@ namespace SQLite2Json
                 if (!isvariable_six && sixthResource != sixth)
                     continue;
 
-                var json = d.Value;
-                if (!attributes[json].UseServer) //server resources don't need to match with URL
+                var definition = d.Value;
+                if (!attributes[definition].UseServer) //server resources don't need to match with URL
                 {
                     var keySet = d.Key.QueryValues;
 
@@ -366,83 +365,83 @@ namespace SQLite2Json
                         continue;
                 }
                 //we need to check whether this is in use
-                while (this.objectsInUse.ContainsKey(json) || !objectsInUse.TryAdd(json, json))
+                while (this.objectsInUse.ContainsKey(definition) || !objectsInUse.TryAdd(definition, definition))
                 {
                     Task.WaitAll(Task.Delay(50));
                 }
 
-                string first_, second_, third_, fourth_, fifth_;
-                object val_1, val_2, val_3, val_4, val_5;
-                first_ = second_ = third_ = fourth_ = fifth_ = null;
-                val_1 = val_2 = val_3 = val_4 = val_5 = null;
+                string id1, id2, id3, id4, id5;
+                object value1, value2, value3, value4, value5;
+                id1 = id2 = id3 = id4 = id5 = null;
+                value1 = value2 = value3 = value4 = value5 = null;
                 if (isvariable)
                 {
-                    first_ = secondResource.Substring(1, secondResource.Length - 2);
+                    id1 = secondResource.Substring(1, secondResource.Length - 2);
                     long num;
                     if (Int64.TryParse(second, out num))
                     {
-                        val_1 = num;
+                        value1 = num;
                     }
                     else
                     {
-                        val_1 = second;
+                        value1 = second;
                     }
                 }
                 if (isvariable_third)
                 {
-                    second_ = thirdResource.Substring(1, thirdResource.Length - 2);
+                    id2 = thirdResource.Substring(1, thirdResource.Length - 2);
                     long num;
                     if (Int64.TryParse(third, out num))
                     {
-                        val_2 = num;
+                        value2 = num;
                     }
                     else
                     {
-                        val_2 = third;
+                        value2 = third;
                     }
                 }
                 if (isvariable_fourth)
                 {
-                    third_ = fourthResource.Substring(1, fourthResource.Length - 2);
+                    id3 = fourthResource.Substring(1, fourthResource.Length - 2);
                     long num;
                     if (Int64.TryParse(fourth, out num))
                     {
-                        val_3 = num;
+                        value3 = num;
                     }
                     else
                     {
-                        val_3 = fourth;
+                        value3 = fourth;
                     }
                 }
                 if (isvariable_fifth)
                 {
-                    fourth_ = fifthResource.Substring(1, fifthResource.Length - 2);
+                    id4 = fifthResource.Substring(1, fifthResource.Length - 2);
                     long num;
                     if (Int64.TryParse(fifth, out num))
                     {
-                        val_4 = num;
+                        value4 = num;
                     }
                     else
                     {
-                        val_4 = fifth;
+                        value4 = fifth;
                     }
                 }
                 if (isvariable_six)
                 {
-                    fifth_ = sixthResource.Substring(1, sixthResource.Length - 2);
+                    id5 = sixthResource.Substring(1, sixthResource.Length - 2);
                     long num;
                     if (Int64.TryParse(sixth, out num))
                     {
-                        val_5 = num;
+                        value5 = num;
                     }
                     else
                     {
-                        val_5 = sixth;
+                        value5 = sixth;
                     }
                 }
-                SetParameters(json, first_, val_1, second_, val_2, third_, val_3, fourth_, val_4, fifth_, val_5, queryValues);
+                SetParameters(definition, id1, value1, id2, value2, id3, value3, id4, value4, id5, value5, queryValues);
 
-                return json;
+                return definition;
             }
             return null;
         }
@@ -453,76 +452,76 @@ namespace SQLite2Json
         private void SetParameters(SQLite2JsonObjectDefinition d, string id1, object value1, string id2, object value2, string id3, object value3, string id4, object value4, string id5, object value5, Dictionary<string, string> queryValues)
         {
             d.SqlParameters.Clear();
-            string val1;
-            if (id1 != null && d.PathVariableParameters.TryGetValue(id1, out val1))
+            string parameterName;
+            if (id1 != null && d.PathVariableParameters.TryGetValue(id1, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value1;
+                    d.SqlParameters[parameterName] = value1;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value1;
+                    d.LiteralValues[parameterName] = value1;
                 }
             }
-            if (id2 != null && d.PathVariableParameters.TryGetValue(id2, out val1))
+            if (id2 != null && d.PathVariableParameters.TryGetValue(id2, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value2;
+                    d.SqlParameters[parameterName] = value2;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value2;
+                    d.LiteralValues[parameterName] = value2;
                 }
             }
-            if (id3 != null && d.PathVariableParameters.TryGetValue(id3, out val1))
+            if (id3 != null && d.PathVariableParameters.TryGetValue(id3, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value3;
+                    d.SqlParameters[parameterName] = value3;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value3;
+                    d.LiteralValues[parameterName] = value3;
                 }
             }
-            if (id4 != null && d.PathVariableParameters.TryGetValue(id4, out val1))
+            if (id4 != null && d.PathVariableParameters.TryGetValue(id4, out parameterName))
             {
                 //Update sql parameters
-                if (val1.StartsWith("@"))
+                if (parameterName.StartsWith("@"))
                 {
-                    d.SqlParameters[val1] = value4;
+                    d.SqlParameters[parameterName] = value4;
                 }
-                else if (!d.LiteralValues.ContainsKey(val1))
+                else if (!d.LiteralValues.ContainsKey(parameterName))
                 {
-                    d.LiteralValues[val1] = value4;
-                }
-            }
-            if (id5 != null && d.PathVariableParameters.TryGetValue(id5, out val1))
-            {
-                //Update sql parameters
-                if (val1.StartsWith("@"))
-                {
-                    d.SqlParameters[val1] = value5;
-                }
-                else if (!d.LiteralValues.ContainsKey(val1))
-                {
-                    d.LiteralValues[val1] = value5;
+                    d.LiteralValues[parameterName] = value4;
                 }
             }
-            if (d.PathVariableParameters.TryGetValue("USER_PERSON_ID", out val1))
+            if (id5 != null && d.PathVariableParameters.TryGetValue(id5, out parameterName))
             {
                 //Update sql parameters
-                d.SqlParameters[val1] = this.UsersPersonId;
+                if (parameterName.StartsWith("@"))
+                {
+                    d.SqlParameters[parameterName] = value5;
+                }
+                else if (!d.LiteralValues.ContainsKey(parameterName))
+                {
+                    d.LiteralValues[parameterName] = value5;
+                }
             }
-            if (d.PathVariableParameters.TryGetValue("USER_ID", out val1))
+            if (d.PathVariableParameters.TryGetValue("USER_PERSON_ID", out parameterName))
             {
                 //Update sql parameters
-                d.SqlParameters[val1] = this.UsersUserId;
+                d.SqlParameters[parameterName] = this.UsersPersonId;
+            }
+            if (d.PathVariableParameters.TryGetValue("USER_ID", out parameterName))
+            {
+                //Update sql parameters
+                d.SqlParameters[parameterName] = this.UsersUserId;
             }
 
             foreach (var pair in queryValues)

@@ -641,16 +641,14 @@ namespace SQLite2Json
             // The result is stored under the name that the parent definition gives the child. The
             // parent object is passed along so the child's ParentObjectParameters can read its
             // properties.
-            var childArray = await ExecuteQueryForArray(connection, array, reader, parent);
-            parent[name] = childArray;
+            parent[name] = await ExecuteQueryForArray(connection, array, reader, parent);
 
         }
 
         private async Task ProcessObjectDefinition(DbConnection connection, SQLite2JsonObjectDefinition obj, string name, DbDataReader reader, SQLite2JsonObject parent)
         {
 
-            var childObj = await ExecuteQueryForObject(connection, obj, reader, parent);
-            parent[name] = childObj;
+            parent[name] = await ExecuteQueryForObject(connection, obj, reader, parent);
 
         }
 
@@ -1015,7 +1013,7 @@ namespace SQLite2Json
                     while (reader.Read())
                     {
 
-                        var tableName = (string)reader.GetString(0);
+                        var tableName = reader.GetString(0);
                         tables.Add(tableName);
 
                     }
@@ -1088,20 +1086,20 @@ namespace SQLite2Json
 
             // IdInfo must hold a row, because FirstOrDefault returns null on an empty table and
             // the indexer would then fail.
-            var idInfoTable = (long)
+            var dbLastId = (long)
                 (await ExecuteQuery("IdInfo", "SELECT lastId FROM IdInfo"))
                 .FirstOrDefault()["lastId"];
 
             // Shifting right by 44 keeps only the top bits: (5 << 44) + 7 gives 5, so values that
             // differ only in their low 44 bits compare equal.
-            var dbIdSeed = idInfoTable >> 44;
+            var dbIdSeed = dbLastId >> 44;
             var memIdSeed = lastId >> 44;
 
-            Log.Info($"DB last id: {idInfoTable.ToString()}, Memory last id: {lastId.ToString()}", true);
+            Log.Info($"DB last id: {dbLastId.ToString()}, Memory last id: {lastId.ToString()}", true);
             Log.Info($"Db seed: {dbIdSeed.ToString()}, Memory seed: {memIdSeed.ToString()}", true);
 
             //If the ID in memory is bigger than one in the DB, and they are not seeded differently, we want the higher one
-            if (ensureGTEMemory && lastId > idInfoTable && dbIdSeed == memIdSeed) {
+            if (ensureGTEMemory && lastId > dbLastId && dbIdSeed == memIdSeed) {
 
                 Log.Info("Updating DB last id to memory last id.", true);
                 try {
@@ -1122,7 +1120,7 @@ namespace SQLite2Json
 
             Log.Info("Using DB last id", true);
             // A stored value of 100 makes the in-memory counter 101.
-            lastId = idInfoTable + 1;
+            lastId = dbLastId + 1;
 
         }
 
@@ -1174,17 +1172,17 @@ namespace SQLite2Json
 
                     var val = (byte[])propValue;
                     var prefix = new byte[1];
-                    var unencrypted = new byte[val.Length - sizeof(byte)];
+                    var payload = new byte[val.Length - sizeof(byte)];
 
                     Array.Copy(val, prefix, 1);
-                    Array.Copy(val, 1, unencrypted, 0, unencrypted.Length);
+                    Array.Copy(val, 1, payload, 0, payload.Length);
 
                     //If this is a plain old string, don't use the prefix as an indicator, and just pass it along
-                    if (prefix[0] == 221) {
+                    if (prefix[0] == AbstractSQLite2JsonDbConnectionFactory.CLEAR_TEXT_FIRST_BYTE) {
 
                         // This check comes before the key lookup, so a key registered under 221 is
                         // never used.
-                        obj[propName] = Encoding.UTF8.GetString(unencrypted);
+                        obj[propName] = Encoding.UTF8.GetString(payload);
                         return;
 
                     }
@@ -1201,7 +1199,7 @@ namespace SQLite2Json
 
                     // Reverses EncryptValue: the byte stripped here is the one that EncryptValue
                     // prepends.
-                    obj[propName] = EncryptionUtil.Decrypt(unencrypted, key);
+                    obj[propName] = EncryptionUtil.Decrypt(payload, key);
 
                 }
                 else if (propValue is DateTime)
