@@ -1,6 +1,6 @@
 // Generated declarations of the app's resource class beside the Resource.*designer.cs fragments: the
 // ids of Resources/layout/main.xml and its @+id/webview (numbered as aapt numbers these resources), and
-// the styleable arrays that Resource.2.designer.cs hands to the library (sized by its index fields).
+// the styleable arrays that Resource.UpdateIdValues.designer.cs hands to the library (sized by its index fields).
 #pragma warning disable 1591
 
 [assembly: global::Android.Runtime.ResourceDesignerAttribute("UserInterface.MD.Resource", IsApplication = true)]

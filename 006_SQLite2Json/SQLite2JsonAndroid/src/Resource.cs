@@ -1,4 +1,4 @@
-// Generated from 007_UserInterfaceMD/src/Resource.2.designer.cs: the resource fields of this library that the
+// Generated from 007_UserInterfaceMD/src/Resource.UpdateIdValues.designer.cs: the resource fields of this library that the
 // app's Resource.UpdateIdValues assigns at start (declarations only; the values are the app's).
 #pragma warning disable 1591
 
