@@ -64,8 +64,7 @@ namespace UserInterface.MD {
         public string LogPath {
             get {
                 DirectoryInfo d = new DirectoryInfo(Path.Combine(environment.DataDirectory, "log"));
-                var files = d.GetFiles("BravoTroMobile_*.log").OrderByDescending(x => x.LastWriteTime).First();
-                return files.FullName;
+                return d.GetFiles("BravoTroMobile_*.log").OrderByDescending(x => x.LastWriteTime).First().FullName;
             }
         }
 
@@ -203,9 +202,7 @@ namespace UserInterface.MD {
         }
 
         internal async Task<JavaScriptRequestResponse> HandleResource(string resource, ResourceType type, string value = null) {
-            JavaScriptRequestResponse result = await application.HandleJavaScriptRequest(resource, type, value);
-
-            return result;
+            return await application.HandleJavaScriptRequest(resource, type, value);
         }
 
         public string AppTitle {
