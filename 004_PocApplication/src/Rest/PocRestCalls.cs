@@ -73,8 +73,7 @@ namespace PocApplication.Rest {
                 currentPassword = currentPassword,
                 newPassword = newPassword
             }, false);
-            var result = await RestUtilities.PostJsonAsync(PocRestUrls.PostNewPassowrd, json);
-            return result;
+            return await RestUtilities.PostJsonAsync(PocRestUrls.PostNewPassowrd, json);
         }
 
         /// <summary>
@@ -322,15 +321,13 @@ namespace PocApplication.Rest {
         public static async Task<string> GetDrugChangeSet(int revision, int limit) {
             var Log = JalbeRel.Logging.LoggerFactory.CreateLogger("PocRestCalls");
             Log.Info($"Getting reference change set revision {revision}");
-            var page = await RestUtilities.DownloadStringAsync(PocRestUrls.GetDrugsChangeSet + "?gt=" + revision + "&limit=" + limit);
-            return page;
+            return await RestUtilities.DownloadStringAsync(PocRestUrls.GetDrugsChangeSet + "?gt=" + revision + "&limit=" + limit);
         }
 
         public static async Task<string> GetResourceChangeSet(int revision, int limit) {
             var Log = JalbeRel.Logging.LoggerFactory.CreateLogger("PocRestCalls");
             Log.Info($"Getting resource change set revision {revision}");
-            var page = await RestUtilities.DownloadStringAsync(PocRestUrls.GetResourceChangeSet + "?gt=" + revision + "&limit=" + limit);
-            return page;
+            return await RestUtilities.DownloadStringAsync(PocRestUrls.GetResourceChangeSet + "?gt=" + revision + "&limit=" + limit);
         }
 
         /// <summary>
@@ -386,8 +383,7 @@ namespace PocApplication.Rest {
                                   afterTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
             var json = JObject.Parse(jresult);
             var messages = json["data"] as JArray;
-            var results = messages.Select(x => new SQLite2JsonObject("Message", x as JObject));
-            return results;
+            return messages.Select(x => new SQLite2JsonObject("Message", x as JObject));
         }
 
         /// <summary>
@@ -398,8 +394,7 @@ namespace PocApplication.Rest {
         public static async Task<string> PostResetPasswordToken(string userName) {
             var Log = JalbeRel.Logging.LoggerFactory.CreateLogger("PocRestCalls");
 
-            var token = await RestUtilities.PostTextAsync(PocRestUrls.PostResetPasswordToken, userName);
-            return token;
+            return await RestUtilities.PostTextAsync(PocRestUrls.PostResetPasswordToken, userName);
         }
 
         public static async Task PostChangeQueue(string queue) {

@@ -33,8 +33,7 @@ namespace PocApplication.Rest
                         using (var content = await response.Content.ReadAsStreamAsync())
                         using (StreamReader reader = new StreamReader(content, Encoding.UTF8))
                         {
-                            string value = await reader.ReadToEndAsync();
-                            return value;
+                            return await reader.ReadToEndAsync();
                         }
                     }
                     else if (IsUnauthorized(response))
@@ -71,8 +70,7 @@ namespace PocApplication.Rest
                             using (var responseContent = await response.Content.ReadAsStreamAsync())
                             using (StreamReader reader = new StreamReader(responseContent, Encoding.UTF8))
                             {
-                                string responseValue = await reader.ReadToEndAsync();
-                                return responseValue;
+                                return await reader.ReadToEndAsync();
                             }
                         }
                         else if (IsUnauthorized(response))
@@ -110,8 +108,7 @@ namespace PocApplication.Rest
                             using (var responseContent = await response.Content.ReadAsStreamAsync())
                             using (StreamReader reader = new StreamReader(responseContent, Encoding.UTF8))
                             {
-                                string responseValue = await reader.ReadToEndAsync();
-                                return responseValue;
+                                return await reader.ReadToEndAsync();
                             }
                         }
                         else if (IsUnauthorized(response))
@@ -149,8 +146,7 @@ namespace PocApplication.Rest
                             using (var responseContent = await response.Content.ReadAsStreamAsync())
                             using (StreamReader reader = new StreamReader(responseContent, Encoding.UTF8))
                             {
-                                string responseValue = await reader.ReadToEndAsync();
-                                return responseValue;
+                                return await reader.ReadToEndAsync();
                             }
                         }
                         else if (IsUnauthorized(response))
@@ -193,8 +189,7 @@ namespace PocApplication.Rest
                             using (var responseContent = await response.Content.ReadAsStreamAsync())
                             using (StreamReader reader = new StreamReader(responseContent, Encoding.UTF8))
                             {
-                                string responseValue = await reader.ReadToEndAsync();
-                                return responseValue;
+                                return await reader.ReadToEndAsync();
                             }
                         }
                         else if (IsUnauthorized(response))
@@ -236,8 +231,7 @@ namespace PocApplication.Rest
                             using (var responseContent = await response.Content.ReadAsStreamAsync())
                             using (StreamReader reader = new StreamReader(responseContent, Encoding.UTF8))
                             {
-                                string responseValue = await reader.ReadToEndAsync();
-                                return responseValue;
+                                return await reader.ReadToEndAsync();
                             }
                         }
                         else if (IsUnauthorized(response))
