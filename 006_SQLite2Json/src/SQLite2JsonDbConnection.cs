@@ -6,6 +6,8 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using JalbeRel;
 using Microsoft.Extensions.Logging;
@@ -15,11 +17,15 @@ namespace SQLite2Json
     public class SQLite2JsonDbConnection : ISQLite2JsonDbConnection
     {
         private static readonly ILogger Log = Logging.CreateLogger<SQLite2JsonDbConnection>();
+        // One gate a factory, that is a shared connection: SQLite keeps one transaction per connection.
+        private static readonly ConditionalWeakTable<ISQLite2JsonDbConnectionFactory, SemaphoreSlim> gates = new ConditionalWeakTable<ISQLite2JsonDbConnectionFactory, SemaphoreSlim>();
         private readonly ISQLite2JsonDbConnectionFactory factory;
+        private readonly SemaphoreSlim gate;
 
         public SQLite2JsonDbConnection(ISQLite2JsonDbConnectionFactory factory)
         {
             this.factory = factory;
+            gate = gates.GetValue(factory, f => new SemaphoreSlim(1));
         }
 
         public string MainDbPath { set => factory.MainDbPath = value; }
@@ -78,7 +84,22 @@ namespace SQLite2Json
             Log.Info("Database updated: " + path);
         }
 
-        public ISQLite2JsonDbTransaction BeginTransaction() => new SQLite2JsonDbTransaction(Connection.BeginTransaction());
+        /// <summary>
+        /// Waits until the transaction before it on the shared connection has ended, so that no two interleave.
+        /// </summary>
+        public ISQLite2JsonDbTransaction BeginTransaction()
+        {
+            gate.Wait();
+            try
+            {
+                return new SQLite2JsonDbTransaction(Connection.BeginTransaction(), gate);
+            }
+            catch
+            {
+                gate.Release();
+                throw;
+            }
+        }
 
         public void Dispose()
         {

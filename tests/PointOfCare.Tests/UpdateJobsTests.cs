@@ -73,12 +73,25 @@ namespace PointOfCare.Tests
                 Assert.Equal(3L, Query(drugs, "PRAGMA user_version"));
                 Assert.Equal("lisinopril oral|metformin", Query(drugs, "SELECT group_concat(drug_name, '|') FROM (SELECT drug_name FROM multum_drug_name ORDER BY drug_synonym_id)"));
 
+                // Asked for in one poll, both tasks apply their change sets at once on the shared connection.
+                for (var rev = 4; rev <= 33; rev++)
+                {
+                    AddChangeSet(server, "drugs", rev, "[{\"tableName\":\"multum_drug_name\",\"addRows\":[{\"pkRowData\":{\"drug_synonym_id\":" + rev + "},\"nonPkRowData\":{\"drug_name\":\"drug " + rev + "\"}}]}]");
+                    AddChangeSet(server, "resource", rev - 2, "[{\"tableName\":\"DiagnosisReference\",\"addRows\":[{\"pkRowData\":{\"Code\":\"T" + rev + "\"},\"nonPkRowData\":{\"Description\":\"Test\",\"Validity\":1}}]}]");
+                }
+                server.Queue("DOWNLOAD_REFERENCE_DB", "DOWNLOAD_RESOURCE_DB");
+                server.WaitForTask("DOWNLOAD_REFERENCE_DB", "COMPLETED");
+                server.WaitForTask("DOWNLOAD_RESOURCE_DB", "COMPLETED");
+                Assert.Equal(33L, Query(drugs, "PRAGMA user_version"));
+                Assert.Equal(32L, Query(drugs, "SELECT count(*) FROM multum_drug_name"));
+                Assert.Equal(31L, Query(resource, "PRAGMA user_version"));
+
                 // The first table's row goes back with the second table's failure, and the version stays.
-                AddChangeSet(server, "resource", 2, "[{\"tableName\":\"DiagnosisReference\",\"addRows\":[{\"pkRowData\":{\"Code\":\"Z99.89\"},\"nonPkRowData\":{\"Description\":\"Dependence on enabling machines\",\"Validity\":1}}]},"
+                AddChangeSet(server, "resource", 32, "[{\"tableName\":\"DiagnosisReference\",\"addRows\":[{\"pkRowData\":{\"Code\":\"Z99.89\"},\"nonPkRowData\":{\"Description\":\"Dependence on enabling machines\",\"Validity\":1}}]},"
                     + "{\"tableName\":\"NoSuchTable\",\"addRows\":[{\"pkRowData\":{\"Id\":1},\"nonPkRowData\":{}}]}]");
                 Assert.True(app.Call("POST updatefile \"ResourceDb\"").Ok);
                 server.WaitForTask("DOWNLOAD_RESOURCE_DB", "FAILED");
-                Assert.Equal(1L, Query(resource, "PRAGMA user_version"));
+                Assert.Equal(31L, Query(resource, "PRAGMA user_version"));
                 Assert.Equal(0L, Query(resource, "SELECT count(*) FROM DiagnosisReference WHERE Code = 'Z99.89'"));
             }
         }
